@@ -1,0 +1,17 @@
+namespace Briderix.Mail
+{
+    /// <summary>
+    /// Marked serializable so the exception can cross serialization boundaries like its base.
+    /// </summary>
+    [System.Serializable()]
+	internal class LicensePluginException : Briderix.Mail.BriderixLicenseException
+	{
+		/// <summary>
+		/// Carries the caller's text unchanged as the message.
+		/// </summary>
+		internal LicensePluginException(string message) : base(message)
+		{
+			// Any plugin License exceptions are internal by definition.
+		}
+	}
+}

@@ -1,0 +1,3 @@
+using System;
+
+internal class EmptyEventArgs : EventArgs {}

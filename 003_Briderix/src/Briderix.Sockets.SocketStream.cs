@@ -1,0 +1,102 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+
+/// <summary>
+/// Wraps an inner stream and forwards all operations to it.
+/// </summary>
+internal class WrappedStream : Stream
+{
+	internal Stream InnerStream;
+
+	#region Stream Members
+
+	public override bool CanRead
+	{
+		get
+		{
+			return InnerStream.CanRead;
+		}
+	}
+
+	public override bool CanSeek
+	{
+		get
+		{
+			return InnerStream.CanSeek;
+		}
+	}
+
+	public override bool CanWrite
+	{
+		get
+		{
+			return InnerStream.CanWrite;
+		}
+	}
+
+	public override void Close()
+	{
+		InnerStream.Close();
+	}
+
+	public override long Seek(long offset, SeekOrigin origin)
+	{
+		return InnerStream.Seek(offset, origin);
+	}
+
+	public override void SetLength(long length)
+	{
+		InnerStream.SetLength(length);
+	}
+
+	public override long Position
+	{
+		get
+		{
+			return InnerStream.Position;
+		}
+		set
+		{
+			InnerStream.Position = value;
+		}
+	}
+
+	public override long Length
+	{
+		get
+		{
+			return InnerStream.Length;
+		}
+	}
+
+	public WrappedStream(Stream socket)
+	{
+		if (socket == null)
+		{
+			throw (new NullReferenceException());
+		}
+
+		InnerStream = socket;
+	}
+
+    public WrappedStream()
+	{
+	}
+
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		return InnerStream.Read(buffer, offset, count);
+	}
+
+	public override void Write(byte[] buffer, int offset, int count)
+	{
+		InnerStream.Write(buffer, offset, count);
+	}
+
+	public override void Flush()
+	{
+		InnerStream.Flush();
+	}
+	#endregion
+}
