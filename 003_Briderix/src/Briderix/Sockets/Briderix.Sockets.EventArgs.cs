@@ -28,6 +28,11 @@ namespace Briderix.Sockets
 			Data = data;
 		}
 
+		internal DataEventArgs(Data data)
+			: this(data, null, null)
+		{
+		}
+
 		/// <summary>
 		/// Gets the Data structure that contains information about the data transfer.
 		/// </summary>

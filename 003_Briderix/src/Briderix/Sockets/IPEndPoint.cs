@@ -296,7 +296,7 @@ namespace Briderix.Sockets
             }
 
             // Takes the first DNS result of the requested family in returned order.
-            foreach (IPAddress address2 in Dns.GetHostAddresses(hostNameOrAddress))
+            foreach (IPAddress address2 in System.Net.Dns.GetHostAddresses(hostNameOrAddress))
             {
                 if (address2.AddressFamily == addressFamily)
                 {

@@ -1,10 +1,10 @@
-namespace Briderix.Mail
+namespace Briderix
 {
     /// <summary>
     /// Marked serializable so the exception can cross serialization boundaries like its base.
     /// </summary>
     [System.Serializable()]
-	internal class LicenseBadDeveloperFileException : Briderix.Mail.BriderixLicenseException
+	internal class LicenseBadDeveloperFileException : Briderix.BriderixLicenseException
 	{
 		/// <summary>
 		/// Keeps the load failure as the inner exception so its cause and stack survive.

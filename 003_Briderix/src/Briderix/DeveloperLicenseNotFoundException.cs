@@ -1,10 +1,10 @@
-namespace Briderix.Mail
+namespace Briderix
 {
     /// <summary>
     /// Marked serializable so the exception can cross serialization boundaries like its base.
     /// </summary>
     [System.Serializable()]
-	internal class DeveloperLicenseNotFoundException : Briderix.Mail.BriderixLicenseException
+	internal class DeveloperLicenseNotFoundException : Briderix.BriderixLicenseException
 	{
 		/// <summary>
 		/// The missing path is appended to the message as given, even when it is null or empty.

@@ -8,7 +8,7 @@ using System.ComponentModel.Design;
 
 #endregion
 
-namespace Briderix.Mail
+namespace Briderix
 {
 	/// <summary>
 	/// Exposes the base properties and methods of component based Briderix.Mail classes.
@@ -246,6 +246,58 @@ namespace Briderix.Mail
 			}
 		}
 		/// <summary>
+		/// The names under which components call RaiseEvent.
+		/// </summary>
+		internal void Raise(Delegate userDelegate, EventArgs e, Boolean sync)
+		{
+			this.RaiseEvent(userDelegate, e, sync);
+		}
+		internal void am(Delegate userDelegate, EventArgs e, Boolean sync)
+		{
+			this.RaiseEvent(userDelegate, e, sync);
+		}
+		internal void Marshal<T>(EventHandler<T> handler, T e, Boolean sync) where T : EventArgs
+		{
+			this.RaiseEvent(handler, e, sync);
+		}
+
+		/// <summary>
+		/// Worker entry points for a queued CallbackState: each calls its virtual and routes
+		/// exceptions to the Error event, as RunWorker does.
+		/// </summary>
+		internal virtual void ExecuteWorkItem(CallbackState state)
+		{
+		}
+		internal virtual void InvokeStartCallback(CallbackState state)
+		{
+		}
+		internal void BeginStart(Object state)
+		{
+			try
+			{
+				this.ExecuteWorkItem(state as CallbackState);
+			}
+			catch (Exception exception)
+			{
+				this.Marshal(exception);
+			}
+		}
+		internal void OnStart(Object state)
+		{
+			try
+			{
+				this.InvokeStartCallback(state as CallbackState);
+			}
+			catch (Exception exception)
+			{
+				this.Marshal(exception);
+			}
+		}
+		internal void WorkerThreadStart(Object state)
+		{
+			this.OnStart(state);
+		}
+		/// <summary>
 		/// Pairs a delegate with its arguments. Both fields are fixed at construction.
 		/// </summary>
 		internal class WorkItem
@@ -257,6 +309,33 @@ namespace Briderix.Mail
 				this.arguments = arguments;
 				this.target = target;
 			}
+		}
+		/// <summary>
+		/// A WorkItem whose delegate and arguments are read under the names its callers use.
+		/// </summary>
+		internal class CallbackState : WorkItem
+		{
+			internal CallbackState(Delegate target, params Object[] arguments)
+				: base(target, arguments)
+			{
+			}
+			internal Delegate argument { get { return this.target; } }
+			internal Object[] parameter { get { return this.arguments; } }
+			internal Delegate Function { get { return this.target; } }
+			internal Object[] Parameters { get { return this.arguments; } }
+			internal Delegate Delegate { get { return this.target; } }
+			internal Object[] State { get { return this.arguments; } }
+		}
+		/// <summary>
+		/// A WorkItem whose arguments are read as args.
+		/// </summary>
+		internal class Delegator : WorkItem
+		{
+			internal Delegator(Delegate target, params Object[] args)
+				: base(target, args)
+			{
+			}
+			internal Object[] args { get { return this.arguments; } }
 		}
 
 		/// <summary>

@@ -22,7 +22,7 @@ internal class LicenseKeyBase : System.Object
 		// Null and empty keys are rejected up front, so a key built here is never empty.
 		if (System.String.IsNullOrEmpty(key))
 		{
-			throw new Briderix.Mail.LicenseFormatException("The license key can not be null or empty.");
+			throw new Briderix.LicenseFormatException("The license key can not be null or empty.");
 		}
 		licenseKey = key;
 	}

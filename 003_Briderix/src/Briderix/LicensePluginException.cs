@@ -1,10 +1,10 @@
-namespace Briderix.Mail
+namespace Briderix
 {
     /// <summary>
     /// Marked serializable so the exception can cross serialization boundaries like its base.
     /// </summary>
     [System.Serializable()]
-	internal class LicensePluginException : Briderix.Mail.BriderixLicenseException
+	internal class LicensePluginException : Briderix.BriderixLicenseException
 	{
 		/// <summary>
 		/// Carries the caller's text unchanged as the message.

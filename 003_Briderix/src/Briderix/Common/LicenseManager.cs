@@ -1,4 +1,4 @@
-using Briderix.Mail;
+using Briderix;
 
 namespace Briderix.Common
 {

@@ -13,7 +13,7 @@ using System.Net.NetworkInformation;
 
 #endregion
 
-namespace Briderix.Mail
+namespace Briderix
 {
 	/// <summary>
 	/// Public root of the license errors, so callers can catch one type. The constructors are
@@ -33,7 +33,7 @@ namespace Briderix.Mail
 	}
 }
 
-namespace Briderix.Mail
+namespace Briderix
 {
 	[Serializable()]
 	internal abstract class LicenseInvalidException : BriderixLicenseException
@@ -49,7 +49,7 @@ namespace Briderix.Mail
 	}
 }
 
-namespace Briderix.Mail
+namespace Briderix
 {
 	[Serializable()]
 	internal class LicenseFormatException : LicenseInvalidException

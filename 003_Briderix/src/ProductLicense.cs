@@ -5,7 +5,7 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Reflection;
 using Briderix.Common;
-using Briderix.Mail;
+using Briderix;
 
 internal class ProductLicense : LicenseKeyBase
 {

@@ -1,10 +1,10 @@
-namespace Briderix.Mail
+namespace Briderix
 {
     /// <summary>
     /// Marked serializable so the exception can cross serialization boundaries like its base.
     /// </summary>
     [System.Serializable()]
-	internal class LicenseVerificationException : Briderix.Mail.LicenseInvalidException
+	internal class LicenseVerificationException : Briderix.LicenseInvalidException
 	{
 		/// <summary>
 		/// The message always begins with the fixed verification prefix, followed by the caller's

@@ -4,7 +4,7 @@ using System;
 
 #endregion
 
-namespace Briderix.Mail
+namespace Briderix
 {
 	/// <summary>
 	/// Defines metadata for the object that raised the <see cref="ComponentBase.UserState"/> event.

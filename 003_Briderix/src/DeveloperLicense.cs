@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.IO;
 using System.Reflection;
 using Briderix.Common;
-using Briderix.Mail;
+using Briderix;
 
 internal class DeveloperLicense : ProductLicense, ICipherProvider
 {
