@@ -430,12 +430,13 @@ namespace Briderix.Sockets
 			}
 			catch (Exception ex)
 			{
-				// On failure the socket is reset. The callback gets the exception, and the same
-				// exception is also rethrown to whoever called ConnectCallback.
+				// On failure the socket is reset. The callback gets the exception; without one it
+				// is rethrown to whoever called ConnectCallback.
 				Abort();
 				if (callback != null)
 					callback(this, null, ex, ((object[])ar.AsyncState)[2]);
-				throw;
+				else
+					throw;
 			}
 		}
 

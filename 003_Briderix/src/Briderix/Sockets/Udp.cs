@@ -219,7 +219,7 @@ namespace Briderix.Sockets
 
                     // A false return means the operation finished synchronously and Completed will
                     // not fire, so the handler is called directly.
-                    if (!ev.AcceptSocket.ReceiveMessageFromAsync(ev))
+                    if (!ev.AcceptSocket.ReceiveFromAsync(ev))
                     {
                         ReceiveFromCompleted(this, ev);
                     }
