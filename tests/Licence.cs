@@ -18,6 +18,7 @@ namespace Briderix.Tests
 		internal static void Open()
 		{
 			Briderix.Common.LicenseManager.LastCheckTicks = DateTime.Now.Ticks;
+			TrialLicense.LastValidatedTicks = DateTime.Now.Ticks;
 		}
 	}
 }

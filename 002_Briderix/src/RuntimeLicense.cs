@@ -1,3 +1,4 @@
+using Briderix;
 using Briderix.Snmp;
 
 internal class RuntimeLicense

@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Text;
 using System.IO;
 using System.Security.Cryptography;
+using Briderix;
 using Briderix.Snmp;
 
 /// <summary>

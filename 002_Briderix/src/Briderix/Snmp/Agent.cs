@@ -12,7 +12,6 @@ namespace Briderix.Snmp
 	/// </summary>
 	[ToolboxItem(true),
 	LicenseProvider(typeof(LicenseProvider)),
-	Designer(typeof(AgentDesigner)),
 	Description("Specializes packet communications for the transport of SNMP messages between agents and managers.")]
 	public class Agent : SnmpBase
 	{
@@ -51,8 +50,8 @@ namespace Briderix.Snmp
 		/// <param name="state">A context-specific variable that is passed to all subscriber callback routines.</param>
 		public void Start(RequestReceived callback, object state)
 		{
-			// Listens on the standard agent port 161 with broadcast accepted.
-			Start(callback, new IPEndPoint(string.Empty, DefaultPort), true, state);
+			// Listens on the standard agent port 161 on any address, with broadcast accepted.
+			Start(callback, new IPEndPoint(IPAddress.Any, DefaultPort), true, state);
 		}
 		//
 		/// <summary>

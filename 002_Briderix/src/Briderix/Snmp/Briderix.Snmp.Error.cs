@@ -19,6 +19,14 @@ namespace Briderix.Snmp
       : this(errorCode, DecodingException.GetMessage(errorCode, encodedMessage[offset]), encodedMessage, offset, origin, 0, String.Empty)
     { }
 
+    internal DecodingException(ErrorCode errorCode, byte[] encodedMessage, int offset)
+      : this(errorCode, DecodingException.GetMessage(errorCode, 0), null, encodedMessage, offset, null, 0, String.Empty)
+    { }
+
+    internal DecodingException(ErrorCode errorCode, String message, Exception innerException, byte[] encodedMessage, int offset)
+      : this(errorCode, message, innerException, encodedMessage, offset, null, 0, String.Empty)
+    { }
+
     internal DecodingException(ErrorCode errorCode, String message, byte[] encodedMessage, int offset, IPEndPoint origin, int id)
       : this(errorCode, message, null, encodedMessage, offset, origin, id, String.Empty)
     { }

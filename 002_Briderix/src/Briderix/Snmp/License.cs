@@ -1,7 +1,6 @@
 using System;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using Briderix.Snmp.Resources;
 
 namespace Briderix.Snmp
 {

@@ -3,7 +3,6 @@ using System.Text;
 using System.IO.Ports;
 using System.Net;
 using Briderix.Snmp;
-using Briderix.Snmp.Lcd;
 using Briderix.Snmp.SimpleType;
 using Briderix.Snmp.Trap1;
 using Briderix.Snmp.Trap2;

@@ -224,7 +224,7 @@ namespace Briderix.Snmp
 
             // The security parameters come from the request but are recreated for a response
             // rather than shared with it.
-            this.Security = request.Security.CreateSnmpV3Response();
+            this.Security = request.Security.Copy();
 
             // copy version info.
             this.Version = request.Version;

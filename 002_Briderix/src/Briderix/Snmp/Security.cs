@@ -267,7 +267,7 @@ namespace Briderix.Snmp
 			}
 			else if (inst is Manager)
 			{
-				this.User = inst.Security.TrapUsers.GetTrapUser(this.EngineId, username);
+				this.User = inst.Security.TrapUsers.FindUser(this.EngineId, username);
 			}
 			else if (inst is Agent)
 			{
@@ -332,7 +332,7 @@ namespace Briderix.Snmp
 					try
 					{
 						byte[] clearText = DecryptData(cipherText.Value, cipherText.m_Length, val);
-						if(clearText.Length == 0 || clearText[0] != (byte)ValueType.Sequence)
+						if(clearText.Length == 0 || clearText[0] != (byte)PduTag.Sequence)
 						{
 							throw new DecodingException(ErrorCode.DecryptionFailed, "Failed to decrypt encrypted PDU using the configured privacy password.",  buffer, 0, source, this.Id, username);
 						}

@@ -7,8 +7,7 @@ using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Drawing.Design;
 using System.Windows.Forms.Design;
-using Briderix.Net;
-using Briderix.Net.Sockets;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
 using System.Text;
 using System.Security;
 using System.Security.Permissions;
@@ -152,7 +151,7 @@ namespace Briderix.Snmp
 				//
 				// authoritative engine detection/configuration
 				// --------------------------------------------
-				ReportMessage report = Security.AuthoritativeEngine.Discover(request);
+				ReportMessage report = Security.AuthoritativeEngine.BuildReport(request);
 				//
 				// received message not properly authenticated/decrypted
 				// ------------------------------------------------------

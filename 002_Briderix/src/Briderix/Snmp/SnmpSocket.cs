@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
 
 namespace Briderix.Snmp
 {
@@ -57,7 +58,7 @@ namespace Briderix.Snmp
             }
 
 			if (localEP is IPEndPoint)
-                ((IPEndPoint)localEP).Bind(this);
+                ((IPEndPoint)localEP).BindToPortRange(this);
 			else
                 this.Bind(new IPEndPoint(localEP.Address, localEP.Port));
 			{
@@ -173,7 +174,7 @@ namespace Briderix.Snmp
 			}
 			catch (SocketException ex)
 			{
-				if (ex.ErrorCode != 0x273C)
+				if (ex.ErrorCode != 0x274C)
 					throw;
 			}
 			return temp.ToArray();
@@ -597,7 +598,7 @@ namespace Briderix.Snmp
 					catch (SocketException ex)
 					{
 						remainingRetries -= 1;
-						if (ex.ErrorCode != 0x273C || remainingRetries == 0)
+						if (ex.ErrorCode != 0x274C || remainingRetries == 0)
 							throw;
 					}
 				}

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using Briderix.Snmp.Utility;
 using Briderix.Snmp.SimpleType;
 
 namespace Briderix.Snmp

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Reflection;
 using System.Xml.Serialization;
-using Briderix.Snmp.Utility;
 using Briderix.Snmp.SimpleType;
 namespace Briderix.Snmp
 {

@@ -298,7 +298,7 @@ namespace Briderix.Snmp.Trap1
 			int specificTrap, 
 			string enterpriseId, 
 			long sysUpTime)
-			: base(SpecificTrap.GenericTrapConst, specificTrap, enterpriseId, sysUpTime)
+			: base(GenericTrapConst, specificTrap, enterpriseId, sysUpTime)
 		{
 		}
 	}
