@@ -1,0 +1,91 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Briderix.Snmp;
+using Briderix.Snmp.SimpleType;
+using Xunit;
+
+namespace Briderix.Tests.Snmp
+{
+	/// <summary>
+	/// The project as a manager, asking Debian's snmpd.
+	/// </summary>
+	[Collection("snmpd")]
+	public class RequestTests
+	{
+		const string SysDescr = "1.3.6.1.2.1.1.1.0", SysContact = "1.3.6.1.2.1.1.4.0", IfTable = "1.3.6.1.2.1.2.2";
+		static readonly IPEndPoint Agent = new IPEndPoint(IPAddress.Loopback, NetSnmp.AgentPort);
+		readonly NetSnmp host;
+
+		public RequestTests(NetSnmp host)
+		{
+			this.host = host;
+		}
+
+		static T Request<T>(SnmpVersion version, string community, params string[] ids) where T : RequestMessage, new()
+		{
+			T request = new T() { Version = version, Community = community };
+			foreach (string id in ids)
+				request.Variables.Add(new Variable(id));
+			return request;
+		}
+
+		[Fact]
+		public async Task GetsGetNextsSetsAndGetBulksSynchronouslyAndAsynchronously()
+		{
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				ResponseMessage get = socket.GetResponse(Request<GetMessage>(SnmpVersion.One, "public", SysDescr), Agent);
+				Assert.Equal(host.Tool("snmpget", "-Oqv -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + SysDescr).Trim().Trim('"'), get.Variables[0].Value.ToString());
+
+				ResponseMessage next = socket.GetResponse(Request<GetNextMessage>(SnmpVersion.Two, "public", SysDescr), Agent, 1);
+				Assert.Equal("1.3.6.1.2.1.1.2.0", next.Variables[0].Id);
+
+				string contact = "ops-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+				SetMessage set = Request<SetMessage>(SnmpVersion.Two, "private");
+				set.Variables.Add(new Variable(SysContact, new OctetString(contact)));
+				Assert.Equal(ErrorStatus.NoError, socket.GetResponse(set, Agent).ErrorStatus);
+				Assert.Contains(contact, host.Tool("snmpget", "-v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + SysContact));
+
+				GetBulkMessage bulk = Request<GetBulkMessage>(SnmpVersion.Two, "public", "1.3.6.1.2.1.1");
+				bulk.NonRepeaters = 0;
+				bulk.Repetitions = 3;
+				Assert.Equal(new[] { "1.3.6.1.2.1.1.1.0", "1.3.6.1.2.1.1.2.0", "1.3.6.1.2.1.1.3.0" }, socket.GetResponse(bulk, Agent).Variables.Cast<Variable>().Select(v => v.Id));
+			}
+
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				var done = new TaskCompletionSource<ResponseMessage>();
+				socket.GetResponseAsync(Request<GetMessage>(SnmpVersion.Two, "private", SysContact), Agent, 2000, 1, (request, response, error, state) =>
+				{
+					if (error != null) done.SetException(error); else done.SetResult(response);
+				}, null);
+				Assert.StartsWith("ops-", (await done.Task).Variables[0].Value.ToString());
+			}
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				ResponseMessage response = await socket.GetResponseTaskAsync(Request<GetNextMessage>(SnmpVersion.Two, "public", SysContact), Agent, 2000, 1);
+				Assert.Equal("1.3.6.1.2.1.1.5.0", response.Variables[0].Id);
+			}
+		}
+
+		[Fact]
+		public void WalksSubtreeWithGetNextAndGetBulkAndReadsTable()
+		{
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				VariableList next = socket.Walk(IfTable, SnmpVersion.Two, "public", null, Agent, 1);
+				VariableList bulk = socket.Walk(IfTable, SnmpVersion.Two, "public", null, Agent, 1, 7);
+				Assert.Equal(host.Tool("snmpwalk", "-v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + IfTable).Trim().Split('\n').Length, next.Count);
+				Assert.Equal(next.Keys, bulk.Keys);
+				Assert.Equal("lo", bulk[IfTable + ".1.2.1"].Value.ToString());
+
+				Variable[,] table = socket.GetTable(IfTable, SnmpVersion.One, "public", null, Agent, 0);
+				Assert.Equal(next.Keys.Count(k => k.StartsWith(IfTable + ".1.1.")), table.GetLength(0));
+				Assert.Equal(IfTable + ".1.2.1", table[0, 1].Id);
+			}
+		}
+	}
+}
