@@ -71,6 +71,24 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		[Theory]
+		[InlineData("md5auth", "authpass1", AuthenticationProtocol.Md5, "", PrivacyProtocol.None)]
+		[InlineData("md5des", "authpass2", AuthenticationProtocol.Md5, "privpass2", PrivacyProtocol.Des)]
+		[InlineData("shaauth", "authpass3", AuthenticationProtocol.Sha, "", PrivacyProtocol.None)]
+		[InlineData("shaaes", "authpass4", AuthenticationProtocol.Sha, "privpass4", PrivacyProtocol.Aes128)]
+		public void GetsWithSnmpV3User(string name, string authPassword, AuthenticationProtocol auth, string privPassword, PrivacyProtocol priv)
+		{
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				GetMessage get = Request<GetMessage>(SnmpVersion.Three, null, SysDescr, "1.3.6.1.2.1.1.5.0");
+				get.Security.User = new User(name, authPassword, auth, privPassword, priv);
+				ResponseMessage response = socket.GetResponse(get, Agent);
+				Assert.IsNotType<ReportMessage>(response);
+				Assert.Equal(priv == PrivacyProtocol.None ? SecurityLevel.AuthOnly : SecurityLevel.AuthPriv, response.Security.Level);
+				Assert.Equal(host.Tool("snmpget", "-Oqv -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " 1.3.6.1.2.1.1.5.0").Trim().Trim('"'), response.Variables[1].Value.ToString());
+			}
+		}
+
 		[Fact]
 		public void WalksSubtreeWithGetNextAndGetBulkAndReadsTable()
 		{

@@ -1,0 +1,65 @@
+using System.Net;
+using Briderix.Snmp;
+using Briderix.Snmp.SimpleType;
+using Xunit;
+
+namespace Briderix.Tests.Snmp
+{
+	/// <summary>
+	/// The project's Agent, asked by net-snmp's command-line tools.
+	/// </summary>
+	[Collection("snmpd")]
+	public class AgentTests
+	{
+		readonly NetSnmp host;
+
+		public AgentTests(NetSnmp host)
+		{
+			this.host = host;
+		}
+
+		static Agent StartAgent(int port)
+		{
+			Agent agent = new Agent();
+			agent.Variables.Add(new Variable("1.3.6.1.2.1.1.1.0", new OctetString("Briderix test agent")));
+			agent.Variables.Add(new Variable("1.3.6.1.2.1.1.4.0", new OctetString("nobody")));
+			for (int i = 1; i <= 5; i++)
+				agent.Variables.Add(new Variable("1.3.6.1.4.1.99999.1." + i, new Integer(i * 10)));
+			agent.Start((a, request, state) => a.Send(a.CreateResponse(request), request.Origin), new IPEndPoint(IPAddress.Loopback, port), false, null);
+			return agent;
+		}
+
+		[Fact]
+		public void AnswersGetWalkBulkWalkAndSet()
+		{
+			using (Agent agent = StartAgent(22171))
+			{
+				const string at = "-v2c -c public 127.0.0.1:22171 ";
+				Assert.Contains("\"Briderix test agent\"", host.Tool("snmpget", at + "1.3.6.1.2.1.1.1.0"));
+				Assert.Contains("Timeticks", host.Tool("snmpget", "-v1 -c public 127.0.0.1:22171 1.3.6.1.2.1.1.3.0"));
+				string walk = host.Tool("snmpwalk", at + "1.3.6.1.4.1.99999");
+				Assert.Equal(5, walk.Split(new[] { "INTEGER" }, System.StringSplitOptions.None).Length - 1);
+				Assert.Contains(".1.3.6.1.4.1.99999.1.5 = INTEGER: 50", walk);
+				Assert.Equal(walk, host.Tool("snmpbulkwalk", "-Cr2 " + at + "1.3.6.1.4.1.99999"));
+
+				Assert.Contains("STRING: \"admin\"", host.Tool("snmpset", at + "1.3.6.1.2.1.1.4.0 s admin"));
+				Assert.Equal("admin", agent.Variables["1.3.6.1.2.1.1.4.0"].Value.ToString());
+				Assert.Contains("wrongType", host.Tool("snmpset", at + "1.3.6.1.2.1.1.4.0 i 3"));
+			}
+		}
+
+		[Theory]
+		[InlineData("md5des", "-a MD5 -A authpass4 -x DES -X privpass4 -l authPriv", AuthenticationProtocol.Md5, PrivacyProtocol.Des)]
+		[InlineData("shaaes", "-a SHA -A authpass4 -x AES -X privpass4 -l authPriv", AuthenticationProtocol.Sha, PrivacyProtocol.Aes128)]
+		[InlineData("md5auth", "-a MD5 -A authpass4 -l authNoPriv", AuthenticationProtocol.Md5, PrivacyProtocol.None)]
+		public void AnswersSnmpV3User(string name, string options, AuthenticationProtocol auth, PrivacyProtocol priv)
+		{
+			using (Agent agent = StartAgent(22172))
+			{
+				agent.Security.AuthoritativeEngine.Users.Add(name, new User(name, "authpass4", auth, priv == PrivacyProtocol.None ? "" : "privpass4", priv));
+				Assert.Contains("\"Briderix test agent\"", host.Tool("snmpget", "-v3 -u " + name + " " + options + " 127.0.0.1:22172 1.3.6.1.2.1.1.1.0"));
+				Assert.Contains("Authentication failure", host.Tool("snmpget", "-v3 -u " + name + " -a " + (auth == AuthenticationProtocol.Md5 ? "MD5" : "SHA") + " -A wrongpass1 -l authNoPriv 127.0.0.1:22172 1.3.6.1.2.1.1.1.0"));
+			}
+		}
+	}
+}
