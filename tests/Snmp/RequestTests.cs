@@ -105,5 +105,32 @@ namespace Briderix.Tests.Snmp
 				Assert.Equal(IfTable + ".1.2.1", table[0, 1].Id);
 			}
 		}
+
+		[Fact]
+		public void RunsWorkerAndMarshalsLogMessageAndErrorEvents()
+		{
+			Manager manager = new Manager();
+			SyncTarget target = new SyncTarget();
+			manager.SynchronizingObject = target;
+			int logs = 0, foreign = 0;
+			MessageEventArgs message = null;
+			Exception error = null;
+			var failed = new ManualResetEventSlim();
+			manager.Log += (s, e) => { if (target.OnTargetThread) logs++; else foreign++; };
+			manager.Message += (s, e) => { if (target.OnTargetThread) message = e; else foreign++; };
+			manager.Error += (s, e) => { if (!target.OnTargetThread) foreign++; error = e.GetException(); failed.Set(); };
+
+			manager.Start((socket, state) =>
+			{
+				ResponseMessage response = socket.GetResponse(Request<GetMessage>(SnmpVersion.Two, "public", SysDescr), Agent);
+				manager.Marshal(new MessageBase[] { response }, "answered", state);
+				throw new InvalidOperationException("worker done");
+			}, "job 1");
+
+			Assert.True(failed.Wait(5000));
+			Assert.Equal("worker done", error.Message);
+			Assert.Equal(new object[] { "answered", "job 1", 2, 0 }, new object[] { message.Message, message.UserState, logs, foreign });
+			Assert.IsType<ResponseMessage>(message.Messages[0]);
+		}
 	}
 }
