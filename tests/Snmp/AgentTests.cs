@@ -48,6 +48,26 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		enum Node { sysDescr, sysName }
+
+		[Fact]
+		public void AnswersByItsMibDefinitions()
+		{
+			using (Agent agent = StartAgent(22173))
+			{
+				agent.Mib.keyToMib["1.3.6.1.2.1.1.1"] = new MibNode(Usage.Object, "1.3.6.1.2.1.1.1", "DisplayString", Access.ReadOnly, Status.Current, "", "sysDescr", typeof(OctetString), "", "", "", "", "", "", "SNMPv2-MIB", "DisplayString", "");
+				const string at = "-v2c -c public 127.0.0.1:22173 ";
+				Assert.Contains("notWritable", host.Tool("snmpset", at + "1.3.6.1.2.1.1.1.0 s other"));
+				Assert.Contains("No Such Instance", host.Tool("snmpget", at + "1.3.6.1.2.1.1.1.7"));
+				Assert.Contains("No Such Object", host.Tool("snmpget", at + "1.3.6.1.2.1.1.9.0"));
+
+				Assert.Equal("sysDescr", agent.Mib.GetByIid("1.3.6.1.2.1.1.1.0").Name);
+				Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => agent.Mib.GetByIid("1.3.6.1.2.1.1.9.0"));
+				Assert.Equal("1.3.6.1.2.1.1.1.0", agent.Mib.CreateVariable(Node.sysDescr).Id);
+				Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => agent.Mib.CreateVariable(Node.sysName));
+			}
+		}
+
 		[Theory]
 		[InlineData("md5des", "-a MD5 -A authpass4 -x DES -X privpass4 -l authPriv", AuthenticationProtocol.Md5, PrivacyProtocol.Des)]
 		[InlineData("shaaes", "-a SHA -A authpass4 -x AES -X privpass4 -l authPriv", AuthenticationProtocol.Sha, PrivacyProtocol.Aes128)]
