@@ -48,6 +48,23 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		[Fact]
+		public void BulkWalkRetriesARequestThatTimedOut()
+		{
+			using (Agent agent = new Agent())
+			{
+				for (int i = 1; i <= 5; i++)
+					agent.Variables.Add(new Variable("1.3.6.1.4.1.99999.1." + i, new Integer(i)));
+				int requests = 0;
+				agent.Start((a, request, state) => { if (++requests > 1) a.Send(a.CreateResponse(request), request.Origin); }, new IPEndPoint(IPAddress.Loopback, 22174), false, null);
+				using (SnmpSocket socket = new SnmpSocket(agent))
+				{
+					Assert.Equal(5, socket.Walk("1.3.6.1.4.1.99999", SnmpVersion.Two, "public", null, new IPEndPoint(IPAddress.Loopback, 22174), 1, 10).Count);
+					Assert.Equal(2, requests);
+				}
+			}
+		}
+
 		enum Node { sysDescr, sysName }
 
 		[Fact]
