@@ -9,8 +9,9 @@ namespace System.Runtime.CompilerServices
 namespace Briderix.Tests
 {
 	/// <summary>
-	/// Tests begin behind the licence check: a passed check is cached for 24 hours per process,
-	/// and this sets that cache before any test creates a component.
+	/// Tests begin behind the licence checks (the shared LicenseManager and Briderix.Snmp's TrialLicense):
+	/// each caches a passed check for 24 hours per process, and this sets those caches before any test
+	/// creates a component or message.
 	/// </summary>
 	static class Licence
 	{
