@@ -5,8 +5,15 @@ using System.Security;
 using System.Threading;
 using System.Net;
 using System;
+using Briderix;
 using Briderix.Mail;
-using IPEndPoint = Briderix.Mail.IPEndPoint;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
+
+/// <summary>
+/// The method a worker started by <see cref="DnsServerLocator.Start(Worker, object)"/> runs, with a DNS client
+/// for the requested local end point.
+/// </summary>
+internal delegate void Worker(DnsClient client, object state);
 
 class DnsServerLocator : ComponentBase
 {
@@ -62,7 +69,7 @@ class DnsServerLocator : ComponentBase
     public void Start(Worker worker, object state)
     {
         // A default end point is passed, so the worker is not bound to a particular adapter.
-        Start(worker, new Briderix.Mail.IPEndPoint(), state);
+        Start(worker, new IPEndPoint(), state);
     }
 
     /// <summary>
@@ -74,16 +81,16 @@ class DnsServerLocator : ComponentBase
         // Returns at once and the worker runs later on a pool thread. The end point and state are
         // packed in this order because InvokeWorker reads them by index.
         ThreadPool.QueueUserWorkItem(
-            new WaitCallback(BeginCallback),
-                new ComponentBase.Message(worker, new object[]{localEndPoint, state}));
+            new WaitCallback(RunWorker),
+                new ComponentBase.WorkItem(worker, new object[]{localEndPoint, state}));
     }
 
     /// <summary>
     /// Used by ThreadPool. Runs the worker with a DNS client for the requested end point.
     /// </summary>
-    internal override void InvokeWorker(Message postMessage)
+    internal override void ProcessWorkItem(WorkItem postMessage)
     {
-        Worker w = postMessage.Callback as Worker;
-        w(new DnsClient(this, postMessage.Arguments[0] as IPEndPoint), postMessage.Arguments[1]);
+        Worker w = postMessage.target as Worker;
+        w(new DnsClient(this, postMessage.arguments[0] as IPEndPoint), postMessage.arguments[1]);
     }
 }

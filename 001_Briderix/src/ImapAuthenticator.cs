@@ -5,6 +5,8 @@ using System.Security;
 using System.Security.Permissions;
 using System.Text;
 using Briderix.Mail;
+using Briderix.Sockets;
+using strings = Briderix.Mail.strings;
 
 /// <summary>
 /// Performs the IMAP login for one session, choosing the exchange from the configured
@@ -175,7 +177,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 		}
 
 		// Write
-		data.Session.Connection.Write(AuthenticatorBase.CramMD5(data.Response.Explanation, data.Session.Session.Username, data.Session.Session.Password) + "\r\n");
+		data.Session.Connection.Write(AuthenticatorBase.ComputeCramMd5Response(data.Response.Explanation, data.Session.Session.Username, data.Session.Session.Password) + "\r\n");
 	}
 		
 	static void Login(LoginCommand data)
@@ -295,7 +297,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 
 			SspiContextHandle credentials;
 			SspiContextHandle context;
-			string response = AuthenticatorBase.Login(securityPackage, data.Session.Session.Domain, data.Session.Session.Username, data.Session.Session.Password, spn, out credentials, out context);
+			string response = AuthenticatorBase.GenerateAuthToken(securityPackage, data.Session.Session.Domain, data.Session.Session.Username, data.Session.Session.Password, spn, out credentials, out context);
 			#endregion
 
 			// Write
@@ -308,7 +310,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 			// tagged line.
 			while (data.Response.Kind == ImapResponseKind.Continuation)
 			{
-				response = AuthenticatorBase.Metadata(data.Response.Explanation, ref credentials, ref context);
+				response = AuthenticatorBase.ProcessChallenge(data.Response.Explanation, ref credentials, ref context);
 
 				// Write
 				data.Session.SendRaw(response + "\r\n");
@@ -321,7 +323,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 				if (response.Length == 0 && data.Response.Status != ImapStatus.No)
 				{
 					// Security layer negotiation
-					response = AuthenticatorBase.SecurityLayerNegotiation(data.Response.Explanation, ref context);
+					response = AuthenticatorBase.GenerateResponseToken(data.Response.Explanation, ref context);
 
 					// Write
 					data.Session.SendRaw(response + "\r\n");
@@ -369,7 +371,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 		}
 
 		// Write
-		data.Session.Connection.Write(AuthenticatorBase.Plain(data.Session.Session.AuthorizationIdentity, data.Session.Session.Username, data.Session.Session.Password) + "\r\n");
+		data.Session.Connection.Write(AuthenticatorBase.BuildPlainCredentials(data.Session.Session.AuthorizationIdentity, data.Session.Session.Username, data.Session.Session.Password) + "\r\n");
 
 		// Read
 		data.Response = new ImapResponse(data.Session.Connection.ReadToDelimiter(ImapSyntax.CrLf).ToString(), data.Session);

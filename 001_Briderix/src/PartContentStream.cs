@@ -206,7 +206,7 @@ internal class PartContentStream : ContentStreamBase
                 }
                 else
                 {
-                    part = _mStream.Headers.CreateBodyPart();
+                    part = _mStream.headersReference.CreateBodyPart();
                     part.bodyStream = bodyBuffer;
                     if (part is Briderix.Mail.MailMessage)
                     {
@@ -239,7 +239,7 @@ internal class PartContentStream : ContentStreamBase
         if (stream != null)
         {
             HeaderStream mStream = stream.Output as HeaderStream;
-            part = mStream.Headers.CreateBodyPart();
+            part = mStream.headersReference.CreateBodyPart();
             return;
         }
         if (innerStream == null)

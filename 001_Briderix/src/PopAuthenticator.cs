@@ -5,6 +5,8 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Security.Permissions;
 using Briderix.Mail;
+using Briderix.Sockets;
+using strings = Briderix.Mail.strings;
 
 /// <summary>
 /// Performs the POP3 login using the capability list and the server greeting.
@@ -221,7 +223,7 @@ internal class PopAuthenticator : AuthenticatorBase
 		string challenge = e.SendRequest("AUTH CRAM-MD5", false);
 
 		// Substring(2) strips the "+ " continuation prefix to leave the base64 challenge.
-		e.SendCommand(AuthenticatorBase.CramMD5(challenge.Substring(2), e.Session.Username, e.Session.Password));
+		e.SendCommand(AuthenticatorBase.ComputeCramMd5Response(challenge.Substring(2), e.Session.Username, e.Session.Password));
 	}
 		
 	static void Login(Pop e)
@@ -312,14 +314,14 @@ internal class PopAuthenticator : AuthenticatorBase
 
 		SspiContextHandle credentials;
 		SspiContextHandle context;
-		response = e.SendRequest(AuthenticatorBase.Login(securityPackage, e.Session.Domain, e.Session.Username, e.Session.Password, spn, out credentials, out context), false);
+		response = e.SendRequest(AuthenticatorBase.GenerateAuthToken(securityPackage, e.Session.Domain, e.Session.Username, e.Session.Password, spn, out credentials, out context), false);
 		#endregion
 
 		#region Current
 		// Each "+ " reply is another SSPI challenge; any other reply ends the loop.
 		while (response.StartsWith("+ ", StringComparison.Ordinal))
 		{
-			string metadata = AuthenticatorBase.Metadata(response.Substring(2), ref credentials, ref context);
+			string metadata = AuthenticatorBase.ProcessChallenge(response.Substring(2), ref credentials, ref context);
 
 			response = e.SendRequest(metadata, false);
 
@@ -327,7 +329,7 @@ internal class PopAuthenticator : AuthenticatorBase
 			// offering the security layer.
 			if (metadata.Length == 0 && response.StartsWith("+ ", StringComparison.Ordinal))
 			{
-				metadata = AuthenticatorBase.SecurityLayerNegotiation(response.Substring(2), ref context);
+				metadata = AuthenticatorBase.GenerateResponseToken(response.Substring(2), ref context);
 
 				response = e.SendRequest(metadata, false);
 			}
@@ -342,6 +344,6 @@ internal class PopAuthenticator : AuthenticatorBase
 	{
 		e.SendRequest("AUTH PLAIN", false);
 		
-		e.SendCommand(AuthenticatorBase.Plain(e.Session.AuthorizationIdentity, e.Session.Username, e.Session.Password));
+		e.SendCommand(AuthenticatorBase.BuildPlainCredentials(e.Session.AuthorizationIdentity, e.Session.Username, e.Session.Password));
 	}
 }

@@ -4,7 +4,7 @@ using Briderix.Mail;
 /// <summary>
 /// A Stream class that is used internally in the <see cref="Resource"/>
 /// </summary>
-internal class ResourceContentStream : ForwardingStream {
+internal class ResourceContentStream : WrappedStream {
 
 	/// <summary>
 	/// Part that is being written to/read from... Needed for storing the stream data (which may not all get stored during a write)

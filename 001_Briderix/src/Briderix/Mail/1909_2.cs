@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Briderix.Mail;
+using Briderix.Sockets;
 
 class ImapCommand
     {
@@ -392,7 +394,7 @@ class CapabilityCommand : ImapCommand
             // The capability list is cleared and rebuilt from each CAPABILITY reply, with entries
             // uppercased invariantly so that later comparisons do not depend on case. The reply is
             // split on spaces and NUL characters, with empty entries dropped.
-            if ((data.Kind == ImapResponseKind.OK) && (data.Operation == "CAPABILITY"))
+            if ((data.Kind == ImapResponseKind.Untagged) && (data.Operation == "CAPABILITY"))
             {
                 this.Session.Capabilities.Clear();
                 string[] strArray = data.Explanation.Split(new char[] { ' ', '\0' }, StringSplitOptions.RemoveEmptyEntries);
@@ -479,7 +481,7 @@ class ListCommand : ImapCommand
 
         public override bool ProcessData(Briderix.Mail.ImapResponse data)
         {
-            if (data.Kind == ImapResponseKind.OK)
+            if (data.Kind == ImapResponseKind.Untagged)
             {
                 // A listing of an empty mailbox name carries the hierarchy delimiter.
                 if (data.Explanation.IndexOf("\"\"") != -1)
@@ -584,7 +586,7 @@ class ListCommand : ImapCommand
         protected override object BuildResult()
         {
             Briderix.Mail.ImapStatus status = this.Response.Status;
-            if (status == Briderix.Mail.ImapStatus.OK)
+            if (status == Briderix.Mail.ImapStatus.Ok)
             {
                 Briderix.Mail.Mailbox parent = this.ParentMailbox;
                 if (parent != null)
@@ -671,7 +673,7 @@ class LiteralCommand : ImapCommand
     public override bool ProcessData(Briderix.Mail.ImapResponse data)
     {
         this.Responses.Add(data);
-        if (data.Kind == ImapResponseKind.Plus)
+        if (data.Kind == ImapResponseKind.Continuation)
         {
             Session.SendRawBytes(LiteralData, 0, LiteralData.Length);
             return true;

@@ -6,6 +6,8 @@ using System.Runtime.Serialization;
 using System.Runtime.Remoting.Messaging;
 using System;
 
+#if MAIL_OWN_TRANSPORT
+    // ProtocolException comes from Briderix.Sockets (see README); this copy stays out of the build.
     /// <summary>
     ///     An exception thrown if a communication protocol error occurs.
     /// </summary>
@@ -22,6 +24,7 @@ using System;
         internal ProtocolException(string message, Exception inner) : base(message, inner){}
         protected ProtocolException(SerializationInfo info, StreamingContext context) : base(info, context){}
     }
+#endif
 
     /// <summary>
     ///     An exception thrown if a communication protocol error occurs during

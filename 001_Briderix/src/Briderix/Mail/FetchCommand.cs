@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Briderix.Sockets;
 
 namespace Briderix.Mail {
 	internal class FetchCommand : ImapSelectedMailboxCommand {

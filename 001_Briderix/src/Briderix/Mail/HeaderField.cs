@@ -122,7 +122,7 @@ namespace Briderix.Mail
             {
                 // For address fields, each address is rebuilt with its domain shown in Unicode
                 // form.
-                if (HeaderStream.xs(Name))
+                if (HeaderStream.IsToBCcCc(Name))
                 {
                     string e = RawBody;
                     var m = new MailAddressCollection();
@@ -396,7 +396,7 @@ namespace Briderix.Mail
                                 // the loop ends.
                                 output += HeaderField.DecodeIso2022Chunk(stream);
                                 output = "\"" + output + "\"";
-                                string nn5 = HeaderStream.xq(output, Encoding.UTF8);
+                                string nn5 = HeaderStream.checkMailHeaderMbcs(output, Encoding.UTF8);
                                 sb.Append(m.Groups[1].Value.Trim() + "=");
                                 sb.Append(nn5 + "; ");
                             }
@@ -406,7 +406,7 @@ namespace Briderix.Mail
                                 Encoding encoding = Part.GetEncoding(m.Groups[2].Value.Trim());
                                 string infact = encoding.GetString(ba);
                                 infact = "\"" + infact + "\"";
-                                string nn5 = HeaderStream.xq(infact, encoding);
+                                string nn5 = HeaderStream.checkMailHeaderMbcs(infact, encoding);
                                 sb.Append(m.Groups[1].Value.Trim() + "=");
                                 sb.Append(nn5 + "; ");
                             }

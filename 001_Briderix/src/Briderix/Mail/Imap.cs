@@ -6,6 +6,7 @@ namespace Briderix.Mail
 	using System.Collections.Generic;
 	using System.Text;
 	using System.IO;
+	using Briderix.Sockets;
 
 	/// <summary>
 	/// Encapsulates an IMAP session
@@ -205,11 +206,11 @@ namespace Briderix.Mail
 				if (CurrentMailbox == value) return;
 				if (value == null)
 				{
-					new CloseMailboxCommand(this).Execute();
+					new CloseCommand(this).Execute();
 				}
 				else
 				{
-					new SelectMailboxCommand(value, true).Execute();
+					new SelectCommand(value, true).Execute();
 				}
 			}
 		}
@@ -316,13 +317,13 @@ namespace Briderix.Mail
 			{				
 				if (Session.Security.Encrypt == Encrypt.Explicit)
 				{
-					AuthenticateCommand cmd = new AuthenticateCommand(this);
+					StartTlsCommand cmd = new StartTlsCommand(this);
 					cmd.Execute();
 					Authenticate2();
 					RequestCapabilities();
 				}
 
-				StartTlsCommand cmd2 = new StartTlsCommand(this);
+				LoginCommand cmd2 = new LoginCommand(this);
 				cmd2.Execute();
 
 				RequestCapabilities();
@@ -333,7 +334,7 @@ namespace Briderix.Mail
 					{
 						if (this.Capabilities.Contains("UTF8=ACCEPT") || Capabilities.Contains("UTF8=ONLY"))//utf8 extension has been implemented by this server!
 						{
-							RawCommand cmd = new RawCommand("ENABLE UTF8=ACCEPT", this);
+							LiteralCommand cmd = new LiteralCommand("ENABLE UTF8=ACCEPT", this);
 							var r = (ImapResponse[])cmd.Execute();
 							if (r[0].Value == "ENABLED")
 							{
@@ -377,7 +378,7 @@ namespace Briderix.Mail
 		public ImapResponse Close()
 		{
 			Capabilities.Clear();
-			if (Connection.State != ConnectionState.Idle)
+			if (Connection.State != ConnectionState.Closed)
 			{
 				LogoutCommand cmd = new LogoutCommand(this);
 				ImapResponse response = (ImapResponse)cmd.Execute();
@@ -423,7 +424,7 @@ namespace Briderix.Mail
 		/// </remarks>
 		public ImapResponse[] Invoke(string command)
 		{
-			RawCommand cmd = new RawCommand(command, this);
+			LiteralCommand cmd = new LiteralCommand(command, this);
 			return (ImapResponse[])cmd.Execute();
 		}
 
@@ -463,7 +464,7 @@ namespace Briderix.Mail
 		/// </example>
 		public ImapResponse[] Invoke(string command, Byte[] data)
 		{
-			RawCommand cmd = new RawCommand(command, data, this);
+			LiteralCommand cmd = new LiteralCommand(command, data, this);
 			return (ImapResponse[])cmd.Execute();
 		}			
 
@@ -708,7 +709,7 @@ namespace Briderix.Mail
 							}
 						}
 
-						if (MessageStream is DataStream || MessageStream is LiteralStream) MessageStream.Close();
+						if (MessageStream is PartContentStream || MessageStream is ResourceContentStream) MessageStream.Close();
 						MessageStream = null;
 						PendingBytes = 0;
 						data = Connection.ReadToDelimiter(ProtocolConstants.CrLf);
@@ -762,11 +763,11 @@ namespace Briderix.Mail
 		internal void ApplyResponse(ImapResponse response, bool consumed)
 		{
 			//update internal state of various members
-			if (response.Kind == ResponseStage.Continuation && MessageStream == null)
+			if (response.Kind == ImapResponseKind.Continuation && MessageStream == null)
 			{
 				ProcessFetchLine(response.ToString());
 			}
-			else if (response.Kind == ResponseStage.Untagged || response.Code == ImapCode.Capability)
+			else if (response.Kind == ImapResponseKind.Untagged || response.Code == ImapCode.Capability)
 			{
 				switch(response.Operation)
 				{
@@ -860,7 +861,7 @@ namespace Briderix.Mail
 						if(response.Code == ImapCode.Alert) OnAlert(new ImapAlertEventArgs(response.Explanation));
 						if (response.Code == ImapCode.Capability)
 						{
-							var value = ResponseParser.ExtractValue(response.ToString(), "CAPABILITY", "]");
+							var value = ImapParser.ExtractValue(response.ToString(), "CAPABILITY", "]");
 							var caps = value.Split(ProtocolConstants.SpaceChars, StringSplitOptions.RemoveEmptyEntries);
 							Capabilities.Clear();
 							foreach (var capability in caps) Capabilities.Add(capability.ToUpper(CultureInfo.InvariantCulture).Trim());
@@ -869,11 +870,11 @@ namespace Briderix.Mail
 						switch(response.Code)
 						{
 							case ImapCode.UidValidity:
-								if(CurrentMailbox != null) CurrentMailbox.highestModSeq = UInt32.Parse(response.CodeValue, InvariantFormat());
+								if(CurrentMailbox != null) CurrentMailbox.uidValidity = UInt32.Parse(response.CodeValue, InvariantFormat());
 								shouldraise = true;
 								break;
 							case ImapCode.UidNext:
-								if(CurrentMailbox != null) CurrentMailbox.uidValidity = UInt32.Parse(response.CodeValue, InvariantFormat());
+								if(CurrentMailbox != null) CurrentMailbox.uidNext = UInt32.Parse(response.CodeValue, InvariantFormat());
 								shouldraise = true;
 								break;
 							case ImapCode.ReadOnly:
@@ -918,14 +919,14 @@ namespace Briderix.Mail
 			if (buffered_complete.EndsWith(TagLiteralEnd))
 			{
 				const string TagRfc822_Header = "RFC822.HEADER {";
-				Int32 rfc822_header = ResponseParser.ExtractSizeOfValue(buffered_complete, TagRfc822_Header, "}");
+				Int32 rfc822_header = ImapParser.ExtractSizeOfValue(buffered_complete, TagRfc822_Header, "}");
 				if (rfc822_header > 0)
 				{
 					if (MessageStream == null) MessageStream = CurrentMessage.Message.GetEncodingStream();
 					PendingBytes = rfc822_header;
 					haveLiteral = true;
 				}
-				Int32 rfc822_size = ResponseParser.ExtractSizeOfValue(buffered_complete, TagRfc822, "}");
+				Int32 rfc822_size = ImapParser.ExtractSizeOfValue(buffered_complete, TagRfc822, "}");
 				if (rfc822_size > 0)
 				{
 					if (MessageStream == null) MessageStream = CurrentMessage.Message.GetEncodingStream();
@@ -934,7 +935,7 @@ namespace Briderix.Mail
 					haveLiteral = true;
 				}
 				const string TagRfc822_Text = "RFC822.TEXT {";
-				Int32 rfc822_text = ResponseParser.ExtractSizeOfValue(buffered_complete, TagRfc822_Text, "}");
+				Int32 rfc822_text = ImapParser.ExtractSizeOfValue(buffered_complete, TagRfc822_Text, "}");
 				if (rfc822_text > 0)
 				{
 					if ((CurrentMessage.Info & ImapMessageInfo.Header) != ImapMessageInfo.Header) CurrentMessage.Message.IsMime = false;
@@ -1031,7 +1032,7 @@ namespace Briderix.Mail
 				CurrentMessage.Flagged = false;
 				CurrentMessage.Answered = false;
 				CurrentMessage.Draft = false;
-				string flags = ResponseParser.ExtractValue(buffered_complete.ToUpper(CultureInfo.InvariantCulture), TagFlags.ToUpper(CultureInfo.InvariantCulture), ")");
+				string flags = ImapParser.ExtractValue(buffered_complete.ToUpper(CultureInfo.InvariantCulture), TagFlags.ToUpper(CultureInfo.InvariantCulture), ")");
 				flags = flags.ToUpper(CultureInfo.InvariantCulture);
 				if (flags.Length > 0)
 				{
@@ -1048,10 +1049,10 @@ namespace Briderix.Mail
 			if (uid.Length > 0) CurrentMessage.Uid = uid;
 
 			const string TagSize = "RFC822.SIZE ";
-			string returnedsize = ResponseParser.ExtractValue(buffered_complete, TagSize, " ");
+			string returnedsize = ImapParser.ExtractValue(buffered_complete, TagSize, " ");
 			if (returnedsize.Length > 0) CurrentMessage.Size = Int64.Parse(returnedsize, Imap.InvariantFormat());
 
-			string date = ResponseParser.ExtractValue(buffered_complete, TagInternalDate, "\"");
+			string date = ImapParser.ExtractValue(buffered_complete, TagInternalDate, "\"");
 			if (date.Length > 0) CurrentMessage.Date = DateTime.Parse(date);
 
 			const string TagBodystructure = "BODYSTRUCTURE (";
@@ -1069,7 +1070,7 @@ namespace Briderix.Mail
 				}
 				var tail = buffered_complete.Substring(body_idx + TagBodystructure.Length - 1);
 				string results = "";
-				ResponseParser.GetParenGroup(tail, ref results);
+				ImapParser.GetParenGroup(tail, ref results);
 				CurrentMessage.Message = new MailMessage(results, true);
 			}
 
@@ -1079,7 +1080,7 @@ namespace Briderix.Mail
 			{
 				var e = buffered_complete.Substring(envelope_idx + TagEnvelope.Length - 1);
 				var E = "";
-				var len = ResponseParser.GetParenGroup(e, ref E);
+				var len = ImapParser.GetParenGroup(e, ref E);
 				if (len > -1) E = E.Substring(1);
 
 				CurrentMessage.Message.Subject = "";
@@ -1141,7 +1142,7 @@ namespace Briderix.Mail
 			string tmp2 = "";
 			StringBuilder sb = new StringBuilder();
 
-			var Part = ResponseParser.GetToken(part, ref tmp2);
+			var Part = ImapParser.GetToken(part, ref tmp2);
 			if (!String.IsNullOrEmpty(tmp2))
 			{
 				try
@@ -1155,7 +1156,7 @@ namespace Briderix.Mail
 			}
 
 			string subject = "";
-			Part = ResponseParser.GetToken(Part, ref subject);
+			Part = ImapParser.GetToken(Part, ref subject);
 			message.Subject = subject;
 			bool escaped = false;
 			for (int i = 0; i < message.Subject.Length; i++)
@@ -1190,15 +1191,15 @@ namespace Briderix.Mail
 			string _From = "";
 			Int32 FromCount = 0;
 			string FromValues = "";
-			MailAddress FromItem;
-			Part = ResponseParser.GetToken(Part, ref _From);
+			string FromItem;
+			Part = ImapParser.GetToken(Part, ref _From);
 			if (_From.Length > 0) _From = _From.Substring(1);
 			while (FromCount > -1)
 			{
 				FromCount = 0;
 				FromValues = "";
-				FromCount = ResponseParser.GetParenGroup(_From, ref FromValues);
-				FromItem = ResponseParser.ParseMailAddress(FromValues);
+				FromCount = ImapParser.GetParenGroup(_From, ref FromValues);
+				FromItem = ImapParser.ParseMailAddress(FromValues);
 				if (FromItem != null) message.From = FromItem.ToString();
 				if (FromCount != -1 && _From.Length > FromCount + 1)
 				{
@@ -1213,10 +1214,10 @@ namespace Briderix.Mail
 			Int32 SenderCount = 0;
 			string SenderValues = "";
 			string _Sender = "";
-			Part = ResponseParser.GetToken(Part, ref _Sender);
+			Part = ImapParser.GetToken(Part, ref _Sender);
 			if (_Sender.Length > 0) _Sender = _Sender.Substring(1);
-			SenderCount = ResponseParser.GetParenGroup(_Sender, ref SenderValues);
-			MailAddress SenderItem = ResponseParser.ParseMailAddress(SenderValues);
+			SenderCount = ImapParser.GetParenGroup(_Sender, ref SenderValues);
+			string SenderItem = ImapParser.ParseMailAddress(SenderValues);
 			message.Sender = SenderItem;
 
 			Int32 ReplyToCount = 0;
@@ -1224,14 +1225,14 @@ namespace Briderix.Mail
 
 			string _ReplyTo = "";
 			sb = new StringBuilder();
-			Part = ResponseParser.GetToken(Part, ref _ReplyTo);
+			Part = ImapParser.GetToken(Part, ref _ReplyTo);
 			if (_ReplyTo.Length > 0) _ReplyTo = _ReplyTo.Substring(1);
 			while (ReplyToCount > -1)
 			{
 				ReplyToCount = 0;
 				ReplyToValues = "";
-				ReplyToCount = ResponseParser.GetParenGroup(_ReplyTo, ref ReplyToValues);
-				MailAddress ReplyToItem = ResponseParser.ParseMailAddress(ReplyToValues);
+				ReplyToCount = ImapParser.GetParenGroup(_ReplyTo, ref ReplyToValues);
+				string ReplyToItem = ImapParser.ParseMailAddress(ReplyToValues);
 				if (ReplyToItem != null) sb.Append(ReplyToItem);
 				if (ReplyToCount != -1 && _ReplyTo.Length > ReplyToCount + 1)
 				{
@@ -1255,14 +1256,14 @@ namespace Briderix.Mail
 			sb = new StringBuilder();
 
 			string _To = "";
-			Part = ResponseParser.GetToken(Part, ref _To);
+			Part = ImapParser.GetToken(Part, ref _To);
 			if (_To.Length > 0) _To = _To.Substring(1);
 			while (ToCount > -1)
 			{
 				ToCount = 0;
 				ToValues = "";
-				ToCount = ResponseParser.GetParenGroup(_To, ref ToValues);
-				MailAddress ToItem = ResponseParser.ParseMailAddress(ToValues);
+				ToCount = ImapParser.GetParenGroup(_To, ref ToValues);
+				string ToItem = ImapParser.ParseMailAddress(ToValues);
 				if (ToItem != null) sb.Append(ToItem);
 				if (ToCount != -1 && _To.Length > ToCount + 1)
 				{
@@ -1285,14 +1286,14 @@ namespace Briderix.Mail
 			string CcValues = "";
 
 			string _Cc = "";
-			Part = ResponseParser.GetToken(Part, ref _Cc);
+			Part = ImapParser.GetToken(Part, ref _Cc);
 			if (_Cc.Length > 0) _Cc = _Cc.Substring(1);
 			while (CcCount > -1)
 			{
 				CcCount = 0;
 				CcValues = "";
-				CcCount = ResponseParser.GetParenGroup(_Cc, ref CcValues);
-				MailAddress CcItem = ResponseParser.ParseMailAddress(CcValues);
+				CcCount = ImapParser.GetParenGroup(_Cc, ref CcValues);
+				string CcItem = ImapParser.ParseMailAddress(CcValues);
 				if (CcItem != null) sb.Append(CcItem);
 				if (CcCount != -1 && _Cc.Length > CcCount + 1)
 				{
@@ -1311,7 +1312,7 @@ namespace Briderix.Mail
 			sb = new StringBuilder();
 
 			string _Bcc = "";
-			Part = ResponseParser.GetToken(Part, ref _Bcc);
+			Part = ImapParser.GetToken(Part, ref _Bcc);
 			if (_Bcc.Length > 0) _Bcc = _Bcc.Substring(1);
 			Int32 BccCount = 0;
 			string BccValues = "";
@@ -1319,8 +1320,8 @@ namespace Briderix.Mail
 			{
 				BccCount = 0;
 				BccValues = "";
-				BccCount = ResponseParser.GetParenGroup(_Bcc, ref BccValues);
-				MailAddress BccItem = ResponseParser.ParseMailAddress(BccValues);
+				BccCount = ImapParser.GetParenGroup(_Bcc, ref BccValues);
+				string BccItem = ImapParser.ParseMailAddress(BccValues);
 				if (BccItem != null) sb.Append(BccItem);
 				if (BccCount != -1 && _Bcc.Length > BccCount + 1)
 				{
@@ -1337,11 +1338,11 @@ namespace Briderix.Mail
 
 
 			string _InReplyTo = "";
-			Part = ResponseParser.GetToken(Part, ref _InReplyTo);
+			Part = ImapParser.GetToken(Part, ref _InReplyTo);
 			message.Headers.SetValue("In-Reply-To", _InReplyTo);
 
 			string _MessageId = "";
-			ResponseParser.GetToken(Part, ref _MessageId);
+			ImapParser.GetToken(Part, ref _MessageId);
 			message.Headers.SetValue("Message-ID", _MessageId);
 		}
 

@@ -1,3 +1,5 @@
+using System;
+
 namespace Briderix.Mail {
     public class ImapResponse {
         internal int sequenceNumber;
@@ -14,6 +16,70 @@ namespace Briderix.Mail {
         Imap srv;
         internal ImapResponse()
             : base() { }
+        /// <summary>
+        /// Parses one response line as read from the server (with its CRLF): "TAG OK [CODE value]
+        /// text", "* 23 EXISTS", "* CAPABILITY ...", "+ base64". A line that ends with a literal
+        /// announcement "{n}" is marked incomplete: sequenceNumber holds the literal's length.
+        /// </summary>
+        internal ImapResponse(string line, Imap imap)
+            : base() {
+            srv = imap;
+            text = UnFixIndecesInMailboxList(line);
+            string rest = text.TrimEnd('\r', '\n');
+            tag = NextWord(ref rest);
+            if (tag == "+") {
+                type = ImapResponseKind.Continuation;
+                response = rest.Trim();
+                return;
+            }
+            if (tag == "*")
+                type = ImapResponseKind.Untagged;
+            string word = NextWord(ref rest);
+            body = word;
+            op = word.ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+            int number;
+            if (int.TryParse(word, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out number))
+                op = NextWord(ref rest).ToUpper(System.Globalization.CultureInfo.InvariantCulture);
+            switch (op) {
+                case "NO":
+                    status = ImapStatus.No;
+                    break;
+                case "BAD":
+                    status = ImapStatus.Bad;
+                    break;
+            }
+            if ((op == "OK" || op == "NO" || op == "BAD" || op == "PREAUTH" || op == "BYE") && rest.StartsWith("[")) {
+                int end = rest.IndexOf(']');
+                if (end == -1)
+                    end = rest.Length;
+                string element = rest.Substring(1, Math.Max(end - 1, 0));
+                string name = NextWord(ref element);
+                codeElement = element;
+                try {
+                    code = (ImapCode)Enum.Parse(typeof(ImapCode), name.Replace("-", ""), true);
+                } catch (ArgumentException) {
+                    code = ImapCode.None;
+                }
+                rest = end < rest.Length ? rest.Substring(end + 1) : string.Empty;
+            }
+            response = rest.Trim();
+            if (response.EndsWith("}")) {
+                int start = response.LastIndexOf('{');
+                if (start != -1 && int.TryParse(response.Substring(start + 1, response.Length - start - 2), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out sequenceNumber))
+                    isComplete = true;
+            }
+        }
+
+        /// <summary>
+        /// Takes the text up to the next space off the front of s.
+        /// </summary>
+        static string NextWord(ref string s) {
+            s = s.TrimStart(' ');
+            int space = s.IndexOf(' ');
+            string word = space == -1 ? s : s.Substring(0, space);
+            s = space == -1 ? string.Empty : s.Substring(space + 1);
+            return word;
+        }
         /// <summary>
         /// For LIST and LSUB lines, this replaces the encoded mailbox name at the end of the line
         /// with its decoded form.

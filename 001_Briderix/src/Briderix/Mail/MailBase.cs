@@ -3,6 +3,7 @@ namespace Briderix.Mail
 	using System.Collections.Generic;
 	using System.Threading;
 	using System.ComponentModel;
+	using Briderix.Sockets;
 
 	/// <summary>
 	/// A base class for mail agents.
@@ -136,14 +137,14 @@ namespace Briderix.Mail
 		/// <param name="state">The object passed to <paramref name="worker"/>.</param>
 		public void Start(WaitCallback worker, object state)
 		{
-			// The caller's state is wrapped in a one-element array; InvokeWorkItem unpacks element
+			// The caller's state is wrapped in a one-element array; ProcessWorkItem unpacks element
 			// 0 and passes it to the worker.
-			ThreadPool.QueueUserWorkItem(new WaitCallback(this.beginWorkItem), new ComponentBase.WorkItem (worker, new object [] { state }));
+			ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorker), new ComponentBase.WorkItem (worker, new object [] { state }));
 		}
 
-		internal override void InvokeWorkItem(ComponentBase.WorkItem wi)
+		internal override void ProcessWorkItem(ComponentBase.WorkItem wi)
 		{
-			(wi.method as WaitCallback).Invoke(wi.data[0]);
+			(wi.target as WaitCallback).Invoke(wi.arguments[0]);
 		}
 		#endregion
 	}

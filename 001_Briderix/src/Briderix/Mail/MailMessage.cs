@@ -278,12 +278,12 @@ namespace Briderix.Mail
 			else if (type.MediaType.StartsWith("text/plain"))
 			{
 				// the resource is a plain text body (unencoded/guessed)
-				resource = new Textpart(null);
+				resource = new Textpart((string)null);
 			}
 			else if (type.MediaType.StartsWith("text/html"))
 			{
 				// the resource is an HTML body (unencoded/guessed)
-				resource = new Htmlpart(null);
+				resource = new Htmlpart((string)null);
 			}
 			else if (type.MediaType.StartsWith("message/rfc822"))
 			{

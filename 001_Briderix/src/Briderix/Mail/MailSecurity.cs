@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using Briderix.Sockets;
 
 namespace Briderix.Mail
 {

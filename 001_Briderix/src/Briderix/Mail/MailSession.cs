@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Net;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using Briderix.Sockets;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
 
 namespace Briderix.Mail
 {

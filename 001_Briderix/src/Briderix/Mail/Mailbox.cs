@@ -25,6 +25,7 @@ namespace Briderix.Mail
 		internal bool isMarked;
 		internal bool hasNoChildren;
 		internal uint uidValidity;
+		internal uint uidNext;
 		internal ulong highestModSeq;
 		private Imap m_Imap;
 		private object m_Object;
@@ -132,7 +133,7 @@ namespace Briderix.Mail
 			);
 
 			// If the server reports a failure, an empty array is returned instead of throwing.
-			if(((ImapResponse)m_Command.Execute()).Status == ImapStatus.ServerResponse)
+			if(((ImapResponse)m_Command.Execute()).Status == ImapStatus.Ok)
 			{
 				ImapMessage[] result = new ImapMessage[length];
 

@@ -500,7 +500,7 @@ namespace Briderix.Mail
 		/// <returns>A stream that encodes the <see cref="Part"/> when read from.</returns>
 		public override Stream GetContentEncodingStream()
 		{
-			return new ContentEncodingStream(this);
+			return new PartEncodingStream(this);
 		}
 
 		/// <summary>

@@ -203,7 +203,7 @@ namespace Briderix.Mail
 
         internal Stream CreateEncodingStream(bool forceStrictEncoding)
         {
-            return new DataStream(this, forceStrictEncoding);
+            return new PartContentStream(this, forceStrictEncoding);
         }
 
         internal static void CopyStream(Stream input, Stream output)

@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Briderix.Sockets;
 
 namespace Briderix.Mail
 {

@@ -166,7 +166,7 @@ namespace Briderix.Mail
             if (this.ContentType != null && ContentType.MediaType.ToLowerInvariant() == "message/rfc822"
                 && this.ContentDisposition != null && this.ContentDisposition.DispositionType.ToLowerInvariant() != "attachment") 
             {
-                return new LiteralStream(this, GetContentStream());
+                return new ResourceContentStream(this, GetContentStream());
             }
             switch(this.TransferEncoding)
             {
@@ -174,14 +174,14 @@ namespace Briderix.Mail
                     return new Base64EncodingStream(this, GetContentStream());
                 case TransferEncoding.None:
                 case TransferEncoding.SevenBit:
-                    return new LiteralStream(this, GetContentStream());
+                    return new ResourceContentStream(this, GetContentStream());
                 case TransferEncoding.QuotedPrintable:
                     return new QuotedPrintableStream(this, GetContentStream());
                 case TransferEncoding.Uuencode :
                     return new UuEncodingStream(this, GetContentStream());
                 default:
                     
-                    return new LiteralStream(this, GetContentStream());
+                    return new ResourceContentStream(this, GetContentStream());
             }
         }
 

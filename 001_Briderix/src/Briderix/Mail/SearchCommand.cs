@@ -1,4 +1,5 @@
 using System;
+using Briderix.Sockets;
 using System.Collections.Generic;
 
 namespace Briderix.Mail {

@@ -8,6 +8,10 @@ using System.Net.NetworkInformation;
 #endregion
 namespace Briderix.Mail
 {
+	using Briderix.Sockets;
+
+#if MAIL_OWN_TRANSPORT
+	// Session and TcpSession come from Briderix.Sockets (see README); this copy stays out of the build.
 	/// <summary>
 	/// The Session is used to configure and establish new RFC-compliant TCP connections.
 	/// </summary>
@@ -172,6 +176,8 @@ namespace Briderix.Mail
 		[DefaultValue(-1)]
 		public Int32 ConnectTimeout { get; set; }
 	}
+
+#endif
 
 	/// <summary>
 	/// Provides default client connection settings with authentication options.

@@ -7,6 +7,9 @@ using System.Net;
 using System.Net.Mail;
 using System.Text;
 using System.Threading;
+using Briderix.Sockets;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
+using Dns = System.Net.Dns;
 
 namespace Briderix.Mail
 {
@@ -182,7 +185,7 @@ namespace Briderix.Mail
                 {
                     if (message.Headers.ContainsKey("From"))
                     {
-                        string s = message.Headers["From"].UnfoldedValue;
+                        string s = message.Headers["From"].RawBody;
                         from = new System.Net.Mail.MailAddress(s);
                     }
                 }
@@ -204,7 +207,7 @@ namespace Briderix.Mail
                 {
                     if (message.Headers.ContainsKey(type))
                     {
-                        string s = message.Headers[type].UnfoldedValue;
+                        string s = message.Headers[type].RawBody;
                         if (!string.IsNullOrEmpty(s))
                         {
                             recipients.Add(s);
@@ -214,7 +217,7 @@ namespace Briderix.Mail
                     type = "Cc";
                     if (message.Headers.ContainsKey(type))
                     {
-                        string s = message.Headers[type].UnfoldedValue;
+                        string s = message.Headers[type].RawBody;
                         if (!string.IsNullOrEmpty(s))
                         {
                             recipients.Add(s);
@@ -224,7 +227,7 @@ namespace Briderix.Mail
                     type = "Bcc";
                     if (message.Headers.ContainsKey(type))
                     {
-                        string s = message.Headers[type].UnfoldedValue;
+                        string s = message.Headers[type].RawBody;
                         if (!string.IsNullOrEmpty(s))
                         {
                             recipients.Add(s);
@@ -437,7 +440,7 @@ namespace Briderix.Mail
             switch (Session.Security.Encrypt)
             {
                 case Encrypt.Explicit:
-                    RequestResponsePair cmd = SendCommand("");
+                    RequestResponsePair cmd = SendCommand("STARTTLS");
                     switch (cmd.Response.Code)
                     {
                         case 220:
@@ -459,7 +462,7 @@ namespace Briderix.Mail
                     break;
             }
 
-            if (Session.Authentication != SaslMechanism.None
+            if (Session.Authentication != Authentication.None
                 && !string.IsNullOrEmpty(Session.Username))
             {
                 SmtpAuthenticator.Authenticate(this);

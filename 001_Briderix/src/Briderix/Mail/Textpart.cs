@@ -126,7 +126,9 @@ namespace Briderix.Mail
                     return new MemoryStream(this.Encoding.GetBytes(this.Content));
                 }
                 MemoryStream stream1 = new MemoryStream();
-                StreamWriter writer = new StreamWriter(stream1, this.Encoding);
+                // Lines end in CRLF, and the text is encoded without a byte order mark.
+                StringWriter writer = new StringWriter();
+                writer.NewLine = "\r\n";
                 StringReader reader = new StringReader(this.Content);
                 List<string> list = new List<string>();
                 string item;
@@ -166,7 +168,8 @@ namespace Briderix.Mail
                         n += count;
                     }
                 }
-                writer.Flush();
+                byte[] bytes = this.Encoding.GetBytes(writer.ToString());
+                stream1.Write(bytes, 0, bytes.Length);
                 stream1.Position = 0L;
                 return stream1;
             }
