@@ -90,16 +90,16 @@ namespace Briderix.Tests.Mail
 		}
 
 		[Fact]
-		public void DeletedMessagesAreGoneInTheNextSession()
+		public void DeletedMessagesAreGoneWhenTheComponentSignsInAgain()
 		{
 			using (Pop pop = SignIn("bob"))
 			{
 				pop.Messages[0].Deleted = true;
 				pop.Messages[2].Deleted = true;
 				pop.Close();
-			}
-			using (Pop pop = SignIn("bob"))
-			{
+				// The same component signs in again, as a program on a timer would.
+				pop.Connect();
+				pop.Authenticate(true, true);
 				Assert.Equal(new[] { "2.msg" }, pop.Messages.Select(m => m.Uid));
 				pop.Close();
 			}
