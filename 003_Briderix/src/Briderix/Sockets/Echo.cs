@@ -92,7 +92,7 @@ namespace Briderix.Sockets
 			Byte[] payload = new Byte[0];
 			Int32 payloadLength = datagram.Count - datagram.Offset - 8;
 			if (status == Ping.Status.Success && payloadLength > 0) payload = new Byte[payloadLength];
-			Array.Copy(datagram.Buffer, datagram.Offset, payload, 0, payload.Length);
+			Array.Copy(datagram.Buffer, datagram.Offset + 8, payload, 0, payload.Length);
 			return new Echo(ttl, status, rtt, datagram.Origin.Address, payload, broadcast);
 		}
 

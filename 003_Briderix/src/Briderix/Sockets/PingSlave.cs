@@ -195,6 +195,8 @@ namespace Briderix.Sockets
 						var origin = remote as System.Net.IPEndPoint;
 
 						int head = address.AddressFamily == AddressFamily.InterNetwork ? 20 : 0;
+						// The raw socket also reads back its own echo request (type 8, or 128 for IPv6).
+						if (buffer[head] == 8 || buffer[head] == 128) continue;
 						echoes.Add(Echo.CreateEcho(address.AddressFamily, ttl, new Datagram(buffer, head, num, null, origin), timespan, broadcast));
 					}
 				}

@@ -707,11 +707,13 @@ namespace Briderix.Sockets
 				try { new System.Security.Permissions.ReflectionPermission(System.Security.Permissions.PermissionState.Unrestricted).Assert(); }
 				catch { }
 				// The private field that holds the SSL state has a different name across framework
-				// builds, so both spellings are tried. If neither exists, GetValue is called on
-				// null and throws.
+				// builds, so both spellings are tried. Where neither exists (Mono), nothing tells
+				// whether bytes are buffered, so the read is served from the stream chain.
 				FieldInfo stateField = typeof(SslStream).GetField("_SslState", BindingFlags.Instance | BindingFlags.NonPublic);
 				if (stateField == null)
 					stateField = typeof(SslStream).GetField("_sslState", BindingFlags.Instance | BindingFlags.NonPublic);
+				if (stateField == null)
+					return true;
 				object sslState = stateField.GetValue(SslStream);
 				PropertyInfo secureStreamProperty = sslState.GetType().GetProperty("SecureStream", BindingFlags.Instance | BindingFlags.NonPublic);
 				object secureStream = secureStreamProperty.GetValue(sslState, null);
@@ -871,9 +873,15 @@ namespace Briderix.Sockets
 				// read is served at once from the stream chain.
 				if ((_baseStream != null && _baseStream.HasUnreadData) || SslHasBufferedData)
 				{
-					Data data = Read(buffer, offset, count);
-					OnLog(new DataEventArgs(data));
-					callback(this, data, null, state);
+					// Served on a pool thread, as the stream chain may still wait for the rest of a record.
+					Task.Run(() =>
+					{
+						Data data;
+						try { data = Read(buffer, offset, count); }
+						catch (Exception ex) { callback(this, null, ex, state); return; }
+						OnLog(new DataEventArgs(data));
+						callback(this, data, null, state);
+					});
 					return;
 				}
 				else
