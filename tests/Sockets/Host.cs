@@ -64,17 +64,23 @@ namespace Briderix.Tests.Sockets
 			lock (errors) throw new InvalidOperationException(file + " did not start on port " + port + ": " + errors);
 		}
 
-		public void Dispose()
+		/// <summary>Ends a started program with SIGTERM, so it removes its own files, or else kills it.</summary>
+		public static void Stop(Process process)
 		{
 			try
 			{
-				if (Process != null && !Process.HasExited)
-				{
-					Process.Kill();
-					Process.WaitForExit(5000);
-				}
+				if (process == null || process.HasExited)
+					return;
+				Process.Start("kill", "-TERM " + process.Id).WaitForExit(5000);
+				if (!process.WaitForExit(5000))
+					process.Kill();
 			}
 			catch (InvalidOperationException) { }
+		}
+
+		public void Dispose()
+		{
+			Stop(Process);
 			try { Directory.Delete(Dir, true); }
 			catch (IOException) { }
 		}

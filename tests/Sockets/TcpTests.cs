@@ -91,6 +91,36 @@ namespace Briderix.Tests.Sockets
 		}
 
 		[Fact]
+		public void ConnectTimeoutReachesTheCallbackOnce()
+		{
+			// A listener whose accept queue is full drops further SYNs, so the connect never ends.
+			var full = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			full.Bind(new System.Net.IPEndPoint(IPAddress.Loopback, 0));
+			full.Listen(0);
+			int fullPort = ((System.Net.IPEndPoint)full.LocalEndPoint).Port;
+			var fillers = new System.Collections.Generic.List<Socket>();
+			do
+			{
+				fillers.Add(new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { Blocking = false });
+				try { fillers.Last().Connect(IPAddress.Loopback, fullPort); }
+				catch (SocketException) { }
+			}
+			while (fillers.Last().Poll(500000, SelectMode.SelectWrite));
+
+			var calls = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+			var tcp = new Tcp();
+			tcp.ConnectAsync(new TcpSession(new IPEndPoint("127.0.0.1", fullPort)) { ConnectTimeout = 300 }, (t, d, ex, st) => calls.Enqueue(ex), null);
+			Assert.True(SpinWait.SpinUntil(() => calls.Count > 0, 10000));
+			// The aborted connect ends soon after; it must not report a second time.
+			Thread.Sleep(500);
+			Assert.Equal(SocketError.TimedOut, ((SocketException)Assert.Single(calls)).SocketErrorCode);
+			Assert.Equal(ConnectionState.Closed, tcp.State);
+			foreach (var filler in fillers)
+				filler.Close();
+			full.Close();
+		}
+
+		[Fact]
 		public void ServerTracksAndAbortsConnections()
 		{
 			var listener = new Server();

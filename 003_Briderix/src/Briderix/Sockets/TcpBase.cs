@@ -414,6 +414,9 @@ namespace Briderix.Sockets
 				_connectTimer.Dispose();
 				_connectTimer = null;
 			}
+			// A connect that the timer aborted has already been reported to the callback.
+			if (Socket == null)
+				return;
 			TcpSession session = ((object[])ar.AsyncState)[0] as TcpSession;
 			TcpAsyncCallback callback = ((object[])ar.AsyncState)[1] as TcpAsyncCallback;
 			try

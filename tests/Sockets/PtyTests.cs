@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Threading;
+using System.Windows.Forms;
+using Briderix.Sockets;
+using Xunit;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
+
+namespace Briderix.Tests.Sockets
+{
+	/// <summary>
+	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
+	/// started here on the first free display number from :93 and stopped on Dispose.
+	/// </summary>
+	public class Display : IDisposable
+	{
+		Process xvfb;
+
+		public Display()
+		{
+			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+				return;
+			for (int n = 93; n < 120 && xvfb == null; n++)
+			{
+				// Xvfb writes the display number to stdout once it accepts clients, and exits at
+				// once when the display is taken.
+				var p = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -displayfd 1 -nolisten tcp -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+				p.ErrorDataReceived += (s, e) => { };
+				p.BeginErrorReadLine();
+				var ready = p.StandardOutput.ReadLineAsync();
+				if (ready.Wait(10000) && ready.Result == n.ToString())
+				{
+					xvfb = p;
+					Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
+				}
+				else
+					Host.Stop(p);
+			}
+		}
+
+		public void Dispose()
+		{
+			if (xvfb == null)
+				return;
+			Host.Stop(xvfb);
+			Environment.SetEnvironmentVariable("DISPLAY", null);
+		}
+	}
+
+	public class PtyTests : IClassFixture<Display>
+	{
+		/// <summary>Runs the action on the form's UI thread and returns its result.</summary>
+		static T On<T>(Control control, Func<T> action)
+		{
+			return (T)control.Invoke(action);
+		}
+
+		[System.Runtime.InteropServices.DllImport("libX11")]
+		static extern IntPtr XOpenDisplay(IntPtr name);
+		[System.Runtime.InteropServices.DllImport("libX11")]
+		static extern int XSetInputFocus(IntPtr display, IntPtr window, int revertTo, IntPtr time);
+		[System.Runtime.InteropServices.DllImport("libX11")]
+		static extern int XCloseDisplay(IntPtr display);
+
+		/// <summary>Gives the window the keyboard focus, as a window manager would.</summary>
+		static void FocusWindow(IntPtr window)
+		{
+			IntPtr display = XOpenDisplay(IntPtr.Zero);
+			XSetInputFocus(display, window, 2, IntPtr.Zero);
+			XCloseDisplay(display);
+		}
+
+		static void WaitFor(Func<bool> condition)
+		{
+			for (int i = 0; i < 100 && !condition(); i++)
+				Thread.Sleep(100);
+			Assert.True(condition());
+		}
+
+		[Fact]
+		public void TextBoxShowsReceivedTextAndSendsTypedKeys()
+		{
+			// An in-process line server: a greeting, then each line is answered.
+			var server = new Server();
+			string received = null;
+			server.Start((client, state) =>
+			{
+				client.Write("welcome\r\n");
+				received = client.ReadToDelimiter("\r\n").ToString();
+				client.Write("you typed " + received);
+			}, new System.Net.IPEndPoint(IPAddress.Loopback, 0), null);
+
+			Form form = null;
+			TextBox box = null;
+			var shown = new ManualResetEventSlim();
+			var ui = new Thread(() =>
+			{
+				form = new Form();
+				box = new TextBox();
+				form.Controls.Add(box);
+				form.Shown += (s, e) => shown.Set();
+				Application.Run(form);
+			});
+			ui.SetApartmentState(ApartmentState.STA);
+			ui.Start();
+			try
+			{
+				Assert.True(shown.Wait(20000));
+				var tcp = new Tcp { LocalEcho = true, CRLF = true };
+				On(box, () => tcp.Pty = box);
+				Assert.True(box.Multiline);
+				tcp.Connect(new TcpSession(new IPEndPoint("127.0.0.1", ((System.Net.IPEndPoint)server.Socket.LocalEndPoint).Port)));
+				WaitFor(() => On(box, () => box.Text) == "welcome\r\n");
+
+				// Without a window manager the test gives the form the focus, then types.
+				FocusWindow(On(form, () => form.Handle));
+				WaitFor(() => Form.ActiveForm == form);
+				On(box, () => { box.Focus(); SendKeys.SendWait("hi{ENTER}"); return 0; });
+				WaitFor(() => received != null);
+				Assert.Equal("hi\r\n", received);
+				WaitFor(() => On(box, () => box.Text).EndsWith("you typed hi\r\n"));
+				Assert.StartsWith("welcome\r\nhi", On(box, () => box.Text));
+				tcp.Close();
+			}
+			finally
+			{
+				server.Abort();
+				if (form != null)
+					form.BeginInvoke(new Action(form.Close));
+				ui.Join(10000);
+			}
+		}
+	}
+}
