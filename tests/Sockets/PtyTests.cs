@@ -94,19 +94,25 @@ namespace Briderix.Tests.Sockets
 			Form form = null;
 			TextBox box = null;
 			var shown = new ManualResetEventSlim();
+			Exception failed = null;
 			var ui = new Thread(() =>
 			{
-				form = new Form();
-				box = new TextBox();
-				form.Controls.Add(box);
-				form.Shown += (s, e) => shown.Set();
-				Application.Run(form);
+				try
+				{
+					form = new Form();
+					box = new TextBox();
+					form.Controls.Add(box);
+					form.Shown += (s, e) => shown.Set();
+					Application.Run(form);
+				}
+				catch (Exception ex) { failed = ex; shown.Set(); }
 			});
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.Start();
 			try
 			{
 				Assert.True(shown.Wait(20000));
+				Assert.Null(failed);
 				var tcp = new Tcp { LocalEcho = true, CRLF = true };
 				On(box, () => tcp.Pty = box);
 				Assert.True(box.Multiline);
