@@ -4,50 +4,12 @@ using System.Net;
 using System.Threading;
 using System.Windows.Forms;
 using Briderix.Sockets;
+using Briderix.Tests;
 using Xunit;
 using IPEndPoint = Briderix.Sockets.IPEndPoint;
 
 namespace Briderix.Tests.Sockets
 {
-	/// <summary>
-	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
-	/// started here on the first free display number from :93 and stopped on Dispose.
-	/// </summary>
-	public class Display : IDisposable
-	{
-		Process xvfb;
-
-		public Display()
-		{
-			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
-				return;
-			for (int n = 93; n < 120 && xvfb == null; n++)
-			{
-				// Xvfb writes the display number to stdout once it accepts clients, and exits at
-				// once when the display is taken.
-				var p = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -displayfd 1 -nolisten tcp -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
-				p.ErrorDataReceived += (s, e) => { };
-				p.BeginErrorReadLine();
-				var ready = p.StandardOutput.ReadLineAsync();
-				if (ready.Wait(10000) && ready.Result == n.ToString())
-				{
-					xvfb = p;
-					Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
-				}
-				else
-					Host.Stop(p);
-			}
-		}
-
-		public void Dispose()
-		{
-			if (xvfb == null)
-				return;
-			Host.Stop(xvfb);
-			Environment.SetEnvironmentVariable("DISPLAY", null);
-		}
-	}
-
 	public class PtyTests : IClassFixture<Display>
 	{
 		/// <summary>Runs the action on the form's UI thread and returns its result.</summary>

@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using Briderix.Tests.Sockets;
+
+namespace Briderix.Tests
+{
+	/// <summary>
+	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
+	/// started once on the first free display number from :93 and stopped when the process
+	/// exits (Windows Forms keeps its connection to the display for the rest of the process).
+	/// </summary>
+	public class Display
+	{
+		static Process xvfb;
+
+		public Display()
+		{
+			lock (typeof(Display))
+				Start();
+		}
+
+		static void Start()
+		{
+			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+				return;
+			for (int n = 93; n < 120 && xvfb == null; n++)
+			{
+				// Xvfb writes the display number to stdout once it accepts clients, and exits at
+				// once when the display is taken.
+				var p = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -displayfd 1 -nolisten tcp -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+				p.ErrorDataReceived += (s, e) => { };
+				p.BeginErrorReadLine();
+				var ready = p.StandardOutput.ReadLineAsync();
+				if (ready.Wait(10000) && ready.Result == n.ToString())
+				{
+					xvfb = p;
+					Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
+					AppDomain.CurrentDomain.ProcessExit += (s, e) => Host.Stop(xvfb);
+				}
+				else
+					Host.Stop(p);
+			}
+		}
+	}
+}
