@@ -6,8 +6,8 @@ namespace Briderix.Tests
 {
 	/// <summary>
 	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
-	/// started once on the first free display number from :93 and stopped when the process
-	/// exits (Windows Forms keeps its connection to the display for the rest of the process).
+	/// started once on the first free display number from :93 that lives as long as the process
+	/// (Windows Forms keeps its connection to the display for the rest of the process).
 	/// </summary>
 	public class Display
 	{
@@ -27,7 +27,9 @@ namespace Briderix.Tests
 			{
 				// Xvfb writes the display number to stdout once it accepts clients, and exits at
 				// once when the display is taken.
-				var p = Process.Start(new ProcessStartInfo("Xvfb", ":" + n + " -displayfd 1 -nolisten tcp -screen 0 800x600x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+				// A shell watches this process and ends Xvfb with it.
+				string script = "Xvfb :" + n + " -displayfd 1 -nolisten tcp -screen 0 800x600x24 & x=$!; while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null && kill -0 $x 2>/dev/null; do sleep 1; done; kill $x 2>/dev/null";
+				var p = Process.Start(new ProcessStartInfo("/bin/sh", "-c '" + script + "'") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
 				p.ErrorDataReceived += (s, e) => { };
 				p.BeginErrorReadLine();
 				var ready = p.StandardOutput.ReadLineAsync();
@@ -35,7 +37,6 @@ namespace Briderix.Tests
 				{
 					xvfb = p;
 					Environment.SetEnvironmentVariable("DISPLAY", ":" + n);
-					AppDomain.CurrentDomain.ProcessExit += (s, e) => Host.Stop(xvfb);
 				}
 				else
 					Host.Stop(p);
