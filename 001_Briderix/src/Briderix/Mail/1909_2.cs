@@ -699,6 +699,7 @@ class LiteralCommand : ImapCommand
 
     protected override object BuildResult()
     {
+        this.Responses.Add(this.Response);
         return this.Responses.ToArray();
     }
 }

@@ -1,0 +1,102 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Briderix.Mail;
+using Briderix.Sockets;
+using Xunit;
+
+namespace Briderix.Tests.Mail
+{
+	[Collection("ImapDovecot")]
+	public class ImapSessionTests
+	{
+		readonly ImapDovecot dovecot;
+
+		public ImapSessionTests(ImapDovecot dovecot)
+		{
+			this.dovecot = dovecot;
+		}
+
+		[Fact]
+		public void LogsInWithEachMechanismOverPlainStartTlsAndImplicitTls()
+		{
+			var runs = new[]
+			{
+				(Encrypt.None, Authentication.ClearText), (Encrypt.None, Authentication.Login), (Encrypt.None, Authentication.Plain),
+				(Encrypt.None, Authentication.CramMD5), (Encrypt.Explicit, Authentication.Auto), (Encrypt.Implicit, Authentication.Plain),
+			};
+			foreach (var (encrypt, authentication) in runs)
+			{
+				var imap = dovecot.Client("session", encrypt, authentication);
+				imap.Session.PopulateMailboxTree = false;
+				imap.Connect();
+				Assert.StartsWith("* OK", imap.ServerGreeting);
+				Assert.Contains("AUTH=CRAM-MD5", imap.Capabilities);
+				imap.Authenticate();
+				// After login dovecot lists more capabilities; UTF8=ACCEPT is offered but not enabled.
+				Assert.Contains("NAMESPACE", imap.Capabilities);
+				Assert.Equal(encrypt == Encrypt.None ? ConnectionState.Connected : ConnectionState.ConnectedAndSecure, imap.Connection.State);
+				Assert.Equal(ImapStatus.Ok, imap.Noop().Status);
+				Assert.Equal(ImapStatus.Ok, imap.Close().Status);
+				Assert.Equal(ConnectionState.Closed, imap.Connection.State);
+			}
+		}
+
+		[Fact]
+		public void IdleRaisesUpdateWhenAMessageArrivesAndInvokeSendsARawCommand()
+		{
+			var imap = Login();
+			Mailbox inbox = imap.Select("INBOX");
+			int count = inbox.Count;
+			Assert.True(count >= 3);
+			var arrived = new ManualResetEventSlim();
+			ImapUpdateEventArgs update = null;
+			imap.Update += (sender, e) => { if (e.Response.Operation == "EXISTS") { update = e; arrived.Set(); } };
+			var idle = Task.Run(() => imap.Idle());
+			SpinWait.SpinUntil(() => imap.PendingCommand is IdleCommand, 5000);
+
+			var other = Login();
+			other.Mailboxes["INBOX"].Add(new MailMessage { From = "bob@example.com", To = "alice@example.com", Subject = "Arrived", Text = "While idling" });
+			other.Close();
+
+			Assert.True(arrived.Wait(15000));
+			Assert.Equal(count + 1, update.Messages.Single().Id);
+			// The next command ends the IDLE with DONE, then runs.
+			Assert.Equal(ImapStatus.Ok, imap.Noop().Status);
+			Assert.True(idle.Wait(5000));
+			Assert.Equal(ImapStatus.Ok, idle.Result.Status);
+			Assert.Equal(count + 1, inbox.Count);
+
+			ImapResponse[] responses = imap.Invoke("STATUS INBOX (MESSAGES)");
+			Assert.Equal("STATUS", responses[0].Operation);
+			Assert.Contains("MESSAGES " + (count + 1), responses[0].Explanation);
+			Assert.Equal(ImapStatus.Ok, responses.Last().Status);
+			Assert.StartsWith("A", responses.Last().Tag);
+			imap.Close();
+		}
+
+		[Fact]
+		public void NoAndBadResponsesReachTheCallerAsProtocolExceptions()
+		{
+			var imap = dovecot.Client("session");
+			imap.Session.Password = "wrong";
+			imap.Connect();
+			Assert.Contains("Authentication failed", Assert.Throws<ProtocolException>(() => imap.Authenticate()).Message);
+			imap.Close();
+
+			imap = Login();
+			Assert.Contains(" BAD ", Assert.Throws<ProtocolException>(() => imap.Invoke("BOGUS")).Message);
+			Assert.Contains(" NO ", Assert.Throws<ProtocolException>(() => imap.Select("Missing")).Message);
+			Assert.Throws<ProtocolException>(() => imap.Mailboxes.Add("INBOX"));
+			imap.Close();
+		}
+
+		Imap Login()
+		{
+			var imap = dovecot.Client("session");
+			imap.Connect();
+			imap.Authenticate();
+			return imap;
+		}
+	}
+}
