@@ -18,7 +18,7 @@ namespace Briderix.Tests.Mail
 	public sealed class ImapDovecot : IDisposable
 	{
 		public const string Password = "secret";
-		public static readonly string[] Users = { "session", "boxes", "messages", "errors" };
+		public static readonly string[] Users = { "session", "boxes", "messages", "store" };
 
 		public readonly string Dir;
 		public readonly int Port, TlsPort;
