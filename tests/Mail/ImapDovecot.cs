@@ -46,7 +46,7 @@ namespace Briderix.Tests.Mail
 				"listen = 127.0.0.1", "protocols = imap", "default_internal_user = dovecot", "default_login_user = dovenull",
 				"ssl = yes", "ssl_cert = <" + Dir + "/cert.pem", "ssl_key = <" + Dir + "/key.pem",
 				"disable_plaintext_auth = no", "auth_mechanisms = plain login cram-md5", "first_valid_uid = 1",
-				"mail_location = maildir:~/Maildir", "mailbox_idle_check_interval = 1 secs", "imap_capability = +UTF8=ACCEPT",
+				"mail_location = maildir:~/Maildir", "mailbox_idle_check_interval = 1 secs",
 				"passdb {", "driver = passwd-file", "args = " + Dir + "/passwd", "}",
 				"userdb {", "driver = passwd-file", "args = " + Dir + "/passwd", "}",
 				"namespace inbox {", "inbox = yes", "separator = /", "}",

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Briderix.Mail;
 using Xunit;
@@ -41,8 +42,10 @@ namespace Briderix.Tests.Mail
 			Mailbox child = archive.Mailboxes.Add("2025");
 			Assert.Equal("Archive/2025", child.FullName);
 			Assert.Contains("Archive/2025", archive.Mailboxes.Select(m => m.FullName));
-			Mailbox projects = imap.Mailboxes.Add("Projects");
-			Assert.Contains("Projects", imap.Mailboxes.Select(m => m.FullName));
+			Mailbox projects = imap.Mailboxes.Add("Projekte & Entwürfe");
+			Assert.Contains("Projekte & Entwürfe", imap.Mailboxes.Select(m => m.FullName));
+			// On the wire (and in dovecot's maildir) the name is modified UTF-7 (RFC 3501 5.1.3).
+			Assert.True(Directory.Exists(dovecot.Dir + "/home/boxes/Maildir/.Projekte &- Entw&APw-rfe"));
 
 			Assert.Equal(ImapStatus.Ok, child.Subscribe().Status);
 			Assert.Contains("Archive/2025", imap.List("", "*", true).Select(m => m.FullName));

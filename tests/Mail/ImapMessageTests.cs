@@ -52,6 +52,7 @@ namespace Briderix.Tests.Mail
 			var whole = new MemoryStream();
 			third.Get(whole, ImapMessageInfo.Message);
 			Assert.EndsWith("\r\n\r\nThird body.\r\n", Encoding.ASCII.GetString(whole.ToArray()));
+			Assert.Equal(new[] { "1", "2" }, inbox.Get(0, 2, ImapMessageInfo.Uid | ImapMessageInfo.Date).Select(m => m.Uid));
 			imap.Close();
 		}
 

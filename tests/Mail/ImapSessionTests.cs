@@ -33,7 +33,7 @@ namespace Briderix.Tests.Mail
 				Assert.StartsWith("* OK", imap.ServerGreeting);
 				Assert.Contains("AUTH=CRAM-MD5", imap.Capabilities);
 				imap.Authenticate();
-				// After login dovecot lists more capabilities; UTF8=ACCEPT is offered but not enabled.
+				// After login dovecot lists more capabilities (dovecot 2.3 offers no UTF8=ACCEPT to ENABLE).
 				Assert.Contains("NAMESPACE", imap.Capabilities);
 				Assert.Equal(encrypt == Encrypt.None ? ConnectionState.Connected : ConnectionState.ConnectedAndSecure, imap.Connection.State);
 				Assert.Equal(ImapStatus.Ok, imap.Noop().Status);
