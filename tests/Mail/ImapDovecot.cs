@@ -61,7 +61,8 @@ namespace Briderix.Tests.Mail
 		}
 
 		/// <summary>
-		/// INBOX with three messages (plain text; multipart with an attachment; flagged and seen),
+		/// INBOX with three messages (plain text; multipart with an attachment; flagged and seen, with
+		/// an encoded subject, a sender's name and Cc),
 		/// and the mailboxes Archive, Archive/2024 and Sent.
 		/// </summary>
 		void Seed(string user)
@@ -77,14 +78,14 @@ namespace Briderix.Tests.Mail
 				"See the attachment.\r\n--b1\r\nContent-Type: application/octet-stream; name=\"data.bin\"\r\n" +
 				"Content-Disposition: attachment; filename=\"data.bin\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
 				"AAECAwQFBgcICQ==\r\n--b1--\r\n"));
-			File.WriteAllText(maildir + "/cur/1000000003.M3P1.test:2,FS", Message("Third", "alice@example.com",
-				"Content-Type: text/plain; charset=us-ascii\r\n\r\nThird body.\r\n"));
+			File.WriteAllText(maildir + "/cur/1000000003.M3P1.test:2,FS", Message("=?utf-8?B?R3LDvMOfZQ==?= \"Third\"",
+				"\"Alice Example\" <alice@example.com>\r\nCc: dave@example.com", "\r\nThird body.\r\n", "Third"));
 		}
 
-		internal static string Message(string subject, string from, string body)
+		internal static string Message(string subject, string from, string body, string id = null)
 		{
 			return "From: " + from + "\r\nTo: bob@example.com\r\nSubject: " + subject +
-				"\r\nDate: Mon, 1 Jan 2024 10:00:00 +0000\r\nMessage-ID: <" + subject + "@example.com>\r\nMIME-Version: 1.0\r\n" + body;
+				"\r\nDate: Mon, 1 Jan 2024 10:00:00 +0000\r\nMessage-ID: <" + (id ?? subject) + "@example.com>\r\nMIME-Version: 1.0\r\n" + body;
 		}
 
 		/// <summary>

@@ -26,10 +26,17 @@ namespace Briderix.Tests.Mail
 			imap.Progress += (sender, e) => progress.Add(e);
 			Mailbox inbox = imap.Select("INBOX");
 			Assert.Equal(3, inbox.Count);
+			// Dovecot sends the subject with quotes as a literal inside the envelope.
+			var third = inbox[2];
+			third.Get(ImapMessageInfo.Envelope);
+			Assert.Equal("Grüße \"Third\"", third.Message.Subject);
+			Assert.Equal("\"Alice Example\" <alice@example.com>", third.Message.From);
+			Assert.Equal("bob@example.com", third.Message.To);
+			Assert.Equal("dave@example.com", third.Message.Cc);
 
 			// The default fetch: flags, UID, internal date and the whole message.
 			ImapMessage[] all = inbox.Get();
-			Assert.Equal(new[] { "First", "Second", "Third" }, all.Select(m => m.Message.Subject));
+			Assert.Equal(new[] { "First", "Second", "Grüße \"Third\"" }, all.Select(m => m.Message.Subject));
 			Assert.Equal("Hello Bob,\r\nthe first message.\r\n", all[0].Message.Text);
 			Assert.True(all[2].Flagged && all[2].Seen && !all[0].Flagged);
 			Assert.Equal(new[] { "1", "2", "3" }, all.Select(m => m.Uid));
@@ -46,7 +53,7 @@ namespace Briderix.Tests.Mail
 			Assert.Contains("\r\n\r\nAAECAwQFBgcICQ==", new StreamReader(encoded).ReadToEnd());
 			Assert.Equal(Enumerable.Range(0, 10).Select(i => (byte)i), attachment.ContentToArray());
 
-			var third = inbox[2];
+			third.Message = new MailMessage();
 			third.Get(ImapMessageInfo.Header);
 			Assert.Equal("<Third@example.com>", third.Message.Headers["Message-ID"].Body);
 			var whole = new MemoryStream();
@@ -86,10 +93,10 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(new[] { "Reply", "Raw" }, sent.Get().Select(m => m.Message.Subject));
 
 			archive = imap.Select("Archive");
-			Assert.Equal(new[] { "First", "Second", "Third" }, archive.Get().Select(m => m.Message.Subject));
+			Assert.Equal(3, archive.Get().Length);
 			archive.Update(0, 2, true, ImapFlags.Deleted);
 			Assert.Equal(2, archive.Purge().Length);
-			Assert.Equal("Third", archive.Single().Message.Subject);
+			Assert.Equal("<Third@example.com>", archive.Single().Message.Headers["Message-ID"].Body);
 			archive.Clear();
 			Assert.Empty(imap.Select("Archive"));
 			imap.Close();

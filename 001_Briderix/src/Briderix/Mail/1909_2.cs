@@ -673,7 +673,7 @@ class LiteralCommand : ImapCommand
     public override bool ProcessData(Briderix.Mail.ImapResponse data)
     {
         this.Responses.Add(data);
-        if (data.Kind == ImapResponseKind.Continuation)
+        if (data.Kind == ImapResponseKind.Continuation && data.Tag == Briderix.Mail.Imap.ContinuationMarker)
         {
             Session.SendRawBytes(LiteralData, 0, LiteralData.Length);
             return true;

@@ -50,7 +50,7 @@ namespace Briderix.Mail
 			bool _disposed;
 			private MailboxCollection _mailboxes;
 			private char _delim;
-			string _buffered = "";
+			internal string _buffered = "";
 			System.Text.Encoding _mailboxNameEncoding;
 		#endregion
 

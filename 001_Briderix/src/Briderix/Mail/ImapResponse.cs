@@ -19,7 +19,8 @@ namespace Briderix.Mail {
         /// <summary>
         /// Parses one response line as read from the server (with its CRLF): "TAG OK [CODE value]
         /// text", "* 23 EXISTS", "* CAPABILITY ...", "+ base64". A line that ends with a literal
-        /// announcement "{n}" is marked incomplete: sequenceNumber holds the literal's length.
+        /// announcement "{n}" is marked incomplete: sequenceNumber holds the literal's length. The
+        /// line after a literal that the session holds for a FETCH is a continuation as well.
         /// </summary>
         internal ImapResponse(string line, Imap imap)
             : base() {
@@ -27,7 +28,7 @@ namespace Briderix.Mail {
             text = UnFixIndecesInMailboxList(line);
             string rest = text.TrimEnd('\r', '\n');
             tag = NextWord(ref rest);
-            if (tag == "+") {
+            if (tag == "+" || imap._buffered.Length > 0) {
                 type = ImapResponseKind.Continuation;
                 response = rest.Trim();
                 return;
