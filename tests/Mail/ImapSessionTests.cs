@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -67,9 +68,24 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(ImapStatus.Ok, idle.Result.Status);
 			Assert.Equal(count + 1, inbox.Count);
 
+			// Flags set and a message expunged by another client reach Update at the next command.
+			other = Login();
+			Mailbox box = other.Select("INBOX");
+			box.Update(new[] { box[0] }, true, ImapFlags.Flagged);
+			box[count].Update(true, ImapFlags.Deleted);
+			box.Purge();
+			other.Close();
+			var updates = new List<ImapUpdateEventArgs>();
+			imap.Update += (sender, e) => updates.Add(e);
+			imap.Noop();
+			Assert.True(inbox[0].Flagged);
+			Assert.Contains(updates, e => e.Response.Operation == "FETCH" && e.Messages.Single() == inbox[0]);
+			Assert.Contains(updates, e => e.Response.Operation == "EXPUNGE" && e.Messages.Single().Id == 0);
+			Assert.Equal(count, inbox.Count);
+
 			ImapResponse[] responses = imap.Invoke("STATUS INBOX (MESSAGES)");
 			Assert.Equal("STATUS", responses[0].Operation);
-			Assert.Contains("MESSAGES " + (count + 1), responses[0].Explanation);
+			Assert.Contains("MESSAGES " + count, responses[0].Explanation);
 			Assert.Equal(ImapStatus.Ok, responses.Last().Status);
 			Assert.StartsWith("A", responses.Last().Tag);
 			imap.Close();
