@@ -71,6 +71,9 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(new[] { 2 }, inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Subject, "Second") }).Select(m => m.Id));
 			Assert.Equal(new[] { 1 }, inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.From, "alice"), new ImapSearchParameter(ImapCriterion.NotSeen, null) }).Select(m => m.Id));
 			Assert.Empty(inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Subject, "Nothing") }));
+			Assert.Equal(new[] { 3 }, inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Cc, "dave"), new ImapSearchParameter(ImapCriterion.SentSince, "1-Jan-2024"),
+				new ImapSearchParameter(ImapCriterion.Flagged, null), new ImapSearchParameter(ImapCriterion.Larger, "10") }).Select(m => m.Id));
+			Assert.Equal(new[] { 2 }, inbox.Search(new[] { new ImapSearchParameter(ImapCriterion.Body, "the attachment") }).Select(m => m.Id));
 
 			Assert.Equal(ImapStatus.Ok, inbox[0].Update(true, ImapFlags.Flagged | ImapFlags.Answered).Status);
 			Assert.Equal(ImapStatus.Ok, inbox.Update(new[] { inbox[2] }, false, ImapFlags.Flagged).Status);
