@@ -38,6 +38,8 @@ namespace Briderix.Tests.Mail
 			Assert.Same(sent, imap.SelectedMailbox);
 			Assert.False(sent.ReadOnly);
 			Assert.Empty(sent);
+			Mailbox inbox = imap.Select("INBOX");
+			Assert.Same(inbox[0], inbox.FirstUnseen);
 
 			Mailbox child = archive.Mailboxes.Add("2025");
 			Assert.Equal("Archive/2025", child.FullName);

@@ -269,6 +269,7 @@ namespace Briderix.Mail
 				PendingCommand = null;
 				CommandCounter = 0;
 				_tagIndex = 0;
+				_buffered = "";
 
 				Connection.SynchronizingObject = SynchronizingObject;
 
