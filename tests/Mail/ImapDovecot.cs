@@ -12,8 +12,8 @@ namespace Briderix.Tests.Mail
 {
 	/// <summary>
 	/// Debian's dovecot-imapd on 127.0.0.1 (ports from 26500), with its own configuration, a
-	/// passwd-file, maildirs and a test certificate in a temporary directory. Each test class logs
-	/// in as its own user, so their mailboxes do not meet.
+	/// passwd-file, maildirs and a test certificate in a temporary directory. The tests that change
+	/// mailboxes log in as users of their own, so their mailboxes do not meet.
 	/// </summary>
 	public sealed class ImapDovecot : IDisposable
 	{
@@ -62,8 +62,7 @@ namespace Briderix.Tests.Mail
 
 		/// <summary>
 		/// INBOX with three messages (plain text; multipart with an attachment; flagged and seen, with
-		/// an encoded subject, a sender's name and Cc),
-		/// and the mailboxes Archive, Archive/2024 and Sent.
+		/// an encoded subject, a sender's name and Cc), and the mailboxes Archive, Archive/2024 and Sent.
 		/// </summary>
 		void Seed(string user)
 		{
