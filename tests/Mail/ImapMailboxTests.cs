@@ -33,6 +33,8 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(new[] { "Archive", "Archive/2024", "INBOX", "Sent" }, imap.GetAllMailboxes().Select(m => m.FullName).OrderBy(n => n));
 			Assert.Equal(new[] { "Archive", "INBOX", "Sent" }, imap.List().Select(m => m.FullName).OrderBy(n => n));
 			Assert.Equal(4, imap.List("", "*", false).Length);
+			Assert.Equal("Archive/2024", imap.List("Archive", "%", false).Single().FullName);
+			Assert.Same(year, archive.Mailboxes["2024"]);
 
 			Mailbox sent = imap.Select("Sent");
 			Assert.Same(sent, imap.SelectedMailbox);
