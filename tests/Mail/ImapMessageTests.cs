@@ -86,16 +86,13 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(ImapStatus.Ok, inbox.Copy(inbox[1], inbox[2], archive).Status);
 			Mailbox sent = imap.Mailboxes["Sent"];
 			sent.Add(new MailMessage { From = "bob@example.com", To = "alice@example.com", Subject = "Reply", Text = "Thanks" });
-			sent.Add(new MemoryStream(Encoding.ASCII.GetBytes(ImapDovecot.Message("Raw", "bob@example.com", "\r\nRaw body.\r\n"))), ImapFlags.Seen, new DateTime(2024, 2, 3));
+			sent.Add(new MemoryStream(Encoding.ASCII.GetBytes(ImapDovecot.Message("Raw", "bob@example.com", "\r\nRaw body.\r\n"))), ImapFlags.Flagged, new DateTime(2024, 2, 3));
 
-			// Get takes the messages the mailbox holds: those of a selected one.
-			sent = imap.Select("Sent");
-			sent.Get(sent.ToArray(), ImapMessageInfo.Flags | ImapMessageInfo.Date);
-			Assert.Equal(new[] { false, true }, sent.Select(m => m.Seen));
-			Assert.Equal(new DateTime(2024, 2, 3), sent[1].Date.Date);
+			// Get on a mailbox that is not selected selects it first.
 			Assert.Equal(new[] { "Reply", "Raw" }, sent.Get().Select(m => m.Message.Subject));
+			Assert.Equal(new[] { false, true }, sent.Select(m => m.Flagged));
+			Assert.Equal(new DateTime(2024, 2, 3), sent[1].Date.Date);
 
-			archive = imap.Select("Archive");
 			Assert.Equal(3, archive.Get().Length);
 			archive.Update(0, 2, true, ImapFlags.Deleted);
 			Assert.Equal(2, archive.Purge().Length);

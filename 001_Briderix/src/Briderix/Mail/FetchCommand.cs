@@ -17,13 +17,6 @@ namespace Briderix.Mail {
 		internal int partLength = -1;
 
 		public FetchCommand(Mailbox box) : base("FETCH", box, true) {
-			// A mailbox holding more than two messages is fetched as one first-to-last range
-			// instead of listing every message.
-			if (box.Count > 2) {
-				this.messages = new ImapMessage[]{box[0], box[box.Count-1]};
-				this.isRange = true;
-			} else
-				this.messages = box.ToArray();
 		}
 		public FetchCommand(ImapMessage msg) : base("FETCH", msg.Mailbox, true) {
 			this.messages = new ImapMessage[]{msg};
@@ -94,7 +87,16 @@ namespace Briderix.Mail {
 			base.PrepareExecution();
 			// Fetched literal data is streamed into TargetStream while the command runs.
 			Session.MessageStream = TargetStream;
-			int _ = mailbox.Count;
+			// The whole mailbox is taken once it is selected, so that its messages are known.
+			if (messages == null) {
+				// A mailbox holding more than two messages is fetched as one first-to-last range
+				// instead of listing every message.
+				if (mailbox.Count > 2) {
+					this.messages = new ImapMessage[]{mailbox[0], mailbox[mailbox.Count-1]};
+					this.isRange = true;
+				} else
+					this.messages = mailbox.ToArray();
+			}
 		}
 		protected override string GetArgumentText() {
 			string e = "";
