@@ -35,6 +35,6 @@ internal static class MibNodeExtensions
     {
         // Enterprise nodes count as readable whatever their Usage, so the enterprise root itself
         // stays selectable.
-        return node.Usage == Usage.ReadGet || node.Usage == Usage.Table || node.Usage == Usage.TableRow || node.IsEnterpriseNode();
+        return node.Usage == Usage.Object || node.Usage == Usage.Table || node.Usage == Usage.TableRow || node.IsEnterpriseNode();
     }
 }

@@ -453,6 +453,9 @@ public class ServerLoginForm : Form
         // early and did not overwrite the session or the port.
         ServerBox.Text = session.RemoteEndPoint.HostNameOrAddress;
         FillAuthenticationList();
+        // The session's method (Auto by default) may be none of the listed ones; it is listed too
+        // so that SelectedItem below finds it.
+        if (!cboAuthentication.Items.Contains(session.Authentication)) cboAuthentication.Items.Add(session.Authentication);
 
         // Setting SelectedItem raises SelectedIndexChanged, which enables or disables the login
         // fields for the loaded method. The list must be filled first or the selection has nothing

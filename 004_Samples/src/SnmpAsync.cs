@@ -49,7 +49,7 @@ internal class SnmpAsync
             {
                 // The local endpoint takes only the target's address family, so an IPv4 target
                 // gets an IPv4 socket and an IPv6 or ::0 target gets an IPv6 one.
-                socket = new SnmpSocket(manager, new Briderix.Snmp.IPEndPoint(address.AddressFamily))
+                socket = new SnmpSocket(manager, new Briderix.Sockets.IPEndPoint(address.AddressFamily))
                     {
                         ReceiveTimeout = timeout
                     };
@@ -138,7 +138,7 @@ internal class SnmpAsync
         SnmpSocket socket = null;
         try
         {
-            socket = new SnmpSocket(manager, new Briderix.Snmp.IPEndPoint(address.AddressFamily));
+            socket = new SnmpSocket(manager, new Briderix.Sockets.IPEndPoint(address.AddressFamily));
             socket.ReceiveTimeout = timeout;
             // The request is tried up to 3 times, each waiting up to the given timeout, so the
             // worst-case wait is about three timeouts.
@@ -168,7 +168,7 @@ internal class SnmpAsync
             {
                 // A fixed 200 ms receive timeout applies to each table request instead of a
                 // caller-supplied value.
-                socket = new SnmpSocket(manager, new Briderix.Snmp.IPEndPoint(entity.EndPoint.AddressFamily)) { ReceiveTimeout = 200 };
+                socket = new SnmpSocket(manager, new Briderix.Sockets.IPEndPoint(entity.EndPoint.AddressFamily)) { ReceiveTimeout = 200 };
                 var security = new Security();
                 security.User = entity.User;
 

@@ -134,6 +134,11 @@ namespace Briderix.Sockets
             /// A general failure occurred. This value is Unknown.
             /// </summary>
             GeneralFailure = 11050,
+
+            /// <summary>
+            /// The name under which the program reads RequestTimedOut.
+            /// </summary>
+            TimedOut = RequestTimedOut,
         }
 
         /// <summary>
@@ -153,7 +158,13 @@ namespace Briderix.Sockets
             /// TCP and UDP are good for normal internet operations. ICMP is more
             /// a system part. Use this only by computer system administrators.
             /// </summary>
-            Raw
+            Raw,
+
+            /// <summary>
+            /// The names under which the program asks for a broadcast or a unicast ping: both are Raw pings.
+            /// </summary>
+            Broadcast = Raw,
+            Unicast = Raw
         }
 
         #endregion

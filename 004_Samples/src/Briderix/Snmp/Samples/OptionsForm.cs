@@ -46,8 +46,8 @@ namespace Briderix.Snmp.Samples
             
             // A working copy of the saved endpoint; the address and port controls change this
             // object, and it is written back to settings only on OK.
-            _endpoint = new IPEndPoint(Settings.Default.ListenerLocalAddress, Settings.Default.ListenerLocalPort);            
-            UIHelper.AddIPAddress(cboListenerAddress);            
+            _endpoint = new IPEndPoint(IPAddress.Parse(Settings.Default.ListenerLocalAddress), Settings.Default.ListenerLocalPort);            
+            AddressHelper.FillLocalAddressCombo(cboListenerAddress);            
             nudListenerPort.Value = Settings.Default.ListenerLocalPort;
             // The saved address is selected only if it is still among the listed addresses;
             // otherwise no address is preselected.
@@ -89,7 +89,7 @@ namespace Briderix.Snmp.Samples
                         
         	// Verify no conflicting addresses. Disable otherwise.
             System.Collections.Generic.List<System.Net.IPEndPoint> used;
-            var listening = UIHelper.CheckForActiveListeners(_endpoint, chkBoxUseDualMode.Checked, out used);
+            var listening = AddressHelper.CheckLocalEndPointCollision(_endpoint, chkBoxUseDualMode.Checked, out used);
             if (listening)
             {
             	var message = _endpoint.ToString() + " is currently in use by another application or service. To receive traps/informs, select another address, or close the conflicting application/service. Select a different address?";
@@ -144,9 +144,9 @@ namespace Briderix.Snmp.Samples
             login.DisableOAuth2 = true;
             if (login.ShowDialog() == DialogResult.OK)
             { 
-                // Applying server settings can fail, so the session is checked for exceptions
-                // right after the dialog closes with OK.
-                ConfigStore.CheckForExceptions(_smtp.Session); // Configuring settings can fail.
+                // The dialog has written the edited session back to _smtp; it is saved for the
+                // next start.
+                SerializationHelper.SaveSmtpSession(_smtp.Session);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Briderix.Snmp.Samples
             var authEngine = new frmAuthoritativeEngine(_manager.Security.AuthoritativeEngine);
             if (authEngine.ShowDialog() == DialogResult.OK)
             {
-                ConfigStore.Validate(_manager.Security);
+                SerializationHelper.SaveManagerSessionSecurity(_manager.Security);
             }
         }
 
@@ -178,7 +178,7 @@ namespace Briderix.Snmp.Samples
                     _manager.Security.TrapUsers = trapSettings.TrapUsers;
                 }
 
-                ConfigStore.Validate(_manager.Security);
+                SerializationHelper.SaveManagerSessionSecurity(_manager.Security);
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using Briderix.Security;
 
 namespace Briderix.Snmp.Samples
 {
@@ -71,7 +70,7 @@ namespace Briderix.Snmp.Samples
         /// </summary>
         public static bool GetIsWatchable(this MibNode node)
         {
-            return (node.Usage == Usage.Read || node.Usage == Usage.ReadWrite || node.Usage == Usage.ReadCreate || node.GetIsEnterprisesNode());
+            return (node.Access == Access.ReadOnly || node.Access == Access.ReadWrite || node.Access == Access.ReadCreate || node.GetIsEnterprisesNode());
         }
     }
 }

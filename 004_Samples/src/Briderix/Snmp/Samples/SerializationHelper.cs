@@ -4,7 +4,6 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using Briderix.Mail;
 using Briderix.Snmp.Samples.Properties;
-using Briderix.Security;
 
 namespace Briderix.Snmp.Samples
 {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Briderix.Mail;
 using Briderix.Snmp.Samples;
 using Briderix.Snmp.Samples.Properties;
-using Briderix.Sockets.Ping;
+using Briderix.Sockets;
 
 namespace Briderix.Snmp.Samples
 {
@@ -32,7 +32,7 @@ namespace Briderix.Snmp.Samples
         /// that arrive after the loop below wait for the next e-mail.
         /// </summary>
         public static void SendWatchEmail(Smtp localSmtp, Dictionary<VariableWatchItem, string> variableLimitWarnings,
-            Dictionary<PingWatchItem, Status> pingFailedWarnings, ConcurrentQueue<MessageBase> trapEmailBuffer)
+            Dictionary<PingWatchItem, Ping.Status> pingFailedWarnings, ConcurrentQueue<MessageBase> trapEmailBuffer)
         {
             StringBuilder bodyBuilder = new StringBuilder();
             // Tracks whether anything has been written yet, so a blank line separates alerts
@@ -59,7 +59,7 @@ namespace Briderix.Snmp.Samples
                 }
                 // A timeout has its own wording because it reports the configured timeout instead
                 // of the status name.
-                if (pingFailedWarnings[pingWatchItem] == Status.TimedOut)
+                if (pingFailedWarnings[pingWatchItem] == Ping.Status.TimedOut)
                 {
                     bodyBuilder.AppendFormat(PingTimeoutBodyFormat, pingWatchItem.TargetAddress.ToString(), pingWatchItem.Timeout.ToString());
                 }

@@ -156,7 +156,7 @@ namespace Briderix.Snmp.Samples
 		/// This is wired to CheckedChanged, so it runs when the box is checked and when it is
 		/// unchecked. It also runs when Setup sets Checked while editing.
 		/// </summary>
-		void ptipTriggerMail_Click(object sender, EventArgs e) { WatchAlertMailer.EnsureEmailConfigured(this.m_Smtp, this.m_Manager, sender as CheckBox); }
+		void ptipTriggerMail_Click(object sender, EventArgs e) { SmtpHelper.ValidateEmailConfig(this.m_Smtp, this.m_Manager, sender as CheckBox); }
 
 		private bool ValidateData()
 		{ // validate fields and activate button
@@ -187,9 +187,8 @@ namespace Briderix.Snmp.Samples
 				// The collection reference is swapped while holding the old collection's SyncRoot,
 				// since other code may lock on that same object.
 				lock(this.m_Manager.Security.TrapUsers.SyncRoot) { this.m_Manager.Security.TrapUsers = custForm.TrapUsers; }
-				// The new trap users are handed to ConfigStore after the swap, so it receives the
-				// edited list.
-				ConfigStore.ApplySecurity(this.m_Manager.Security);
+				// The security is saved after the swap, so the saved copy holds the edited list.
+				SerializationHelper.SaveManagerSessionSecurity(this.m_Manager.Security);
 			}
 		}
 

@@ -120,8 +120,8 @@ public class VariableWatchItemForm : Form
             this.textIid.Text = this.WatchItem.Iid;
             this.nudInterval.Value = (decimal)this.WatchItem.Interval;
             this.checkUseLimit.Checked = this.WatchItem.LimitEnabled;
-            this.comboBoxCompare.SelectedIndex = this.comboBoxCompare.FindStringExact(CompareTypeFormatter.ls(this.WatchItem.LimitCompareType));
-            if (CompareTypeFormatter.lr(this.WatchItem.ObjectValueType))
+            this.comboBoxCompare.SelectedIndex = this.comboBoxCompare.FindStringExact(EnumHelper.ConvertCompareTypeToString(this.WatchItem.LimitCompareType));
+            if (EnumHelper.IsValueTypeNumerical(this.WatchItem.ObjectValueType))
             {
                 // The range was set by the TextChanged handler first. NumericUpDown throws
                 // ArgumentOutOfRangeException for a value outside Minimum..Maximum.
@@ -181,12 +181,12 @@ public class VariableWatchItemForm : Form
         // When editing, the stored type wins over the MIB, so an item whose MIB is not loaded
         // keeps its original controls.
         ValueType valueType = this.WatchItem == null ? GetObjectValueType(this.objectNode) : this.WatchItem.ObjectValueType;
-        if (!CompareTypeFormatter.lr(valueType))
+        if (!EnumHelper.IsValueTypeNumerical(valueType))
         {
             this.numericUpDownLimitValue.Visible = false;
             this.textLimitValue.Visible = true;
             this.comboBoxCompare.Items.Clear();
-            this.comboBoxCompare.Items.AddRange(CompareTypeFormatter.lq);
+            this.comboBoxCompare.Items.AddRange(EnumHelper.StringCompareTypesStrings);
         }
         else
         {
@@ -209,7 +209,7 @@ public class VariableWatchItemForm : Form
                 this.numericUpDownLimitValue.Maximum = ulong.MaxValue;
             }
             this.comboBoxCompare.Items.Clear();
-            this.comboBoxCompare.Items.AddRange(CompareTypeFormatter.lp);
+            this.comboBoxCompare.Items.AddRange(EnumHelper.AllCompareTypesStrings);
         }
         this.comboBoxCompare.SelectedIndex = this.comboBoxCompare.FindStringExact(currentCompareType);
         this.UpdateWatchAlertControls();
@@ -232,7 +232,7 @@ public class VariableWatchItemForm : Form
 
     private void checkSendEmail_OnCheckedChanged(object sender, EventArgs e)
     {
-        WatchAlertMailer.EnsureEmailConfigured(this.mainSmtp, this.mainManager, this.checkSendEmail);
+        SmtpHelper.ValidateEmailConfig(this.mainSmtp, this.mainManager, this.checkSendEmail);
     }
 
     private void buttonAdd_OnClicked(object sender, EventArgs e)
@@ -266,9 +266,9 @@ public class VariableWatchItemForm : Form
             // Unknown, even for an edited item.
             this.WatchItem.ObjectValueType = GetObjectValueType(this.objectNode);
             this.WatchItem.LimitEnabled = this.checkUseLimit.Checked;
-            this.WatchItem.LimitCompareType = CompareTypeFormatter.lt(this.comboBoxCompare.Text);
+            this.WatchItem.LimitCompareType = EnumHelper.ConvertStringToCompareType(this.comboBoxCompare.Text);
             // Only one of the two limit fields is written. The other keeps its earlier value.
-            if (CompareTypeFormatter.lr(this.WatchItem.ObjectValueType))
+            if (EnumHelper.IsValueTypeNumerical(this.WatchItem.ObjectValueType))
             {
                 this.WatchItem.LimitCompareValueNumerical = this.numericUpDownLimitValue.Value;
             }
