@@ -71,6 +71,24 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		[Theory]
+		[InlineData("md5auth", "authpass1", AuthenticationProtocol.Md5, "", PrivacyProtocol.None)]
+		[InlineData("md5des", "authpass2", AuthenticationProtocol.Md5, "privpass2", PrivacyProtocol.Des)]
+		[InlineData("shaauth", "authpass3", AuthenticationProtocol.Sha, "", PrivacyProtocol.None)]
+		[InlineData("shaaes", "authpass4", AuthenticationProtocol.Sha, "privpass4", PrivacyProtocol.Aes128)]
+		public void GetsWithSnmpV3User(string name, string authPassword, AuthenticationProtocol auth, string privPassword, PrivacyProtocol priv)
+		{
+			using (SnmpSocket socket = new SnmpSocket(new Manager()))
+			{
+				GetMessage get = Request<GetMessage>(SnmpVersion.Three, null, SysDescr, "1.3.6.1.2.1.1.5.0");
+				get.Security.User = new User(name, authPassword, auth, privPassword, priv);
+				ResponseMessage response = socket.GetResponse(get, Agent);
+				Assert.IsNotType<ReportMessage>(response);
+				Assert.Equal(priv == PrivacyProtocol.None ? SecurityLevel.AuthOnly : SecurityLevel.AuthPriv, response.Security.Level);
+				Assert.Equal(host.Tool("snmpget", "-Oqv -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " 1.3.6.1.2.1.1.5.0").Trim().Trim('"'), response.Variables[1].Value.ToString());
+			}
+		}
+
 		[Fact]
 		public void WalksSubtreeWithGetNextAndGetBulkAndReadsTable()
 		{
@@ -86,6 +104,33 @@ namespace Briderix.Tests.Snmp
 				Assert.Equal(next.Keys.Count(k => k.StartsWith(IfTable + ".1.1.")), table.GetLength(0));
 				Assert.Equal(IfTable + ".1.2.1", table[0, 1].Id);
 			}
+		}
+
+		[Fact]
+		public void RunsWorkerAndMarshalsLogMessageAndErrorEvents()
+		{
+			Manager manager = new Manager();
+			SyncTarget target = new SyncTarget();
+			manager.SynchronizingObject = target;
+			int logs = 0, foreign = 0;
+			MessageEventArgs message = null;
+			Exception error = null;
+			var failed = new ManualResetEventSlim();
+			manager.Log += (s, e) => { if (target.OnTargetThread) logs++; else foreign++; };
+			manager.Message += (s, e) => { if (target.OnTargetThread) message = e; else foreign++; };
+			manager.Error += (s, e) => { if (!target.OnTargetThread) foreign++; error = e.GetException(); failed.Set(); };
+
+			manager.Start((socket, state) =>
+			{
+				ResponseMessage response = socket.GetResponse(Request<GetMessage>(SnmpVersion.Two, "public", SysDescr), Agent);
+				manager.Marshal(new MessageBase[] { response }, "answered", state);
+				throw new InvalidOperationException("worker done");
+			}, "job 1");
+
+			Assert.True(failed.Wait(5000));
+			Assert.Equal("worker done", error.Message);
+			Assert.Equal(new object[] { "answered", "job 1", 2, 0 }, new object[] { message.Message, message.UserState, logs, foreign });
+			Assert.IsType<ResponseMessage>(message.Messages[0]);
 		}
 	}
 }
