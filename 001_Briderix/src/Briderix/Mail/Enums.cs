@@ -132,7 +132,10 @@ namespace Briderix.Mail
 	{
 		None,
 		Explicit,
-		Implicit
+		Implicit,
+		// The names under which the program's mail settings dialog reads the two above.
+		ExplicitOnly = Explicit,
+		ImplicitOnly = Implicit
 	}
 
 	/// <summary>
@@ -149,7 +152,14 @@ namespace Briderix.Mail
 		Login,
 		Ntlm,
 		OAuth2,
-		Plain
+		Plain,
+		// Listed by the program's mail settings dialog; no authenticator here performs them.
+		DigestMd5,
+		Kerberos4,
+		// The names under which that dialog lists the techniques above (single sign-on: NTLM or GSSAPI).
+		CramMd5 = CramMD5,
+		Sso = Ntlm,
+		SsoEncrypted = GssApi
 	}
 
 	/// <summary>

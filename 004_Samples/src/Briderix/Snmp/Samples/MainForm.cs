@@ -34,8 +34,8 @@ namespace Briderix.Snmp.Samples
 		private const int RequestTimeout = 2000;
 		private const string SnmpTrapOidIid = "1.3.6.1.6.3.1.1.4.1.0";
 
-		private Manager mainManager = new Manager();
-		private Smtp mainSmtp = new Smtp();
+		internal Manager mainManager = new Manager();
+		internal Smtp mainSmtp = new Smtp();
 		private List<VariableWatchItem> variableWatchItems = new List<VariableWatchItem>();
 		private List<PingWatchItem> pingWatchItems = new List<PingWatchItem>();
 		private List<TrapWatchItem> trapWatchItems = new List<TrapWatchItem>();

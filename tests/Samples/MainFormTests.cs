@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Briderix.Snmp.Samples;
+using Briderix.Snmp.Samples.Properties;
+using Xunit;
+
+namespace Briderix.Tests.Samples
+{
+	/// <summary>
+	/// A display for the program's windows: the one in DISPLAY, else an Xvfb on :95 started here. The program's
+	/// settings go to a temp dir (XDG_DATA_HOME), set before the settings are first read.
+	/// </summary>
+	public sealed class Display : IDisposable
+	{
+		readonly Process xvfb;
+		readonly string settingsDir = Path.Combine(Path.GetTempPath(), "briderix-samples-" + Guid.NewGuid().ToString("N"));
+
+		public Display()
+		{
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", settingsDir);
+			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+			xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":95 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false });
+			for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X95"); i++) Thread.Sleep(100);
+			Environment.SetEnvironmentVariable("DISPLAY", ":95");
+		}
+
+		/// <summary>
+		/// Runs the action on a new UI thread and rethrows what it threw.
+		/// </summary>
+		public void Run(Action action)
+		{
+			Exception error = null;
+			Thread thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } });
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			Assert.True(thread.Join(120000), "the UI thread did not finish");
+			if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		public void Dispose()
+		{
+			if (xvfb != null) { xvfb.Kill(); xvfb.Dispose(); }
+			if (Directory.Exists(settingsDir)) Directory.Delete(settingsDir, true);
+		}
+	}
+
+	public class MainFormTests : IClassFixture<Display>
+	{
+		readonly Display display;
+
+		public MainFormTests(Display display)
+		{
+			this.display = display;
+		}
+
+		/// <summary>
+		/// Answers each modal window that opens (as a user closing it would) and keeps what it said.
+		/// </summary>
+		static System.Windows.Forms.Timer AnswerDialogs(List<string> said)
+		{
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 };
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				{
+					said.Add(form.Text + ": " + string.Join(" ", form.Controls.OfType<TextBox>().Select(t => t.Text)));
+					form.Close();
+				}
+			};
+			timer.Start();
+			return timer;
+		}
+
+		[Fact]
+		public void MainWindowStartsTheTrialAndListenerAndOpensEveryDialog()
+		{
+			display.Run(() =>
+			{
+				Settings.Default.FirstUse = string.Empty;
+				Settings.Default.ListenerLocalAddress = "127.0.0.1";
+				Settings.Default.ListenerLocalPort = 23162;
+				List<string> said = new List<string>();
+				using (AnswerDialogs(said))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					// First start: the trial begins, and the listener runs.
+					Assert.Contains(said, s => s.Contains("trial period begins now"));
+					Assert.NotEqual(string.Empty, Settings.Default.FirstUse);
+					Assert.True(main.mainManager.IsActive);
+
+					Form[] dialogs =
+					{
+						new OptionsForm(main.mainSmtp, main.mainManager, false),
+						new ServerLoginForm(main.mainSmtp),
+						new CertificateListForm(),
+						new TrapUsersForm(main.mainManager.Security.TrapUsers),
+						new frmAddUser(true),
+						new frmAuthoritativeEngine(main.mainManager.Security.AuthoritativeEngine),
+						new frmRemoteConfiguration(new SnmpEntity()),
+						new VariableWatchItemForm(null, null, "1.3.6.1.2.1.1.5.0", main.mainManager, main.mainSmtp),
+						new TrapWatchItemForm(null, null, main.mainManager, main.mainSmtp),
+						new LicenseEntryForm()
+					};
+					foreach (Form dialog in dialogs)
+					{
+						dialog.Show(main);
+						Application.DoEvents();
+						Assert.True(dialog.Visible, dialog.Name);
+						dialog.Close();
+					}
+					main.Close();
+					Assert.False(main.mainManager.IsActive);
+				}
+			});
+		}
+	}
+}
