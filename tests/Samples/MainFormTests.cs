@@ -77,6 +77,22 @@ namespace Briderix.Tests.Samples
 			return timer;
 		}
 
+		static Process Snmp(string tool, string arguments)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("/usr/bin/" + tool, "-On -t 1 -r 2 " + arguments) { UseShellExecute = false, RedirectStandardError = true };
+			info.EnvironmentVariables["MIBS"] = "";
+			return Process.Start(info);
+		}
+
+		static void PumpUntil(Func<bool> done)
+		{
+			for (int i = 0; i < 100 && !done(); i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+			}
+		}
+
 		[Fact]
 		public void MainWindowStartsTheTrialAndListenerAndOpensEveryDialog()
 		{
@@ -117,6 +133,40 @@ namespace Briderix.Tests.Samples
 					}
 					main.Close();
 					Assert.False(main.mainManager.IsActive);
+				}
+			});
+		}
+
+		[Fact]
+		public void LaterStartShowsDaysLeftAndTheListenerShowsTrapsAndInformsButNotFilteredOnes()
+		{
+			const string watchedOid = "1.3.6.1.4.1.99.0.1";
+			display.Run(() =>
+			{
+				Settings.Default.FirstUse = DateTime.Now.AddDays(-3).ToString();
+				Settings.Default.ListenerLocalAddress = "127.0.0.1";
+				Settings.Default.ListenerLocalPort = 23163;
+				Settings.Default.TrapWatchItemsBase64 = SerializationHelper.SerializeToBase64(new List<TrapWatchItem>
+				{
+					new TrapWatchItem() { IsVersionOne = false, TrapOid = watchedOid }
+				});
+				List<string> said = new List<string>();
+				using (AnswerDialogs(said))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					Assert.Contains(said, s => s.Contains("27 days left"));
+					ListView traps = (ListView)main.Controls.Find("listTraps", true)[0];
+
+					// A watched trap that is neither shown nor mailed, then an unwatched v1 trap and an inform.
+					Snmp("snmptrap", "-v2c -c public 127.0.0.1:23163 \"\" " + watchedOid).WaitForExit();
+					Snmp("snmptrap", "-v1 -c public 127.0.0.1:23163 1.3.6.1.4.1.99 127.0.0.1 6 17 \"\"").WaitForExit();
+					Process inform = Snmp("snmpinform", "-v2c -c public 127.0.0.1:23163 \"\" 1.3.6.1.4.1.99.0.2");
+					PumpUntil(() => inform.HasExited && traps.Items.Count >= 2);
+					Assert.Equal(0, inform.ExitCode);
+					string[] shown = traps.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text + " " + i.SubItems[3].Text).ToArray();
+					Assert.Equal(new[] { "InformMessage 1.3.6.1.4.1.99.0.2", "Trap1Message 1.3.6.1.4.1.99 enterpriseSpecific (6) 17" }, shown);
+					main.Close();
 				}
 			});
 		}
