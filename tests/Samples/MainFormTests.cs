@@ -45,7 +45,7 @@ namespace Briderix.Tests.Samples
 
 		public void Dispose()
 		{
-			if (xvfb != null) { xvfb.Kill(); xvfb.Dispose(); }
+			if (xvfb != null && !xvfb.HasExited) xvfb.Kill();
 			if (Directory.Exists(settingsDir)) Directory.Delete(settingsDir, true);
 		}
 	}
