@@ -53,7 +53,7 @@ internal class MibImportDesigner : ComponentDesigner
             var dte = Component.Site.GetService(dteType);
             if (null != dte)
             {
-                var dialog = new gp();
+                var dialog = new CompileMib();
                 // DTE is used only through reflection, so this assembly needs no compile-time
                 // reference to EnvDTE.
                 var flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty;
@@ -62,9 +62,9 @@ internal class MibImportDesigner : ComponentDesigner
                 var index = documentPath.LastIndexOf('.');
                 var extension = documentPath.Substring(index);
                 if (extension.CompareTo(".cs") == 0)
-                    dialog.baa = Language.CSharp;
+                    dialog.CodeLanguage = Language.CSharp;
                 else if (extension.CompareTo(".vb") == 0)
-                    dialog.baa = Language.VisualBasic;
+                    dialog.CodeLanguage = Language.VisualBasic;
                 else
                 {
                     MessageBox.Show("Unable to determine Language from current file: " + documentPath, "Error");
@@ -79,15 +79,15 @@ internal class MibImportDesigner : ComponentDesigner
                 else
                     directory = string.Empty;
 
-                if (dialog.baa == Language.CSharp)
-                    dialog.bog = directory + "Mib.cs";
+                if (dialog.CodeLanguage == Language.CSharp)
+                    dialog.OutputDirectory = directory + "Mib.cs";
                 else
-                    dialog.bog = directory + "Mib.vb";
+                    dialog.OutputDirectory = directory + "Mib.vb";
 
                 dialog.ShowDialog();
-                // Each entry of azz is passed to AddFromFileCopy as a file path. The prompt
+                // Each entry of GeneratedFiles is passed to AddFromFileCopy as a file path. The prompt
                 // appears only when there is at least one entry.
-                if (dialog.azz.Count > 0)
+                if (dialog.GeneratedFiles.Count > 0)
                 {
                     if (MessageBox.Show("Add this new source file to your project?", "Add Source File", MessageBoxButtons.YesNo) == DialogResult.Yes)
                     {
@@ -97,7 +97,7 @@ internal class MibImportDesigner : ComponentDesigner
                             var project = projectItem.GetType().InvokeMember("ContainingProject", BindingFlags.GetProperty, null, projectItem, null);
                             var projectItems = project.GetType().InvokeMember("ProjectItems", BindingFlags.GetProperty, null, project, null);
 
-                            foreach (string file in dialog.azz)
+                            foreach (string file in dialog.GeneratedFiles)
                             {
                                 projectItems.GetType().InvokeMember("AddFromFileCopy", BindingFlags.InvokeMethod, null, projectItems, new object[] { file });
                             }

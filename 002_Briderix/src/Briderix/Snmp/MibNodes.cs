@@ -7,7 +7,7 @@ namespace Briderix.Snmp
 	/// The MIB definitions known to an entity, keyed by object identifier (without instance).
 	/// </summary>
 	[Serializable]
-	public class MibNodes
+	public partial class MibNodes
 	{
 		internal readonly Dictionary<string, MibNode> keyToMib = new Dictionary<string, MibNode>();
 

@@ -27,6 +27,8 @@ namespace Briderix.Snmp
 
         internal List<MibModel.TrapDefinition> Traps = new List<MibModel.TrapDefinition>();
 
+        internal Dictionary<string, TextualConvention> TextualConventions = new Dictionary<string, TextualConvention>();
+
         internal readonly string Name = "";
 
         /// <summary>
