@@ -53,6 +53,8 @@ namespace Briderix.Snmp.Samples
 		public MainForm()
 		{
 			InitializeComponent();
+			// The MIB definitions the program names (NodeName.cs, generated from the MIB files in 002_Briderix/mibs).
+			MibDefinitions.Register(mainManager.Mib);
 			// Manager events arrive on socket threads; they are raised on the UI thread.
 			mainManager.SynchronizingObject = this;
 			mainManager.Message += new EventHandler<MessageEventArgs>(mainManager_Message);

@@ -32,7 +32,7 @@ namespace Briderix.Snmp.Samples
                 SnmpSocket memorySocket = null;
                 GetMessage getMessage = new GetMessage();
                 getMessage.Community = community;
-                getMessage.Variables.Add(myManager.Mib.CreateVariable(NodeName.IP_IP_ADDRESS_TABLE_IP_ADDRESS_TABLE_ENTRY_IP_AD_ENT_ADDR));
+                getMessage.Variables.Add(myManager.Mib.CreateVariable(NodeName.IP_IP_ADDRESS_TABLE_IP_ADDRESS_ENTRY_IP_ADDRESS_ADDR));
                 getMessage.Variables.Add(myManager.Mib.CreateVariable(NodeName.IP_IP_ADDR_TABLE_IP_ADDR_ENTRY_IP_AD_ENT_ADDR));
                 try
                 {
