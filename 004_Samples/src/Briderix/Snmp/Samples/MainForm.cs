@@ -83,7 +83,7 @@ namespace Briderix.Snmp.Samples
 
 			AddressHelper.FillBroadcastAddressCombo(cboTarget);
 			StartListener();
-			labelTrial.Text = "Trial days left: " + TrialManager.GetRemainingDaysText();
+			labelTrial.Text = TrialManager.IsLicenseValid(Settings.Default.LicenseKey, true) ? "Licensed" : "Trial days left: " + TrialManager.GetRemainingDaysText();
 			timer.Start();
 		}
 
