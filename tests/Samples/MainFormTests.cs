@@ -1,0 +1,224 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using Briderix.Snmp.Samples;
+using Briderix.Snmp.Samples.Properties;
+using Xunit;
+
+namespace Briderix.Tests.Samples
+{
+	/// <summary>
+	/// A display for the program's windows: the one in DISPLAY, else an Xvfb on :95 started here. The program's
+	/// settings go to a temp dir (XDG_DATA_HOME), set before the settings are first read.
+	/// </summary>
+	public sealed class Display : IDisposable
+	{
+		readonly Process xvfb;
+		readonly string settingsDir = Path.Combine(Path.GetTempPath(), "briderix-samples-" + Guid.NewGuid().ToString("N"));
+
+		public Display()
+		{
+			Environment.SetEnvironmentVariable("XDG_DATA_HOME", settingsDir);
+			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
+			xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":95 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false });
+			for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X95"); i++) Thread.Sleep(100);
+			Environment.SetEnvironmentVariable("DISPLAY", ":95");
+		}
+
+		/// <summary>
+		/// Runs the action on a new UI thread and rethrows what it threw.
+		/// </summary>
+		public void Run(Action action)
+		{
+			Exception error = null;
+			Thread thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } });
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			Assert.True(thread.Join(120000), "the UI thread did not finish");
+			if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		public void Dispose()
+		{
+			if (xvfb != null && !xvfb.HasExited) xvfb.Kill();
+			if (Directory.Exists(settingsDir)) Directory.Delete(settingsDir, true);
+		}
+	}
+
+	public class MainFormTests : IClassFixture<Display>
+	{
+		readonly Display display;
+
+		public MainFormTests(Display display)
+		{
+			this.display = display;
+		}
+
+		/// <summary>
+		/// Answers each modal window that opens (as a user closing it would) and keeps what it said.
+		/// </summary>
+		static System.Windows.Forms.Timer AnswerDialogs(List<string> said)
+		{
+			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 };
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				{
+					said.Add(form.Text + ": " + string.Join(" ", form.Controls.OfType<TextBox>().Select(t => t.Text)));
+					form.Close();
+				}
+			};
+			timer.Start();
+			return timer;
+		}
+
+		static Process Snmp(string tool, string arguments)
+		{
+			ProcessStartInfo info = new ProcessStartInfo("/usr/bin/" + tool, "-On -t 1 -r 2 " + arguments) { UseShellExecute = false, RedirectStandardError = true };
+			info.EnvironmentVariables["MIBS"] = "";
+			return Process.Start(info);
+		}
+
+		static void PumpUntil(Func<bool> done)
+		{
+			for (int i = 0; i < 100 && !done(); i++)
+			{
+				Application.DoEvents();
+				Thread.Sleep(50);
+			}
+		}
+
+		[Fact]
+		public void MainWindowStartsTheTrialAndListenerAndOpensEveryDialog()
+		{
+			display.Run(() =>
+			{
+				Settings.Default.FirstUse = string.Empty;
+				Settings.Default.ListenerLocalAddress = "127.0.0.1";
+				Settings.Default.ListenerLocalPort = 23162;
+				List<string> said = new List<string>();
+				using (AnswerDialogs(said))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					// First start: the trial begins, and the listener runs.
+					Assert.Contains(said, s => s.Contains("trial period begins now"));
+					Assert.NotEqual(string.Empty, Settings.Default.FirstUse);
+					Assert.True(main.mainManager.IsActive);
+
+					Form[] dialogs =
+					{
+						new OptionsForm(main.mainSmtp, main.mainManager, false),
+						new ServerLoginForm(main.mainSmtp),
+						new CertificateListForm(),
+						new TrapUsersForm(main.mainManager.Security.TrapUsers),
+						new frmAddUser(true),
+						new frmAuthoritativeEngine(main.mainManager.Security.AuthoritativeEngine),
+						new frmRemoteConfiguration(new SnmpEntity()),
+						new VariableWatchItemForm(null, null, "1.3.6.1.2.1.1.5.0", main.mainManager, main.mainSmtp),
+						new TrapWatchItemForm(null, null, main.mainManager, main.mainSmtp),
+						new LicenseEntryForm()
+					};
+					foreach (Form dialog in dialogs)
+					{
+						dialog.Show(main);
+						Application.DoEvents();
+						Assert.True(dialog.Visible, dialog.Name);
+						dialog.Close();
+					}
+					main.Close();
+					Assert.False(main.mainManager.IsActive);
+				}
+			});
+		}
+
+		[Fact]
+		public void LaterStartShowsDaysLeftAndTheListenerShowsTrapsAndInformsButNotFilteredOnes()
+		{
+			const string watchedOid = "1.3.6.1.4.1.99.0.1";
+			display.Run(() =>
+			{
+				Settings.Default.FirstUse = DateTime.Now.AddDays(-3).ToString();
+				Settings.Default.ListenerLocalAddress = "127.0.0.1";
+				Settings.Default.ListenerLocalPort = 23163;
+				Settings.Default.TrapWatchItemsBase64 = SerializationHelper.SerializeToBase64(new List<TrapWatchItem>
+				{
+					new TrapWatchItem() { IsVersionOne = false, TrapOid = watchedOid }
+				});
+				List<string> said = new List<string>();
+				using (AnswerDialogs(said))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					Assert.Contains(said, s => s.Contains("27 days left"));
+					ListView traps = (ListView)main.Controls.Find("listTraps", true)[0];
+
+					// A watched trap that is neither shown nor mailed, then an unwatched v1 trap and an inform.
+					Snmp("snmptrap", "-v2c -c public 127.0.0.1:23163 \"\" " + watchedOid).WaitForExit();
+					Snmp("snmptrap", "-v1 -c public 127.0.0.1:23163 1.3.6.1.4.1.99 127.0.0.1 6 17 \"\"").WaitForExit();
+					Process inform = Snmp("snmpinform", "-v2c -c public 127.0.0.1:23163 \"\" 1.3.6.1.4.1.99.0.2");
+					PumpUntil(() => inform.HasExited && traps.Items.Count >= 2);
+					Assert.Equal(0, inform.ExitCode);
+					string[] shown = traps.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text + " " + i.SubItems[3].Text).ToArray();
+					Assert.Equal(new[] { "InformMessage 1.3.6.1.4.1.99.0.2", "Trap1Message 1.3.6.1.4.1.99 enterpriseSpecific (6) 17" }, shown);
+					main.Close();
+				}
+			});
+		}
+
+		[Fact]
+		public void MainWindowGetsAVariableAndATableFromAnAgent()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "briderix-samples-snmpd-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "[snmp] persistentDir " + dir + "\nrocommunity public 127.0.0.1\nsysName samples-agent\n");
+			ProcessStartInfo info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:127.0.0.1:23161") { UseShellExecute = false, RedirectStandardOutput = true };
+			info.EnvironmentVariables["MIBS"] = "";
+			using (Process snmpd = Process.Start(info))
+			{
+				try
+				{
+					for (int i = 0; i < 50 && !Snmp("snmpget", "-v2c -c public 127.0.0.1:23161 1.3.6.1.2.1.1.5.0").StandardError.ReadToEnd().Equals(string.Empty); i++) Thread.Sleep(100);
+					SnmpEntity agent = new SnmpEntity() { EndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), 23161), Version = Briderix.Snmp.SnmpVersion.V2 };
+					display.Run(() =>
+					{
+						Settings.Default.FirstUse = DateTime.Now.ToString();
+						Settings.Default.ListenerLocalAddress = "127.0.0.1";
+						Settings.Default.ListenerLocalPort = 23164;
+						Settings.Default.AgentDictionaryBase64 = SerializationHelper.SerializeToBase64(new Dictionary<string, SnmpEntity>() { { agent.ToString(), agent } });
+						using (AnswerDialogs(new List<string>()))
+						using (MainForm main = new MainForm())
+						{
+							main.Show();
+							ListView devices = (ListView)main.Controls.Find("listDevices", true)[0];
+							ListView results = (ListView)main.Controls.Find("listResults", true)[0];
+							devices.Items[0].Selected = true;
+
+							main.Controls.Find("textIid", true)[0].Text = "1.3.6.1.2.1.1.5.0";
+							((Button)main.Controls.Find("buttonGet", true)[0]).PerformClick();
+							PumpUntil(() => results.Items.Count > 0);
+							Assert.Equal("1.3.6.1.2.1.1.5.0 (SysName) samples-agent", results.Items[0].Text + " " + results.Items[0].SubItems[1].Text);
+
+							// The interface table (ifTable): one row per interface, the first column ifIndex.
+							main.Controls.Find("textIid", true)[0].Text = "1.3.6.1.2.1.2.2";
+							((Button)main.Controls.Find("buttonGetTable", true)[0]).PerformClick();
+							PumpUntil(() => results.Items.Count > 1);
+							Assert.StartsWith("1.3.6.1.2.1.2.2.1.1.1 (INTERFACES_IF_TABLE_IF_ENTRY_IF_INDEX)", results.Items[0].Text);
+							main.Close();
+						}
+					});
+				}
+				finally
+				{
+					snmpd.Kill();
+					Directory.Delete(dir, true);
+				}
+			}
+		}
+	}
+}
