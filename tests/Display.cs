@@ -7,7 +7,8 @@ namespace Briderix.Tests
 	/// <summary>
 	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
 	/// started once on the first free display number from :93 that lives as long as the process
-	/// (Windows Forms keeps its connection to the display for the rest of the process).
+	/// (Windows Forms keeps its connection to the display for the rest of the process). The
+	/// Windows Forms tests share one collection, so they never run at the same time.
 	/// </summary>
 	public class Display
 	{

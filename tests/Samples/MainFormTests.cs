@@ -13,21 +13,16 @@ using Xunit;
 namespace Briderix.Tests.Samples
 {
 	/// <summary>
-	/// A display for the program's windows: the one in DISPLAY, else an Xvfb on :95 started here. The program's
-	/// settings go to a temp dir (XDG_DATA_HOME), set before the settings are first read.
+	/// The program's windows on the tests' display; its settings go to a temp dir (XDG_DATA_HOME), set
+	/// before the settings are first read.
 	/// </summary>
-	public sealed class Display : IDisposable
+	public sealed class ProgramFixture : Briderix.Tests.Display, IDisposable
 	{
-		readonly Process xvfb;
 		readonly string settingsDir = Path.Combine(Path.GetTempPath(), "briderix-samples-" + Guid.NewGuid().ToString("N"));
 
-		public Display()
+		public ProgramFixture()
 		{
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", settingsDir);
-			if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))) return;
-			xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":95 -screen 0 1024x768x24 -nolisten tcp") { UseShellExecute = false });
-			for (int i = 0; i < 50 && !File.Exists("/tmp/.X11-unix/X95"); i++) Thread.Sleep(100);
-			Environment.SetEnvironmentVariable("DISPLAY", ":95");
 		}
 
 		/// <summary>
@@ -45,16 +40,16 @@ namespace Briderix.Tests.Samples
 
 		public void Dispose()
 		{
-			if (xvfb != null && !xvfb.HasExited) xvfb.Kill();
 			if (Directory.Exists(settingsDir)) Directory.Delete(settingsDir, true);
 		}
 	}
 
-	public class MainFormTests : IClassFixture<Display>
+	[Collection("Windows Forms")]
+	public class MainFormTests : IClassFixture<ProgramFixture>
 	{
-		readonly Display display;
+		readonly ProgramFixture display;
 
-		public MainFormTests(Display display)
+		public MainFormTests(ProgramFixture display)
 		{
 			this.display = display;
 		}

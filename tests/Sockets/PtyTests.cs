@@ -10,6 +10,7 @@ using IPEndPoint = Briderix.Sockets.IPEndPoint;
 
 namespace Briderix.Tests.Sockets
 {
+	[Collection("Windows Forms")]
 	public class PtyTests : IClassFixture<Display>
 	{
 		/// <summary>Runs the action on the form's UI thread and returns its result.</summary>
