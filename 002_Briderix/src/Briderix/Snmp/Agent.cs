@@ -12,6 +12,7 @@ namespace Briderix.Snmp
 	/// </summary>
 	[ToolboxItem(true),
 	LicenseProvider(typeof(LicenseProvider)),
+	Designer(typeof(MibImportDesigner)),
 	Description("Specializes packet communications for the transport of SNMP messages between agents and managers.")]
 	public class Agent : SnmpBase
 	{
