@@ -2,13 +2,16 @@ using System;
 using System.Diagnostics;
 using Briderix.Tests.Sockets;
 
+// Mono's Windows Forms misbehaves with windows on several threads at once: test classes run one
+// after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Briderix.Tests
 {
 	/// <summary>
 	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
 	/// started once on the first free display number from :93 that lives as long as the process
-	/// (Windows Forms keeps its connection to the display for the rest of the process). The
-	/// Windows Forms tests share one collection, so they never run at the same time.
+	/// (Windows Forms keeps its connection to the display for the rest of the process).
 	/// </summary>
 	public class Display
 	{

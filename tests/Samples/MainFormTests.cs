@@ -44,7 +44,6 @@ namespace Briderix.Tests.Samples
 		}
 	}
 
-	[Collection("Windows Forms")]
 	public class MainFormTests : IClassFixture<ProgramFixture>
 	{
 		readonly ProgramFixture display;
