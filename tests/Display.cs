@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Threading.Tasks;
 using Briderix.Tests.Sockets;
 
 // Mono's Windows Forms misbehaves with windows on several threads at once: test classes run one
@@ -11,11 +15,44 @@ namespace Briderix.Tests
 	/// <summary>
 	/// A display for the Windows Forms tests: the one in DISPLAY when set, otherwise an Xvfb
 	/// started once on the first free display number from :93 that lives as long as the process
-	/// (Windows Forms keeps its connection to the display for the rest of the process).
+	/// (Windows Forms keeps its connection to the display for the rest of the process). Under Mono,
+	/// Windows Forms stays with the first thread that uses it (later threads get no await
+	/// continuations): windows are made on one UI thread for the whole run, through Post and Run.
 	/// </summary>
 	public class Display
 	{
 		static Process xvfb;
+		static readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
+		static Thread ui;
+
+		/// <summary>Queues the action on the UI thread; the task ends with it.</summary>
+		public static Task Post(Action action)
+		{
+			lock (work)
+				if (ui == null)
+				{
+					ui = new Thread(() => { foreach (Action a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+					ui.SetApartmentState(ApartmentState.STA);
+					ui.Start();
+				}
+			var done = new TaskCompletionSource<bool>();
+			work.Add(() => { try { action(); done.SetResult(true); } catch (Exception e) { done.SetException(e); } });
+			return done.Task;
+		}
+
+		/// <summary>Runs the action on the UI thread and rethrows what it threw.</summary>
+		public void Run(Action action)
+		{
+			try
+			{
+				if (!Post(action).Wait(120000))
+					throw new TimeoutException("the UI thread did not finish");
+			}
+			catch (AggregateException e)
+			{
+				ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+			}
+		}
 
 		public Display()
 		{

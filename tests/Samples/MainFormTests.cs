@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Briderix.Snmp.Samples;
@@ -23,19 +22,6 @@ namespace Briderix.Tests.Samples
 		public ProgramFixture()
 		{
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", settingsDir);
-		}
-
-		/// <summary>
-		/// Runs the action on a new UI thread and rethrows what it threw.
-		/// </summary>
-		public void Run(Action action)
-		{
-			Exception error = null;
-			Thread thread = new Thread(() => { try { action(); } catch (Exception e) { error = e; } });
-			thread.SetApartmentState(ApartmentState.STA);
-			thread.Start();
-			Assert.True(thread.Join(120000), "the UI thread did not finish");
-			if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
 		}
 
 		public void Dispose()

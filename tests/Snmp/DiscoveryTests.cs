@@ -79,10 +79,13 @@ namespace Briderix.Tests.Snmp
 							Assert.Equal(0, setns(ns.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000));
 						using (SnmpSocket socket = new SnmpSocket(new Briderix.Snmp.Manager()))
 						{
-							GetMessage get = new GetMessage() { Version = SnmpVersion.Two };
-							get.Variables.Add(new Variable("1.3.6.1.2.1.1.5.0"));
+							// A new request (and request id) each try, so a late answer to an earlier try isn't counted.
 							for (int i = 0; i < 5 && (responses == null || responses.Length == 0); i++)
+							{
+								GetMessage get = new GetMessage() { Version = SnmpVersion.Two };
+								get.Variables.Add(new Variable("1.3.6.1.2.1.1.5.0"));
 								responses = socket.GetResponses(get);
+							}
 						}
 					}
 					catch (Exception e) { error = e; }

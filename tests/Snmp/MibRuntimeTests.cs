@@ -20,11 +20,11 @@ namespace Briderix.Tests.Snmp
 		const string IfTable = "1.3.6.1.2.1.2.2";
 		static readonly IPEndPoint Agent = new IPEndPoint(IPAddress.Loopback, NetSnmp.AgentPort);
 		readonly NetSnmp host;
+		readonly Display display = new Display();
 
 		public MibRuntimeTests(NetSnmp host)
 		{
 			this.host = host;
-			new Briderix.Tests.Display();
 		}
 
 		enum NodeName { SysName }
@@ -48,12 +48,15 @@ namespace Briderix.Tests.Snmp
 				string[] shown = host.Tool("snmpget", "-M " + MibTests.Mibs + " -m ALL -Oqv -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + mac.Id + " " + admin.Id).Trim().Split('\n');
 				Assert.Equal(shown, new[] { mac.FormatValue(), admin.ValueName });
 
-				TreeView tree = new TreeView();
-				table.Populate(tree, IfTable, manager.Mib);
-				TreeNode descr = tree.Nodes[0].Nodes[0].Nodes[1];
-				Assert.Equal(new[] { IfTable + " (INTERFACES_IF_TABLE)", IfTable + ".1 (INTERFACES_IF_TABLE_IF_ENTRY)", IfTable + ".1.2 (INTERFACES_IF_TABLE_IF_ENTRY_IF_DESCR)", IfTable + ".1.2.1 (INTERFACES_IF_TABLE_IF_ENTRY_IF_DESCR)" },
-					new[] { tree.Nodes[0].Text, tree.Nodes[0].Nodes[0].Text, descr.Text, descr.Nodes[0].Text });
-				Assert.Equal("lo", ((Variable)descr.Nodes[0].Tag).FormatValue());
+				display.Run(() =>
+				{
+					TreeView tree = new TreeView();
+					table.Populate(tree, IfTable, manager.Mib);
+					TreeNode descr = tree.Nodes[0].Nodes[0].Nodes[1];
+					Assert.Equal(new[] { IfTable + " (INTERFACES_IF_TABLE)", IfTable + ".1 (INTERFACES_IF_TABLE_IF_ENTRY)", IfTable + ".1.2 (INTERFACES_IF_TABLE_IF_ENTRY_IF_DESCR)", IfTable + ".1.2.1 (INTERFACES_IF_TABLE_IF_ENTRY_IF_DESCR)" },
+						new[] { tree.Nodes[0].Text, tree.Nodes[0].Nodes[0].Text, descr.Text, descr.Nodes[0].Text });
+					Assert.Equal("lo", ((Variable)descr.Nodes[0].Tag).FormatValue());
+				});
 			}
 		}
 
@@ -66,23 +69,26 @@ namespace Briderix.Tests.Snmp
 			File.WriteAllText(broken, "BROKEN DEFINITIONS ::= BEGIN\nx OBJECT IDENTIFIER ::= { nowhere 1 }\nEND\n");
 			try
 			{
-				using (CompileMib dialog = new CompileMib())
+				display.Run(() =>
 				{
-					// As MibImportDesigner sets it up for a Visual Basic document.
-					dialog.CodeLanguage = Language.VisualBasic;
-					dialog.OutputDirectory = output;
-					dialog.Show();
-					ListBox files = (ListBox)dialog.Controls["listMibs"];
-					foreach (string module in new[] { "SNMPv2-SMI", "SNMPv2-TC", "SNMPv2-MIB" })
-						files.Items.Add(Path.Combine(MibTests.Mibs, module + ".mib"));
-					files.Items.Add(broken);
-					((Button)dialog.Controls["btnCompile"]).PerformClick();
+					using (CompileMib dialog = new CompileMib())
+					{
+						// As MibImportDesigner sets it up for a Visual Basic document.
+						dialog.CodeLanguage = Language.VisualBasic;
+						dialog.OutputDirectory = output;
+						dialog.Show();
+						ListBox files = (ListBox)dialog.Controls["listMibs"];
+						foreach (string module in new[] { "SNMPv2-SMI", "SNMPv2-TC", "SNMPv2-MIB" })
+							files.Items.Add(Path.Combine(MibTests.Mibs, module + ".mib"));
+						files.Items.Add(broken);
+						((Button)dialog.Controls["btnCompile"]).PerformClick();
 
-					string[] status = ((ListBox)dialog.Controls["listStatus"]).Items.Cast<string>().ToArray();
-					Assert.Equal(new[] { "ERROR Compiling MIB: " + broken, "    Line 2: BROKEN names nowhere, which is not defined (x).", "Generating Code File: " + output, "Code Generation Complete" }, status.Skip(4));
-					Assert.Equal(new object[] { output }, dialog.GeneratedFiles.ToArray());
-					Assert.Contains("\t\t[SysName]\n", File.ReadAllText(output));
-				}
+						string[] status = ((ListBox)dialog.Controls["listStatus"]).Items.Cast<string>().ToArray();
+						Assert.Equal(new[] { "ERROR Compiling MIB: " + broken, "    Line 2: BROKEN names nowhere, which is not defined (x).", "Generating Code File: " + output, "Code Generation Complete" }, status.Skip(4));
+						Assert.Equal(new object[] { output }, dialog.GeneratedFiles.ToArray());
+						Assert.Contains("\t\t[SysName]\n", File.ReadAllText(output));
+					}
+				});
 			}
 			finally
 			{

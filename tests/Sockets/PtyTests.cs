@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Briderix.Sockets;
 using Briderix.Tests;
@@ -57,7 +58,7 @@ namespace Briderix.Tests.Sockets
 			TextBox box = null;
 			var shown = new ManualResetEventSlim();
 			Exception failed = null;
-			var ui = new Thread(() =>
+			Task ui = Display.Post(() =>
 			{
 				try
 				{
@@ -69,8 +70,6 @@ namespace Briderix.Tests.Sockets
 				}
 				catch (Exception ex) { failed = ex; shown.Set(); }
 			});
-			ui.SetApartmentState(ApartmentState.STA);
-			ui.Start();
 			try
 			{
 				Assert.True(shown.Wait(20000));
@@ -96,7 +95,7 @@ namespace Briderix.Tests.Sockets
 				server.Abort();
 				if (form != null)
 					form.BeginInvoke(new Action(form.Close));
-				ui.Join(10000);
+				ui.Wait(10000);
 			}
 		}
 	}
