@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
@@ -13,27 +12,15 @@ namespace Briderix.Tests.Mail
 	/// </summary>
 	public class SmimeCertificate : IDisposable
 	{
-		readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+		readonly string folder = Hosts.NewFolder();
 		public readonly X509Certificate2 Certificate;
 
 		public SmimeCertificate()
 		{
-			Directory.CreateDirectory(folder);
-			OpenSsl("req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=Alice/emailAddress=alice@example.com -keyout key.pem -out cert.pem");
+			Hosts.MakeCertificate(folder, "/CN=Alice/emailAddress=alice@example.com");
 			// Mono reads PKCS#12 only with these older algorithms.
-			OpenSsl("pkcs12 -export -inkey key.pem -in cert.pem -out alice.p12 -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+			Hosts.Run(folder, "openssl", "pkcs12 -export -inkey key.pem -in cert.pem -out alice.p12 -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
 			Certificate = new X509Certificate2(Path.Combine(folder, "alice.p12"), "test", X509KeyStorageFlags.Exportable);
-		}
-
-		void OpenSsl(string arguments)
-		{
-			var start = new ProcessStartInfo("openssl", arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true };
-			using (Process process = Process.Start(start))
-			{
-				string error = process.StandardError.ReadToEnd();
-				process.WaitForExit();
-				Assert.True(process.ExitCode == 0, error);
-			}
 		}
 
 		public void Dispose()

@@ -947,6 +947,7 @@ namespace Briderix.Mail
                 catch { }
             }
             Capabilities.Clear();
+            Connection.Close();
         }
 
         internal string EncodeEnvelopeId(string text)
