@@ -149,5 +149,61 @@ namespace Briderix.Tests.Mail
 			Assert.StartsWith("Authentication failed: 535", error.Message);
 			smtp.Close();
 		}
+
+		[Fact]
+		public void SendsDirectToTheMailExchangeOfTheRecipientsDomain()
+		{
+			// dnsmasq answers the MX query: example.test's mail exchange is this machine. The lookup
+			// asks only that server.
+			const int dnsPort = 21053;
+			string folder = Hosts.NewFolder();
+			Process dns = Hosts.Start(folder, "dnsmasq", "-k --conf-file=/dev/null --pid-file=" + folder + "/pid --port=" + dnsPort +
+				" --listen-address=127.0.0.1 --bind-interfaces --no-resolv --no-hosts --mx-host=example.test,127.0.0.1,10", dnsPort);
+			try
+			{
+				List<IPEndPoint> servers = new DnsServerLocator().Servers;
+				servers.Clear();
+				servers.Add(new IPEndPoint(System.Net.IPAddress.Loopback, dnsPort));
+
+				Smtp smtp = Client();
+				smtp.Session.RemoteEndPoint = new IPEndPoint("0.0.0.0", SmtpServer.Port);
+				smtp.SendDirectToMx = true;
+				SmtpResult result = smtp.Send(new MailMessage { From = "alice@example.com", To = "erin@example.test", Subject = "Direct", Text = "x" });
+				Assert.Equal(250, result.Recipients.Single().Response.Code);
+				Assert.Equal("127.0.0.1", smtp.Session.RemoteEndPoint.HostNameOrAddress);
+				string envelope;
+				Assert.Contains("Subject: Direct", server.LastMessage(out envelope));
+				smtp.Close();
+			}
+			finally
+			{
+				Hosts.Stop(dns);
+				Directory.Delete(folder, true);
+			}
+		}
+
+		[Fact]
+		public void StartSendsOnAWorkerAndMarshalsProgressAndErrors()
+		{
+			var target = new SyncTarget();
+			Smtp smtp = Client();
+			smtp.SynchronizingObject = target;
+			bool finalOnTarget = false, errorOnTarget = false;
+			Exception error = null;
+			var sent = new System.Threading.ManualResetEventSlim();
+			var failed = new System.Threading.ManualResetEventSlim();
+			smtp.Progress += (sender, e) => { if (e.Final) { finalOnTarget = target.OnTargetThread; sent.Set(); } };
+			smtp.Error += (sender, e) => { errorOnTarget = target.OnTargetThread; error = e.GetException(); failed.Set(); };
+
+			smtp.Start(state => smtp.Send((MailMessage)state), Message());
+			Assert.True(sent.Wait(10000));
+			Assert.True(finalOnTarget);
+
+			smtp.Start(state => smtp.Send((MailMessage)state), new MailMessage { From = "alice@example.com", To = "nobody@example.com", Subject = "Lost", Text = "x" });
+			Assert.True(failed.Wait(10000));
+			Assert.True(errorOnTarget);
+			Assert.IsType<PipelineSendException>(error);
+			smtp.Close();
+		}
 	}
 }
