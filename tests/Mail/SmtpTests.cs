@@ -205,5 +205,25 @@ namespace Briderix.Tests.Mail
 			Assert.IsType<PipelineSendException>(error);
 			smtp.Close();
 		}
+
+		[Fact]
+		public void SendsInChunksAndAsksForDeliveryNotifications()
+		{
+			Smtp smtp = Client(SmtpServer.Port + 2);
+			smtp.Session.ChunkSize = 64;
+			smtp.DeliveryStatusNotification.Options = System.Net.Mail.DeliveryNotificationOptions.OnFailure | System.Net.Mail.DeliveryNotificationOptions.Delay;
+			smtp.DeliveryStatusNotification.ReturnMessage = true;
+			smtp.DeliveryStatusNotification.EnvelopeID = "id+1";
+			MailMessage message = Message();
+			message.To = "bob@example.com";
+			byte[] sent = message.ToArray(true);
+
+			smtp.Send(message);
+			string envelope;
+			Assert.Equal(Encoding.ASCII.GetString(sent), server.LastMessage(out envelope));
+			Assert.Contains("\"chunks\": " + ((sent.Length + 63) / 64), envelope);
+			Assert.Contains("\"dsn\": \" RET=FULL ENVID=ID+2B1 NOTIFY=FAILURE,DELAY ORCPT=RFC822;BOB@EXAMPLE.COM\"", envelope);
+			smtp.Close();
+		}
 	}
 }
