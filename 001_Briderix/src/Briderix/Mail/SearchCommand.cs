@@ -38,7 +38,7 @@ namespace Briderix.Mail {
 			if (num == ImapResponseKind.Untagged) {
 				if (data.Operation == "SEARCH") {
 					string ids = data.Explanation;
-					string[] _uidlist = ids.Split(' ');
+					string[] _uidlist = ids.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 					foreach(string _id in _uidlist) {
 						// Untagged SEARCH results are read as 1-based sequence numbers into the
 						// mailbox.
