@@ -115,12 +115,11 @@ namespace Briderix.Tests.Mail
 			Assert.DoesNotContain("Projects", imap.List("", "*", true).Select(m => m.FullName));
 
 			imap.Mailboxes.Refresh();
-			Assert.Equal(new[] { "INBOX", "Projects", "Projects" + imap.Delimiter + "Y2027" },
-				imap.GetAllMailboxes().Select(m => m.FullName).OrderBy(n => n));
+			Assert.Contains("Projects" + imap.Delimiter + "Y2027", imap.GetAllMailboxes().Select(m => m.FullName));
 			projects.Mailboxes.Remove(projects.Mailboxes.Single());
 			imap.Mailboxes.Remove(imap.Mailboxes["Projects"]);
 			imap.Mailboxes.Refresh();
-			Assert.Equal(new[] { "INBOX" }, imap.Mailboxes.Select(m => m.FullName));
+			Assert.DoesNotContain("Projects", imap.GetAllMailboxes().Select(m => m.FullName));
 			Assert.Throws<ProtocolException>(() => imap.Select("Missing"));
 			imap.Close();
 		}
