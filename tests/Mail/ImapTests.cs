@@ -120,6 +120,11 @@ namespace Briderix.Tests.Mail
 			imap.Mailboxes.Remove(imap.Mailboxes["Projects"]);
 			imap.Mailboxes.Refresh();
 			Assert.DoesNotContain("Projects", imap.GetAllMailboxes().Select(m => m.FullName));
+			// Names travel in modified UTF-7 and come back decoded.
+			Mailbox greetings = imap.Mailboxes.Add("Grüße & more");
+			Assert.Contains("Grüße & more", imap.List().Select(m => m.FullName));
+			Assert.Equal(0, imap.Select("Grüße & more").Count);
+			imap.Mailboxes.Remove(greetings);
 			Assert.Throws<ProtocolException>(() => imap.Select("Missing"));
 			imap.Close();
 		}

@@ -17,10 +17,13 @@ namespace Briderix.Tests.Mail
 			var message = new MailMessage("Grüße aus Berlin\r\nline2", "<p>Hello <b>world</b></p>", null,
 				new List<Attachment> { new Attachment(data, "data.bin") });
 			message.Parts.Add(new Messagepart(inner, "inner.eml"));
-			message.From = "Alice <alice@example.com>";
+			var uu = new Attachment(Encoding.ASCII.GetBytes("uuencoded `content` of more than forty-five bytes, to span lines"), "uu.txt");
+			uu.TransferEncoding = TransferEncoding.Uuencode;
+			message.Attachments.Add(uu);
+			message.From = "Zoë <alice@example.com>";
 			message.To = "bob@example.com";
 			message.Cc = "carol@example.com";
-			message.Subject = "Round trip";
+			message.Subject = "Round trip über alles";
 			message.Priority = Priority.High;
 
 			string path = Path.GetTempFileName();
@@ -29,11 +32,13 @@ namespace Briderix.Tests.Mail
 			Assert.DoesNotContain("=EF=BB=BF", text);
 			Assert.DoesNotMatch("[^\r]\n", text);
 			Assert.Contains("X-Priority: 2\r\n", text);
+			Assert.Contains("Subject: Round trip =?", text);
+			Assert.Contains("\r\nbegin 0666 uu.txt\r\n", text);
 
 			var opened = new MailMessage();
 			opened.Open(path);
 			File.Delete(path);
-			Assert.Equal(message.From, opened.From);
+			Assert.Equal("\"Zoë\" <alice@example.com>", opened.From);
 			Assert.Equal(message.To, opened.To);
 			Assert.Equal(message.Cc, opened.Cc);
 			Assert.Equal(message.Subject, opened.Subject);
@@ -43,8 +48,9 @@ namespace Briderix.Tests.Mail
 			// The HTML sits alone in a multipart/related part, which is written collapsed and closed
 			// with a line break.
 			Assert.Equal("<p>Hello <b>world</b></p>", opened.Html.TrimEnd());
-			Assert.Equal("data.bin", opened.Attachments.Single().FileName);
-			Assert.Equal(data, opened.Attachments.Single().ContentToArray());
+			Assert.Equal(new[] { "data.bin", "uu.txt" }, opened.Attachments.Select(a => a.FileName));
+			Assert.Equal(data, opened.Attachments[0].ContentToArray());
+			Assert.Equal(uu.ContentToArray(), opened.Attachments[1].ContentToArray());
 			MailMessage openedInner = opened.Parts.OfType<Messagepart>().Single().Content;
 			Assert.Equal("Inner", openedInner.Subject);
 			Assert.Equal("Inner text", openedInner.Text.TrimEnd());
