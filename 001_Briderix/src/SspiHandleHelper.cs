@@ -125,7 +125,10 @@ internal class SecurityBuffer
 /// </summary>
 internal class SecurityBufferCollection : List<SecurityBuffer>, IDisposable
 {
-	private List<IntPtr> allocated = new List<IntPtr>();
+	/// <summary>
+	/// The unmanaged blocks Encode allocated, with their sizes.
+	/// </summary>
+	private List<KeyValuePair<IntPtr, int>> allocated = new List<KeyValuePair<IntPtr, int>>();
 
 	internal SecurityBufferDescriptor Encode()
 	{
@@ -162,8 +165,9 @@ internal class SecurityBufferCollection : List<SecurityBuffer>, IDisposable
 			if (item.Data != IntPtr.Zero)
 			{
 				Marshal.Copy(item.Data, this[i].Buffer, 0, (int)item.Size);
-				// A buffer the package allocated (ISC_REQ_ALLOCATE_MEMORY) is the package's to free.
-				if (!allocated.Contains(item.Data))
+				// A buffer the package allocated (ISC_REQ_ALLOCATE_MEMORY) is the package's to free;
+				// one that points into a block of ours (DecryptMessage decrypts in place) is not.
+				if (!Owns(item.Data))
 					SspiHandleHelper.FreeContextBuffer(item.Data);
 			}
 		}
@@ -172,14 +176,24 @@ internal class SecurityBufferCollection : List<SecurityBuffer>, IDisposable
 	private IntPtr Allocate(int size)
 	{
 		IntPtr memory = Marshal.AllocHGlobal(Math.Max(size, 1));
-		allocated.Add(memory);
+		allocated.Add(new KeyValuePair<IntPtr, int>(memory, size));
 		return memory;
+	}
+
+	private bool Owns(IntPtr pointer)
+	{
+		foreach (KeyValuePair<IntPtr, int> block in allocated)
+		{
+			if (pointer.ToInt64() >= block.Key.ToInt64() && pointer.ToInt64() <= block.Key.ToInt64() + block.Value)
+				return true;
+		}
+		return false;
 	}
 
 	public void Dispose()
 	{
-		foreach (IntPtr memory in allocated)
-			Marshal.FreeHGlobal(memory);
+		foreach (KeyValuePair<IntPtr, int> block in allocated)
+			Marshal.FreeHGlobal(block.Key);
 		allocated.Clear();
 	}
 }
