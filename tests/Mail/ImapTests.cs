@@ -171,5 +171,26 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(1, box[0].Id);
 			imap.Close();
 		}
+
+		[Fact]
+		public void FetchesTheStructureOfAMultipartMessageAndOnePartOfIt()
+		{
+			Imap imap = LoggedIn();
+			Mailbox parts = imap.Mailboxes.Add("Parts");
+			var sent = new MailMessage("Text body", "<p>Html body</p>", null, new List<Attachment> { new Attachment(new byte[] { 1, 2, 3, 4 }, "four.bin") });
+			sent.Subject = "Parts";
+			parts.Add(sent);
+
+			Mailbox box = imap.Select("Parts");
+			ImapMessage message = box.Get(0, 1, ImapMessageInfo.Structure | ImapMessageInfo.Envelope | ImapMessageInfo.Flags)[0];
+			Assert.Equal("Parts", message.Message.Subject);
+			Assert.False(message.Seen);
+			Attachment attachment = message.Message.Attachments.Single();
+			Assert.Equal("four.bin", attachment.FileName);
+			message.GetPart(attachment, true);
+			Assert.Equal(new byte[] { 1, 2, 3, 4 }, attachment.ContentToArray());
+			Assert.False(message.Seen);
+			imap.Close();
+		}
 	}
 }
