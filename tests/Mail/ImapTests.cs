@@ -151,6 +151,9 @@ namespace Briderix.Tests.Mail
 
 			messages[0].Get(ImapMessageInfo.Envelope | ImapMessageInfo.Flags | ImapMessageInfo.Size | ImapMessageInfo.Uid);
 			Assert.Equal("One", messages[0].Message.Subject);
+			messages[1].Get(ImapMessageInfo.Header);
+			Assert.Equal("First", messages[1].Message.Subject);
+			Assert.Equal("pop@example.com", messages[1].Message.To);
 			messages[0].Get(ImapMessageInfo.Structure);
 			Part part = messages[0].Message.Parts.Single();
 			messages[0].GetPart(part, true);
