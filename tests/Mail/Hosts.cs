@@ -62,6 +62,17 @@ namespace Briderix.Tests.Mail
 			throw new TimeoutException(program + " did not start");
 		}
 
+		/// <summary>
+		/// Points a mail session at a test peer on 127.0.0.1 that has a self-signed certificate.
+		/// </summary>
+		public static void Use(Briderix.Mail.MailSession session, int port, string user = "user")
+		{
+			session.RemoteEndPoint = new Briderix.Sockets.IPEndPoint("127.0.0.1", port);
+			session.Username = user;
+			session.Password = "pass";
+			session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+		}
+
 		public static void Stop(Process process)
 		{
 			if (!process.HasExited)

@@ -14,10 +14,7 @@ namespace Briderix.Tests.Mail
 		static Imap Client(int port = Dovecot.Imap)
 		{
 			var imap = new Imap();
-			imap.Session.RemoteEndPoint = new IPEndPoint("127.0.0.1", port);
-			imap.Session.Username = "imap";
-			imap.Session.Password = "pass";
-			imap.Session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+			Hosts.Use(imap.Session, port, "imap");
 			return imap;
 		}
 

@@ -13,10 +13,7 @@ namespace Briderix.Tests.Mail
 		static Pop Client(string user = "pop", int port = Dovecot.Pop3)
 		{
 			var pop = new Pop();
-			pop.Session.RemoteEndPoint = new IPEndPoint("127.0.0.1", port);
-			pop.Session.Username = user;
-			pop.Session.Password = "pass";
-			pop.Session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+			Hosts.Use(pop.Session, port, user);
 			return pop;
 		}
 

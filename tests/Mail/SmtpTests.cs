@@ -56,8 +56,8 @@ namespace Briderix.Tests.Mail
 		static Smtp Client(int port = SmtpServer.Port)
 		{
 			var smtp = new Smtp();
-			smtp.Session.RemoteEndPoint = new IPEndPoint("127.0.0.1", port);
-			smtp.Session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+			Hosts.Use(smtp.Session, port);
+			smtp.Session.Username = "";
 			return smtp;
 		}
 
@@ -137,7 +137,6 @@ namespace Briderix.Tests.Mail
 			Smtp smtp = Client();
 			smtp.Session.Authentication = authentication;
 			smtp.Session.Username = "user";
-			smtp.Session.Password = "pass";
 			smtp.Send(Message());
 			string envelope;
 			server.LastMessage(out envelope);
