@@ -120,7 +120,7 @@ namespace Briderix.Tests.Mail
 			// Names travel in modified UTF-7 and come back decoded.
 			Mailbox greetings = imap.Mailboxes.Add("Grüße & more");
 			Assert.Contains("Grüße & more", imap.List().Select(m => m.FullName));
-			Assert.Equal(0, imap.Select("Grüße & more").Count);
+			Assert.Empty(imap.Select("Grüße & more"));
 			imap.Mailboxes.Remove(greetings);
 			Assert.Throws<ProtocolException>(() => imap.Select("Missing"));
 			imap.Close();
