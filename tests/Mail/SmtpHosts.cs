@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Briderix.Tests.Mail
+{
+	[CollectionDefinition("smtp")]
+	public class SmtpCollection : ICollectionFixture<SmtpHosts> { }
+
+	/// <summary>
+	/// What an SMTP server received in one transaction: the envelope and the message bytes.
+	/// </summary>
+	public class Received
+	{
+		public Dictionary<string, string> Envelope = new Dictionary<string, string>();
+		public string Content;
+	}
+
+	/// <summary>
+	/// The SMTP hosts on 127.0.0.1: aiosmtpd (Debian's python3-aiosmtpd) plain, with STARTTLS and AUTH,
+	/// and with implicit TLS and AUTH, each writing what it received to a file; postfix (PIPELINING,
+	/// SIZE, CHUNKING, DSN) logging each command and relaying to the plain sink; dnsmasq with an MX record.
+	/// </summary>
+	public class SmtpHosts : IDisposable
+	{
+		public const int Plain = 25010, StartTls = 25011, Implicit = 25012, Sink = 25013, Postfix = 25014, Dns = 25015;
+		public const string User = "alice", Password = "secret";
+		public readonly string Dir = Path.Combine(Path.GetTempPath(), "briderix-smtp-" + Process.GetCurrentProcess().Id);
+		readonly List<Process> hosts = new List<Process>();
+
+		const string Script = @"
+import hmac, os, sys, ssl
+from aiosmtpd.controller import Controller
+from aiosmtpd.smtp import AuthResult
+out = sys.argv[1]
+ctx = ssl.create_default_context(ssl.Purpose.CLIENT_AUTH)
+ctx.load_cert_chain(sys.argv[2], sys.argv[3])
+USER, PASSWORD = b'alice', b'secret'
+count = [0]
+
+def check(server, session, envelope, mechanism, data):
+    return AuthResult(success=(data.login, data.password) == (USER, PASSWORD), auth_data=mechanism + ' ' + data.login.decode())
+
+class Handler:
+    def __init__(self, port): self.port = port
+    async def handle_RCPT(self, server, session, envelope, address, options):
+        if address.startswith('nobody@'): return '550 5.1.1 No such user here'
+        envelope.rcpt_tos.append(address)
+        return '250 OK'
+    async def handle_DATA(self, server, session, envelope):
+        count[0] += 1
+        head = ['port: %d' % self.port, 'from: ' + envelope.mail_from, 'options: ' + ' '.join(envelope.mail_options),
+                'to: ' + ' '.join(envelope.rcpt_tos), 'auth: %s' % session.auth_data,
+                'tls: %s' % (server.transport.get_extra_info('cipher') is not None)]
+        path = os.path.join(out, '%d-%04d' % (self.port, count[0]))
+        with open(path + '.tmp', 'wb') as f: f.write('\n'.join(head).encode() + b'\n\n' + envelope.original_content)
+        os.rename(path + '.tmp', path)
+        return '250 OK'
+    async def auth_CRAM__MD5(self, server, args):
+        challenge = ('<%s@localhost>' % os.urandom(4).hex()).encode()
+        reply = await server.challenge_auth(challenge)
+        user, digest = reply.split(b' ')
+        ok = user == USER and digest.decode() == hmac.new(PASSWORD, challenge, 'md5').hexdigest()
+        return AuthResult(success=ok, auth_data='CRAM-MD5 ' + user.decode())
+
+ports = [int(p) for p in sys.argv[4:8]]
+for c in [Controller(Handler(ports[0]), hostname='127.0.0.1', port=ports[0]),
+          Controller(Handler(ports[1]), hostname='127.0.0.1', port=ports[1], tls_context=ctx, require_starttls=True, authenticator=check),
+          Controller(Handler(ports[2]), hostname='127.0.0.1', port=ports[2], ssl_context=ctx, auth_require_tls=False, authenticator=check),
+          Controller(Handler(ports[3]), hostname='127.0.0.1', port=ports[3])]:
+    c.start()
+print('ready', flush=True)
+sys.stdin.read()
+";
+
+		public SmtpHosts()
+		{
+			Directory.CreateDirectory(Dir);
+			string cert = Path.Combine(Dir, "cert.pem"), key = Path.Combine(Dir, "key.pem");
+			Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout " + key + " -out " + cert);
+			string script = Path.Combine(Dir, "smtphost.py");
+			File.WriteAllText(script, Script);
+			Directory.CreateDirectory(Path.Combine(Dir, "in"));
+			Process py = Start("/usr/bin/python3", string.Join(" ", script, Path.Combine(Dir, "in"), cert, key, Plain, StartTls, Implicit, Sink));
+			if (py.StandardOutput.ReadLine() != "ready")
+				throw new InvalidOperationException("aiosmtpd did not start: " + py.StandardError.ReadToEnd());
+
+			// postfix: its own config, queue and log in Dir/postfix; it relays every message to the sink.
+			string pf = Path.Combine(Dir, "postfix");
+			foreach (string d in new[] { "etc", "queue", "data" })
+				Directory.CreateDirectory(Path.Combine(pf, d));
+			Run("chmod", "755 " + Dir + " " + pf);
+			Run("chown", "postfix " + Path.Combine(pf, "data"));
+			File.WriteAllText(Path.Combine(pf, "etc/main.cf"), string.Join("\n",
+				"compatibility_level = 3.6", "queue_directory = " + pf + "/queue", "data_directory = " + pf + "/data",
+				"maillog_file_prefixes = " + pf, "maillog_file = " + pf + "/maillog", "debug_peer_list = 127.0.0.1",
+				"inet_interfaces = 127.0.0.1", "inet_protocols = ipv4", "myhostname = mx.example.test", "mydestination =",
+				"mynetworks = 127.0.0.0/8", "smtpd_relay_restrictions = permit_mynetworks, reject",
+				"relayhost = [127.0.0.1]:" + Sink, "smtp_host_lookup = native", "message_size_limit = 100000", ""));
+			File.WriteAllText(Path.Combine(pf, "etc/master.cf"), string.Join("\n",
+				"127.0.0.1:" + Postfix + " inet n - n - - smtpd",
+				"pickup unix n - n 60 1 pickup", "cleanup unix n - n - 0 cleanup", "qmgr unix n - n 300 1 qmgr",
+				"rewrite unix - - n - - trivial-rewrite", "bounce unix - - n - 0 bounce", "defer unix - - n - 0 bounce",
+				"trace unix - - n - 0 bounce", "verify unix - - n - 1 verify", "proxymap unix - - n - - proxymap",
+				"smtp unix - - n - - smtp", "relay unix - - n - - smtp", "error unix - - n - - error",
+				"retry unix - - n - - error", "discard unix - - n - - discard", "anvil unix - - n - 1 anvil",
+				"scache unix - - n - 1 scache", "postlog unix-dgram n - n - 1 postlogd", ""));
+			Run("postfix", "-c " + pf + "/etc check", false);
+			Start("/usr/lib/postfix/sbin/master", "-c " + pf + "/etc -d");
+
+			// dnsmasq: example.test and example.org have their MX at localhost, nothing else is answered.
+			Start("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --pid-file= --port=" + Dns + " --no-resolv --no-hosts" +
+				" --listen-address=127.0.0.1 --bind-interfaces --mx-host=example.test,localhost,10 --mx-host=example.org,localhost,5");
+			WaitForPort(Postfix);
+		}
+
+		static void Run(string file, string args, bool check = true)
+		{
+			var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+			string error = p.StandardError.ReadToEnd();
+			p.WaitForExit();
+			if (check && p.ExitCode != 0)
+				throw new InvalidOperationException(file + " failed: " + error);
+		}
+
+		Process Start(string file, string args)
+		{
+			var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true });
+			hosts.Add(p);
+			return p;
+		}
+
+		static void WaitForPort(int port)
+		{
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					using (var c = new TcpClient("127.0.0.1", port))
+						return;
+				}
+				catch (SocketException) when (i < 100)
+				{
+					Thread.Sleep(100);
+				}
+			}
+		}
+
+		/// <summary>
+		/// The oldest transaction the given aiosmtpd port received that no test has taken yet.
+		/// </summary>
+		public Received Take(int port, int timeout = 20000)
+		{
+			string inbox = Path.Combine(Dir, "in");
+			for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeout; Thread.Sleep(50))
+			{
+				string file = Directory.GetFiles(inbox, port + "-*").Where(f => !f.EndsWith(".tmp")).OrderBy(f => f).FirstOrDefault();
+				if (file == null)
+					continue;
+				string text = Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(file));
+				File.Delete(file);
+				int split = text.IndexOf("\n\n");
+				var received = new Received { Content = text.Substring(split + 2) };
+				foreach (string line in text.Substring(0, split).Split('\n'))
+					received.Envelope[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 2);
+				return received;
+			}
+			throw new TimeoutException("nothing received on port " + port);
+		}
+
+		/// <summary>
+		/// The commands postfix's smtpd has logged, in order.
+		/// </summary>
+		public string[] PostfixCommands()
+		{
+			string log = Path.Combine(Dir, "postfix", "maillog");
+			return File.ReadAllLines(log).Where(l => l.Contains("]: < ")).Select(l => l.Substring(l.IndexOf("]: < ") + 5)).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
+		}
+
+		public void Dispose()
+		{
+			foreach (Process p in hosts)
+			{
+				try
+				{
+					// Each host is ended by its own process id: SIGTERM lets postfix's master end its children.
+					if (!p.HasExited)
+						Run("kill", p.Id.ToString(), false);
+					if (!p.WaitForExit(5000))
+						p.Kill();
+				}
+				catch (InvalidOperationException) { }
+			}
+			try { Directory.Delete(Dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+		}
+	}
+}

@@ -1,0 +1,81 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Authentication;
+using System.Text;
+using Briderix.Mail;
+using Briderix.Sockets;
+using Xunit;
+using IPEndPoint = Briderix.Sockets.IPEndPoint;
+
+namespace Briderix.Tests.Mail
+{
+	[Collection("smtp")]
+	public class SmtpTests
+	{
+		readonly SmtpHosts hosts;
+
+		public SmtpTests(SmtpHosts hosts)
+		{
+			this.hosts = hosts;
+		}
+
+		internal static Smtp Client(int port, Encrypt encrypt = Encrypt.None)
+		{
+			var smtp = new Smtp();
+			smtp.Session.RemoteEndPoint = new IPEndPoint("127.0.0.1", port);
+			smtp.Session.Security.Encrypt = encrypt;
+			smtp.Session.Security.Protocols = SslProtocols.Tls12;
+			smtp.Session.Security.ValidationCallback = (sender, certificate, chain, errors) => true;
+			return smtp;
+		}
+
+		[Fact]
+		public void SendsEachFormReportsProgressAndEachRecipientsReply()
+		{
+			using (Smtp smtp = Client(SmtpHosts.Plain))
+			{
+				var progress = new List<SmtpProgressEventArgs>();
+				smtp.Progress += (sender, e) => progress.Add(e);
+				smtp.Connect();
+				Assert.Contains("8BITMIME", smtp.Capabilities);
+
+				var message = new MailMessage { From = "alice@example.com", To = "bob@example.com, nobody@example.com", Subject = "Hello", Text = "Line one" };
+				SmtpResult result = smtp.Send(message);
+				// The refused recipient is reported with the server's reply; the message goes to the other.
+				Assert.Equal(new[] { 250, 550 }, result.Recipients.Select(r => r.Response.Code));
+				Assert.Equal("nobody@example.com", result.Recipients[1].Address.Address);
+				Received got = hosts.Take(SmtpHosts.Plain);
+				Assert.Equal("alice@example.com", got.Envelope["from"]);
+				Assert.Equal("bob@example.com", got.Envelope["to"]);
+				Assert.Contains("Subject: Hello\r\n", got.Content);
+				Assert.Contains("\r\n\r\nLine one", got.Content);
+				Assert.Same(message, progress.Last().Message);
+				Assert.True(progress.Last().Final);
+				Assert.Equal(result.SentLength, progress.Last().Position);
+
+				// The envelope given to the call wins over the message's headers.
+				smtp.Send(message, "carol@example.com", "dave@example.com");
+				got = hosts.Take(SmtpHosts.Plain);
+				Assert.Equal("carol@example.com", got.Envelope["from"]);
+				Assert.Equal("dave@example.com", got.Envelope["to"]);
+
+				smtp.Send("erin@example.com", "alice@example.com", "Short", "Body text");
+				got = hosts.Take(SmtpHosts.Plain);
+				Assert.Equal("erin@example.com", got.Envelope["to"]);
+				Assert.Contains("Subject: Short\r\n", got.Content);
+
+				byte[] encoded = Encoding.ASCII.GetBytes("Subject: Encoded\r\n\r\nAs it is\r\n");
+				result = smtp.Send(new MemoryStream(encoded), "alice@example.com", "frank@example.com");
+				got = hosts.Take(SmtpHosts.Plain);
+				Assert.Equal("frank@example.com", got.Envelope["to"]);
+				Assert.StartsWith("Subject: Encoded\r\n\r\nAs it is\r\n", got.Content);
+				Assert.Null(progress.Last().Message);
+				Assert.Equal(encoded.Length, result.SentLength);
+
+				smtp.Close();
+				Assert.Equal(ConnectionState.Closed, smtp.Connection.State);
+			}
+		}
+	}
+}
