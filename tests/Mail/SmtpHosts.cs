@@ -24,7 +24,7 @@ namespace Briderix.Tests.Mail
 
 	/// <summary>
 	/// The SMTP hosts on 127.0.0.1: aiosmtpd (Debian's python3-aiosmtpd) plain, with STARTTLS and AUTH,
-	/// and with implicit TLS and AUTH, each writing what it received to a file; postfix (PIPELINING,
+	/// and with implicit TLS and AUTH (no CRAM-MD5), each writing what it received to a file; postfix (PIPELINING,
 	/// SIZE, CHUNKING, DSN) logging each command and relaying to the plain sink; dnsmasq with an MX record.
 	/// </summary>
 	public class SmtpHosts : IDisposable
@@ -45,7 +45,7 @@ USER, PASSWORD = b'alice', b'secret'
 count = [0]
 
 def check(server, session, envelope, mechanism, data):
-    return AuthResult(success=(data.login, data.password) == (USER, PASSWORD), auth_data=mechanism + ' ' + data.login.decode())
+    return AuthResult(success=(data.login, data.password) == (USER, PASSWORD), handled=False, auth_data=mechanism + ' ' + data.login.decode())
 
 class Handler:
     def __init__(self, port): self.port = port
@@ -67,12 +67,12 @@ class Handler:
         reply = await server.challenge_auth(challenge)
         user, digest = reply.split(b' ')
         ok = user == USER and digest.decode() == hmac.new(PASSWORD, challenge, 'md5').hexdigest()
-        return AuthResult(success=ok, auth_data='CRAM-MD5 ' + user.decode())
+        return AuthResult(success=ok, handled=False, auth_data='CRAM-MD5 ' + user.decode())
 
 ports = [int(p) for p in sys.argv[4:8]]
 for c in [Controller(Handler(ports[0]), hostname='127.0.0.1', port=ports[0]),
           Controller(Handler(ports[1]), hostname='127.0.0.1', port=ports[1], tls_context=ctx, require_starttls=True, authenticator=check),
-          Controller(Handler(ports[2]), hostname='127.0.0.1', port=ports[2], ssl_context=ctx, auth_require_tls=False, authenticator=check),
+          Controller(Handler(ports[2]), hostname='127.0.0.1', port=ports[2], ssl_context=ctx, auth_require_tls=False, authenticator=check, auth_exclude_mechanism=['CRAM-MD5']),
           Controller(Handler(ports[3]), hostname='127.0.0.1', port=ports[3])]:
     c.start()
 print('ready', flush=True)

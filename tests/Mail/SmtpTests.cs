@@ -77,5 +77,59 @@ namespace Briderix.Tests.Mail
 				Assert.Equal(ConnectionState.Closed, smtp.Connection.State);
 			}
 		}
+
+		[Fact]
+		public void SendsOverStartTlsAndImplicitTls()
+		{
+			foreach (var (port, encrypt) in new[] { (SmtpHosts.StartTls, Encrypt.Explicit), (SmtpHosts.Implicit, Encrypt.Implicit) })
+				using (Smtp smtp = Client(port, encrypt))
+				{
+					smtp.Connect();
+					smtp.Authenticate();
+					Assert.Equal(ConnectionState.ConnectedAndSecure, smtp.Connection.State);
+					smtp.Send("bob@example.com", "alice@example.com", "Secret", "Over TLS");
+					Assert.Equal("True", hosts.Take(port).Envelope["tls"]);
+					smtp.Close();
+				}
+		}
+
+		[Fact]
+		public void LogsInWithEachMechanismAndAutoPicksFromTheOffer()
+		{
+			var logins = new[]
+			{
+				(SmtpHosts.StartTls, Authentication.Login, "LOGIN"), (SmtpHosts.StartTls, Authentication.Plain, "PLAIN"),
+				(SmtpHosts.StartTls, Authentication.CramMD5, "CRAM-MD5"), (SmtpHosts.StartTls, Authentication.Auto, "CRAM-MD5"),
+				// This server offers LOGIN and PLAIN only.
+				(SmtpHosts.Implicit, Authentication.Auto, "LOGIN"),
+			};
+			foreach (var (port, authentication, used) in logins)
+				using (Smtp smtp = Client(port, port == SmtpHosts.Implicit ? Encrypt.Implicit : Encrypt.Explicit))
+				{
+					smtp.Session.Username = SmtpHosts.User;
+					smtp.Session.Password = SmtpHosts.Password;
+					smtp.Session.Authentication = authentication;
+					smtp.Connect();
+					smtp.Authenticate();
+					smtp.Send("bob@example.com", "alice@example.com", "Logged in", "Text");
+					Assert.Equal(used + " alice", hosts.Take(port).Envelope["auth"]);
+					smtp.Close();
+				}
+		}
+
+		[Fact]
+		public void WrongPasswordFailsWithTheServersReply()
+		{
+			using (Smtp smtp = Client(SmtpHosts.StartTls, Encrypt.Explicit))
+			{
+				smtp.Session.Username = SmtpHosts.User;
+				smtp.Session.Password = "wrong";
+				smtp.Session.Authentication = Authentication.Plain;
+				smtp.Connect();
+				var e = Assert.Throws<ProtocolException>(() => smtp.Authenticate());
+				Assert.StartsWith("Authentication failed: 535", e.Message);
+				smtp.Close();
+			}
+		}
 	}
 }
