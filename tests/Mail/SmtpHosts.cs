@@ -102,6 +102,7 @@ sys.stdin.read()
 				"maillog_file_prefixes = " + pf, "maillog_file = " + pf + "/maillog", "debug_peer_list = 127.0.0.1",
 				"inet_interfaces = 127.0.0.1", "inet_protocols = ipv4", "myhostname = mx.example.test", "mydestination =",
 				"mynetworks = 127.0.0.0/8", "smtpd_relay_restrictions = permit_mynetworks, reject",
+				"smtpd_recipient_restrictions = check_recipient_access inline:{{nobody@example.com=550 5.1.1 No such user}}",
 				"relayhost = [127.0.0.1]:" + Sink, "smtp_host_lookup = native", "message_size_limit = 100000", ""));
 			File.WriteAllText(Path.Combine(pf, "etc/master.cf"), string.Join("\n",
 				"127.0.0.1:" + Postfix + " inet n - n - - smtpd",
@@ -153,23 +154,26 @@ sys.stdin.read()
 		}
 
 		/// <summary>
-		/// The oldest transaction the given aiosmtpd port received that no test has taken yet.
+		/// The oldest transaction the given aiosmtpd port received (for the given recipients, if any)
+		/// that no test has taken yet.
 		/// </summary>
-		public Received Take(int port, int timeout = 20000)
+		public Received Take(int port, string to = null, int timeout = 20000)
 		{
 			string inbox = Path.Combine(Dir, "in");
 			for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeout; Thread.Sleep(50))
 			{
-				string file = Directory.GetFiles(inbox, port + "-*").Where(f => !f.EndsWith(".tmp")).OrderBy(f => f).FirstOrDefault();
-				if (file == null)
-					continue;
-				string text = Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(file));
-				File.Delete(file);
-				int split = text.IndexOf("\n\n");
-				var received = new Received { Content = text.Substring(split + 2) };
-				foreach (string line in text.Substring(0, split).Split('\n'))
-					received.Envelope[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 2);
-				return received;
+				foreach (string file in Directory.GetFiles(inbox, port + "-*").Where(f => !f.EndsWith(".tmp")).OrderBy(f => f))
+				{
+					string text = Encoding.GetEncoding("iso-8859-1").GetString(File.ReadAllBytes(file));
+					int split = text.IndexOf("\n\n");
+					var received = new Received { Content = text.Substring(split + 2) };
+					foreach (string line in text.Substring(0, split).Split('\n'))
+						received.Envelope[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 2);
+					if (to != null && received.Envelope["to"] != to)
+						continue;
+					File.Delete(file);
+					return received;
+				}
 			}
 			throw new TimeoutException("nothing received on port " + port);
 		}
@@ -180,7 +184,7 @@ sys.stdin.read()
 		public string[] PostfixCommands()
 		{
 			string log = Path.Combine(Dir, "postfix", "maillog");
-			return File.ReadAllLines(log).Where(l => l.Contains("]: < ")).Select(l => l.Substring(l.IndexOf("]: < ") + 5)).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
+			return File.ReadAllLines(log).Where(l => l.Contains("/smtpd[") && l.Contains("]: < ")).Select(l => l.Substring(l.IndexOf("]: < ") + 5)).Select(l => l.Substring(l.IndexOf(": ") + 2)).ToArray();
 		}
 
 		public void Dispose()
