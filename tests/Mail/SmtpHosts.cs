@@ -48,17 +48,17 @@ def check(server, session, envelope, mechanism, data):
     return AuthResult(success=(data.login, data.password) == (USER, PASSWORD), handled=False, auth_data=mechanism + ' ' + data.login.decode())
 
 class Handler:
-    def __init__(self, port): self.port = port
+    def __init__(self, label): self.label = label
     async def handle_RCPT(self, server, session, envelope, address, options):
         if address.startswith('nobody@'): return '550 5.1.1 No such user here'
         envelope.rcpt_tos.append(address)
         return '250 OK'
     async def handle_DATA(self, server, session, envelope):
         count[0] += 1
-        head = ['port: %d' % self.port, 'from: ' + envelope.mail_from, 'options: ' + ' '.join(envelope.mail_options),
+        head = ['from: ' + envelope.mail_from, 'options: ' + ' '.join(envelope.mail_options),
                 'to: ' + ' '.join(envelope.rcpt_tos), 'auth: %s' % session.auth_data,
                 'tls: %s' % (server.transport.get_extra_info('cipher') is not None)]
-        path = os.path.join(out, '%d-%04d' % (self.port, count[0]))
+        path = os.path.join(out, '%s-%04d' % (self.label, count[0]))
         with open(path + '.tmp', 'wb') as f: f.write('\n'.join(head).encode() + b'\n\n' + envelope.original_content)
         os.rename(path + '.tmp', path)
         return '250 OK'
@@ -73,7 +73,8 @@ ports = [int(p) for p in sys.argv[4:8]]
 for c in [Controller(Handler(ports[0]), hostname='127.0.0.1', port=ports[0]),
           Controller(Handler(ports[1]), hostname='127.0.0.1', port=ports[1], tls_context=ctx, require_starttls=True, authenticator=check),
           Controller(Handler(ports[2]), hostname='127.0.0.1', port=ports[2], ssl_context=ctx, auth_require_tls=False, authenticator=check, auth_exclude_mechanism=['CRAM-MD5']),
-          Controller(Handler(ports[3]), hostname='127.0.0.1', port=ports[3])]:
+          Controller(Handler(ports[3]), hostname='127.0.0.1', port=ports[3]),
+          Controller(Handler('mx2'), hostname='127.0.0.2', port=ports[0])]:
     c.start()
 print('ready', flush=True)
 sys.stdin.read()
@@ -115,9 +116,10 @@ sys.stdin.read()
 			Run("postfix", "-c " + pf + "/etc check", false);
 			Start("/usr/lib/postfix/sbin/master", "-c " + pf + "/etc -d");
 
-			// dnsmasq: example.test and example.org have their MX at localhost, nothing else is answered.
+			// dnsmasq: example.test has its MX at localhost, example.org at 127.0.0.2 (where a second
+			// plain aiosmtpd, "mx2", listens on the same port); nothing else is answered.
 			Start("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --pid-file= --port=" + Dns + " --no-resolv --no-hosts" +
-				" --listen-address=127.0.0.1 --bind-interfaces --mx-host=example.test,localhost,10 --mx-host=example.org,localhost,5");
+				" --listen-address=127.0.0.1 --bind-interfaces --mx-host=example.test,localhost,10 --mx-host=example.org,127.0.0.2,5");
 			WaitForPort(Postfix);
 		}
 
@@ -154,10 +156,10 @@ sys.stdin.read()
 		}
 
 		/// <summary>
-		/// The oldest transaction the given aiosmtpd port received (for the given recipients, if any)
+		/// The oldest transaction the given aiosmtpd port (or "mx2") received (for the given recipients, if any)
 		/// that no test has taken yet.
 		/// </summary>
-		public Received Take(int port, string to = null, int timeout = 20000)
+		public Received Take(object port, string to = null, int timeout = 20000)
 		{
 			string inbox = Path.Combine(Dir, "in");
 			for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeout; Thread.Sleep(50))

@@ -393,6 +393,7 @@ namespace Briderix.Mail
 
             Session.RemoteEndPoint.HostNameOrAddress = mx[0].HostName;
 
+            Close();
             cleanConnect();
         }
 
