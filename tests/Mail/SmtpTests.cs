@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Authentication;
 using System.Text;
+using System.Threading;
 using Briderix.Mail;
 using Briderix.Sockets;
 using Xunit;
@@ -128,6 +130,44 @@ namespace Briderix.Tests.Mail
 				smtp.Connect();
 				var e = Assert.Throws<ProtocolException>(() => smtp.Authenticate());
 				Assert.StartsWith("Authentication failed: 535", e.Message);
+				smtp.Close();
+			}
+		}
+
+		[Fact]
+		public void StartSendsOnAWorkerAndMarshalsProgressAndErrorsToTheSynchronizingObject()
+		{
+			var target = new SyncTarget();
+			using (Smtp smtp = Client(SmtpHosts.Plain))
+			using (var done = new SemaphoreSlim(0))
+			{
+				smtp.SynchronizingObject = target;
+				var onTarget = new List<bool>();
+				Exception error = null;
+				smtp.Progress += (sender, e) =>
+				{
+					onTarget.Add(target.OnTargetThread);
+					if (e.Final)
+						done.Release();
+				};
+				smtp.Error += (sender, e) =>
+				{
+					onTarget.Add(target.OnTargetThread);
+					error = e.GetException();
+					done.Release();
+				};
+
+				smtp.Start(state => smtp.Send((MailMessage)state), new MailMessage { From = "alice@example.com", To = "bob@example.com", Subject = "Worker", Text = "Sent in the background" });
+				Assert.True(done.Wait(20000));
+				Assert.Equal("bob@example.com", hosts.Take(SmtpHosts.Plain).Envelope["to"]);
+
+				// The only recipient is refused, so DATA fails on the worker: the Error event reports it.
+				smtp.Start(state => smtp.Send("nobody@example.com", "alice@example.com", "Refused", "Text"), null);
+				Assert.True(done.Wait(20000));
+				Assert.IsType<ProtocolException>(error);
+				Assert.Contains("503", error.Message);
+				Assert.All(onTarget, Assert.True);
+				Assert.Equal(onTarget.Count, target.Calls);
 				smtp.Close();
 			}
 		}
