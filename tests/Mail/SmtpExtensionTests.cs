@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Net.Mail;
 using Briderix.Mail;
@@ -22,6 +23,7 @@ namespace Briderix.Tests.Mail
 			const string text = "first\r\n.one dot\r\n..two dots\r\nlast";
 			using (Smtp smtp = SmtpTests.Client(SmtpHosts.Postfix))
 			{
+				int logged = hosts.PostfixCommands().Length;
 				smtp.Connect();
 				Assert.Subset(smtp.Capabilities.ToHashSet(), new[] { "PIPELINING", "CHUNKING", "DSN", "SIZE 100000" }.ToHashSet());
 
@@ -43,7 +45,7 @@ namespace Briderix.Tests.Mail
 				Assert.Contains("Original-Envelope-Id: id+1\r\n", report);
 				Assert.Contains("Action: relayed\r\n", report);
 
-				string[] commands = hosts.PostfixCommands();
+				string[] commands = hosts.PostfixCommands().Skip(logged).ToArray();
 				// SIZE is the message's own estimate of its length.
 				Assert.Contains("MAIL FROM:<alice@example.com> SIZE=" + message.GetEncodingStream().Length + " RET=HDRS ENVID=id+2B1", commands);
 				Assert.Contains("RCPT TO:<bob@example.com> NOTIFY=FAILURE,SUCCESS ORCPT=rfc822;bob@example.com", commands);
@@ -68,6 +70,26 @@ namespace Briderix.Tests.Mail
 				e = Assert.Throws<PipelineSendException>(() => smtp.Send(big));
 				Assert.Contains("552", e.InnerException.Message);
 			}
+		}
+
+		[Fact]
+		public void DataThatFillsTheLastChunkIsEndedWithAnEmptyLastChunk()
+		{
+			var message = new MailMessage { From = "alice@example.com", To = "bob@example.com", Subject = "Full chunk", Text = "Exactly one chunk" };
+			var encoded = new MemoryStream();
+			message.GetEncodingStream().CopyTo(encoded);
+			foreach (bool pipeline in new[] { true, false })
+				using (Smtp smtp = SmtpTests.Client(SmtpHosts.Postfix))
+				{
+					smtp.Session.ChunkSize = (int)encoded.Length;
+					smtp.AutoPipeline = pipeline;
+					smtp.Connect();
+					Assert.Equal(encoded.Length, smtp.Send(new MemoryStream(encoded.ToArray()), "alice@example.com", "bob@example.com").SentLength);
+					Assert.EndsWith("\r\n\r\nExactly one chunk\r\n", hosts.Take(SmtpHosts.Sink, "bob@example.com").Content);
+					smtp.Close();
+					string[] chunks = hosts.PostfixCommands().Where(c => c.StartsWith("BDAT")).ToArray();
+					Assert.Equal(new[] { "BDAT " + encoded.Length, "BDAT 0 LAST" }, chunks.Skip(chunks.Length - 2));
+				}
 		}
 	}
 }

@@ -304,20 +304,22 @@ namespace Briderix.Mail
         /// </summary>
         /// <param name="message">The message being sent, reported in progress events.</param>
         /// <param name="encodedMessage">A stream containing the message that should be sent.</param>
-        private long innerSend(MailMessage message, Stream encodedMessage)
+        /// <param name="chunkPending">True while no BDAT chunk marked LAST has been sent; a chunk that fills the buffer is then followed by "BDAT 0 LAST" if no data is left.</param>
+        private long innerSend(MailMessage message, Stream encodedMessage, bool chunkPending)
         {
             if (UseChunking)
             {
-                long total = encodedMessage.Position;
+                long total = 0;
                 byte[] buffer = new byte[Session.ChunkSize];
                 long messageSize = encodedMessage.Length;
                 OnProgress(new SmtpProgressEventArgs(message, 0, messageSize, false));
                 int bytesRead;
                 string command;
-                while ((bytesRead = encodedMessage.Read(buffer, 0, buffer.Length)) != 0)
+                while ((bytesRead = encodedMessage.Read(buffer, 0, buffer.Length)) != 0 || chunkPending)
                 {
                     command = "BDAT " + bytesRead.ToString();
-                    if (bytesRead < buffer.Length)
+                    chunkPending = bytesRead == buffer.Length;
+                    if (!chunkPending)
                         command += " LAST";
 
                     command += "\r\n";
@@ -755,7 +757,7 @@ namespace Briderix.Mail
                 }
 
                 // Send the actual message.
-                long sent = innerSend(message, encodedMessage);
+                long sent = innerSend(message, encodedMessage, true);
 
                 return new SmtpResult(results, sent);
             }
@@ -854,7 +856,7 @@ namespace Briderix.Mail
                     }
                 }
 
-                sent += innerSend(message, encodedMessage);
+                sent += innerSend(message, encodedMessage, !commandData.EndsWith(" LAST\r\n"));
             }
             catch (ProtocolException e)
             {
