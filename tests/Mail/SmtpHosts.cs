@@ -82,6 +82,19 @@ sys.stdin.read()
 
 		public SmtpHosts()
 		{
+			try
+			{
+				StartHosts();
+			}
+			catch
+			{
+				Dispose();
+				throw;
+			}
+		}
+
+		void StartHosts()
+		{
 			Directory.CreateDirectory(Dir);
 			string cert = Path.Combine(Dir, "cert.pem"), key = Path.Combine(Dir, "key.pem");
 			Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout " + key + " -out " + cert);
@@ -121,6 +134,7 @@ sys.stdin.read()
 			Start("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --pid-file= --port=" + Dns + " --no-resolv --no-hosts" +
 				" --listen-address=127.0.0.1 --bind-interfaces --mx-host=example.test,localhost,10 --mx-host=example.org,127.0.0.2,5");
 			WaitForPort(Postfix);
+			WaitForPort(Dns);
 		}
 
 		static void Run(string file, string args, bool check = true)
