@@ -42,14 +42,16 @@ namespace Briderix.Tests.Mail
 				smtp.Connect();
 				Assert.Contains("8BITMIME", smtp.Capabilities);
 
-				var message = new MailMessage { From = "alice@example.com", To = "bob@example.com, nobody@example.com", Subject = "Hello", Text = "Line one" };
+				var message = new MailMessage { From = "alice@example.com", To = "bob@example.com, nobody@example.com", Bcc = "hidden@example.com", Subject = "Hello", Text = "Line one" };
 				SmtpResult result = smtp.Send(message);
-				// The refused recipient is reported with the server's reply; the message goes to the other.
-				Assert.Equal(new[] { 250, 550 }, result.Recipients.Select(r => r.Response.Code));
+				// The refused recipient is reported with the server's reply; the message goes to the others,
+				// the Bcc recipient among them without a Bcc header.
+				Assert.Equal(new[] { 250, 550, 250 }, result.Recipients.Select(r => r.Response.Code));
 				Assert.Equal("nobody@example.com", result.Recipients[1].Address.Address);
 				Received got = hosts.Take(SmtpHosts.Plain);
 				Assert.Equal("alice@example.com", got.Envelope["from"]);
-				Assert.Equal("bob@example.com", got.Envelope["to"]);
+				Assert.Equal("bob@example.com hidden@example.com", got.Envelope["to"]);
+				Assert.DoesNotContain("hidden", got.Content);
 				Assert.Contains("Subject: Hello\r\n", got.Content);
 				Assert.Contains("\r\n\r\nLine one", got.Content);
 				Assert.Same(message, progress.Last().Message);
