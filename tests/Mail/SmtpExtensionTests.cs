@@ -65,10 +65,13 @@ namespace Briderix.Tests.Mail
 				Assert.Equal(550, e.RecipientReport.Single().Response.Code);
 				Assert.Contains("554", e.InnerException.Message);
 
-				// Over postfix's SIZE limit: MAIL FROM is refused before any data is sent.
+				// Over postfix's SIZE limit: MAIL FROM is refused, and with it the pipelined RCPT and BDAT.
+				// Every reply is read before RSET, so the connection serves the next message.
 				var big = new MailMessage { From = "alice@example.com", To = "bob@example.com", Text = new string('x', 100000) };
 				e = Assert.Throws<PipelineSendException>(() => smtp.Send(big));
-				Assert.Contains("552", e.InnerException.Message);
+				Assert.Equal(503, e.RecipientReport.Single().Response.Code);
+				smtp.Send("bob@example.com", "alice@example.com", "After", "Text");
+				Assert.Contains("Subject: After\r\n", hosts.Take(SmtpHosts.Sink, "bob@example.com").Content);
 			}
 		}
 

@@ -818,7 +818,7 @@ namespace Briderix.Mail
 
             try
             {
-                response = readSingleResponse(250, command);
+                response = readSingleResponse();
 
                 foreach (System.Net.Mail.MailAddress recipient in recipients)
                 {
