@@ -122,8 +122,15 @@ namespace Briderix.Tests.Mail
 		}
 
 		[Fact]
-		public void WrongPasswordFailsWithTheServersReply()
+		public void RefusedStartTlsAndWrongPasswordFailWithTheServersReply()
 		{
+			using (Smtp smtp = Client(SmtpHosts.Plain, Encrypt.Explicit))
+			{
+				smtp.Connect();
+				var e = Assert.Throws<ProtocolException>(() => smtp.Authenticate());
+				Assert.StartsWith("Unexpected response to the request STARTTLS: 454 TLS not available", e.Message);
+				Assert.Equal(ConnectionState.Closed, smtp.Connection.State);
+			}
 			using (Smtp smtp = Client(SmtpHosts.StartTls, Encrypt.Explicit))
 			{
 				smtp.Session.Username = SmtpHosts.User;
