@@ -21,7 +21,7 @@ namespace Briderix.Tests.Mail
 		public void PipelinesDotStuffsChunksAndAnnouncesSizeAndDsnToPostfix()
 		{
 			const string text = "first\r\n.one dot\r\n..two dots\r\nlast";
-			using (Smtp smtp = SmtpTests.Client(SmtpHosts.Postfix))
+			using (Smtp smtp = SmtpSendTests.Client(SmtpHosts.Postfix))
 			{
 				int logged = hosts.PostfixCommands().Length;
 				smtp.Connect();
@@ -58,7 +58,7 @@ namespace Briderix.Tests.Mail
 		[Fact]
 		public void PipelinedRefusalsReachTheCallerWithEachRecipientsReply()
 		{
-			using (Smtp smtp = SmtpTests.Client(SmtpHosts.Postfix))
+			using (Smtp smtp = SmtpSendTests.Client(SmtpHosts.Postfix))
 			{
 				smtp.Connect();
 				var e = Assert.Throws<PipelineSendException>(() => smtp.Send("nobody@example.com", "alice@example.com", "Refused", "Text"));
@@ -82,7 +82,7 @@ namespace Briderix.Tests.Mail
 			var encoded = new MemoryStream();
 			message.GetEncodingStream().CopyTo(encoded);
 			foreach (bool pipeline in new[] { true, false })
-				using (Smtp smtp = SmtpTests.Client(SmtpHosts.Postfix))
+				using (Smtp smtp = SmtpSendTests.Client(SmtpHosts.Postfix))
 				{
 					smtp.Session.ChunkSize = (int)encoded.Length;
 					smtp.AutoPipeline = pipeline;

@@ -25,7 +25,7 @@ namespace Briderix.Tests.Mail
 			new DnsServerLocator().Servers.Insert(0, dns);
 			try
 			{
-				using (Smtp smtp = SmtpTests.Client(SmtpHosts.Plain))
+				using (Smtp smtp = SmtpSendTests.Client(SmtpHosts.Plain))
 				{
 					smtp.Session.RemoteEndPoint = new IPEndPoint(IPAddress.Parse("192.0.2.1"), SmtpHosts.Plain);
 					smtp.SendDirectToMx = true;

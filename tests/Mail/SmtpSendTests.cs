@@ -13,11 +13,11 @@ using IPEndPoint = Briderix.Sockets.IPEndPoint;
 namespace Briderix.Tests.Mail
 {
 	[Collection("smtp")]
-	public class SmtpTests
+	public class SmtpSendTests
 	{
 		readonly SmtpHosts hosts;
 
-		public SmtpTests(SmtpHosts hosts)
+		public SmtpSendTests(SmtpHosts hosts)
 		{
 			this.hosts = hosts;
 		}
