@@ -12,20 +12,20 @@ namespace Briderix.Tests.Mail
 	/// </summary>
 	public class SmimeCertificate : IDisposable
 	{
-		readonly string folder = Hosts.NewFolder();
+		readonly Briderix.Tests.Sockets.Host folder = new Briderix.Tests.Sockets.Host();
 		public readonly X509Certificate2 Certificate;
 
 		public SmimeCertificate()
 		{
-			Hosts.MakeCertificate(folder, "/CN=Alice/emailAddress=alice@example.com");
+			folder.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=Alice/emailAddress=alice@example.com -keyout key.pem -out cert.pem");
 			// Mono reads PKCS#12 only with these older algorithms.
-			Hosts.Run(folder, "openssl", "pkcs12 -export -inkey key.pem -in cert.pem -out alice.p12 -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-			Certificate = new X509Certificate2(Path.Combine(folder, "alice.p12"), "test", X509KeyStorageFlags.Exportable);
+			folder.Run("openssl", "pkcs12 -export -inkey key.pem -in cert.pem -out alice.p12 -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
+			Certificate = new X509Certificate2(Path.Combine(folder.Dir, "alice.p12"), "test", X509KeyStorageFlags.Exportable);
 		}
 
 		public void Dispose()
 		{
-			Directory.Delete(folder, true);
+			folder.Dispose();
 		}
 	}
 
