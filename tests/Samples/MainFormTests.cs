@@ -30,7 +30,7 @@ namespace Briderix.Tests.Samples
 		}
 	}
 
-	public class MainFormTests : IClassFixture<ProgramFixture>
+	public partial class MainFormTests : IClassFixture<ProgramFixture>
 	{
 		readonly ProgramFixture display;
 
@@ -40,17 +40,26 @@ namespace Briderix.Tests.Samples
 		}
 
 		/// <summary>
-		/// Answers each modal window that opens (as a user closing it would) and keeps what it said.
+		/// Answers each modal window that opens and keeps what it said: the answer given for its type fills it in
+		/// and presses its button (opening more dialogs, answered the same way), others are closed as a user would.
 		/// </summary>
-		static System.Windows.Forms.Timer AnswerDialogs(List<string> said)
+		static System.Windows.Forms.Timer AnswerDialogs(List<string> said, Dictionary<string, Action<Form>> answers = null)
 		{
 			System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer() { Interval = 100 };
+			HashSet<Form> seen = new HashSet<Form>();
 			timer.Tick += (s, e) =>
 			{
-				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray())
+				foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal && seen.Add(f)).ToArray())
 				{
 					said.Add(form.Text + ": " + string.Join(" ", form.Controls.OfType<TextBox>().Select(t => t.Text)));
-					form.Close();
+					Action<Form> answer = null;
+					// Answered from the message queue, so that this timer goes on answering the dialogs the answer opens.
+					if (answers != null && answers.TryGetValue(form.GetType().Name, out answer)) form.BeginInvoke(new Action(() =>
+						{
+							try { answer(form); }
+							catch (Exception ex) { said.Add(form.Text + " failed: " + ex); form.Close(); }
+						}));
+					else form.Close();
 				}
 			};
 			timer.Start();
@@ -66,7 +75,7 @@ namespace Briderix.Tests.Samples
 
 		static void PumpUntil(Func<bool> done)
 		{
-			for (int i = 0; i < 100 && !done(); i++)
+			for (int i = 0; i < 400 && !done(); i++)
 			{
 				Application.DoEvents();
 				Thread.Sleep(50);

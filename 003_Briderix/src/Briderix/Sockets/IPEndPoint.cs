@@ -29,8 +29,9 @@ namespace Briderix.Sockets
         /// <summary>
         /// Initializes a new instance of the Briderix.Sockets.IPEndPoint class with any IPv4 address and port 0.
         /// </summary>
+        /// <remarks>The address is a copy: Mono's IPAddress.Any and IPv6Any are read-only instances that can't be serialized.</remarks>
         public IPEndPoint()
-            : base(IPAddress.Any, 0)
+            : base(new IPAddress(IPAddress.Any.GetAddressBytes()), 0)
         {
         }
 
@@ -40,7 +41,7 @@ namespace Briderix.Sockets
         /// </summary>
         /// <param name="addressFamily">The address family of the endpoint</param>
         public IPEndPoint(AddressFamily addressFamily)
-            : base(addressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any, 0)
+            : base(new IPAddress((addressFamily == AddressFamily.InterNetwork ? IPAddress.Any : IPAddress.IPv6Any).GetAddressBytes()), 0)
         {
         }
 
