@@ -332,5 +332,75 @@ sys.stdin.read()
 				Directory.Delete(dir, true);
 			}
 		}
+
+		[Fact]
+		public void V3TrapsOfConfiguredUsersAndInformsToTheEngineAreShownUnlessFiltered()
+		{
+			const string shownTrap = "1.3.6.1.4.1.99.0.3", filteredTrap = "1.3.6.1.4.1.99.0.4", inform = "1.3.6.1.4.1.99.0.5";
+			display.Run(() =>
+			{
+				FreshSettings(27165);
+				Dictionary<string, Action<Form>> answers = new Dictionary<string, Action<Form>>()
+				{
+					{ "OptionsForm", f =>
+					{
+						Call(f, "linkLabelEditTrapsUsers_LinkClicked");
+						Call(f, "linkLabelConfigAuthEngine_LinkClicked");
+						F<Button>(f, "buttonOK").PerformClick();
+					} },
+					{ "TrapUsersForm", f =>
+					{
+						Call(f, "linkLabelAddTrapUser_LinkClicked");
+						F<Button>(f, "buttonOk").PerformClick();
+					} },
+					{ "frmAuthoritativeEngine", f =>
+					{
+						Call(f, "linkLabelAddUser_LinkClicked");
+						F<Button>(f, "buttonOk").PerformClick();
+					} },
+					{ "frmAddUser", f =>
+					{
+						frmAddUser user = (frmAddUser)f;
+						// A trap user belongs to the sender's engine; an inform user to the manager's own.
+						user.engineIdTextBox.Text = "80-00-1F-88-04-62-72-78";
+						user.usernameTextBox.Text = user.engineIdTextBox.Visible ? "trapuser" : "informuser";
+						user.authProtocolComboBox.Text = "Sha";
+						user.authPasswordTextBox.Text = "authpass1";
+						user.privProtocolComboBox.Text = "Aes128";
+						user.privPasswordTextBox.Text = "privpass1";
+						F<Button>(f, "buttonOk").PerformClick();
+					} },
+					{ "TrapWatchItemForm", f =>
+					{
+						F<RadioButton>(f, "radioV2").Checked = true;
+						F<TextBox>(f, "textOid").Text = filteredTrap;
+						F<CheckBox>(f, "checkDisplayTrap").Checked = false;
+						F<Button>(f, "buttonOk").PerformClick();
+					} }
+				};
+				using (AnswerDialogs(new List<string>(), answers))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					Call(main, "menuOptions_Click");
+					Call(main, "buttonWatchTrap_Click");
+					Assert.True(main.mainManager.IsActive);
+					string v3 = "-v3 -l authPriv -a SHA -A authpass1 -x AES -X privpass1 ";
+					Snmp("snmptrap", v3 + "-e 0x80001F8804627278 -u trapuser 127.0.0.1:27165 \"\" " + filteredTrap).WaitForExit();
+					Snmp("snmptrap", v3 + "-e 0x80001F8804627278 -u trapuser 127.0.0.1:27165 \"\" " + shownTrap).WaitForExit();
+					Process informed = Snmp("snmpinform", v3 + "-u informuser 127.0.0.1:27165 \"\" " + inform);
+					ListView traps = F<ListView>(main, "listTraps");
+					PumpUntil(() => informed.HasExited && traps.Items.Count >= 2);
+					Assert.Equal(0, informed.ExitCode);
+					Assert.Equal(new[] { "InformMessage " + inform, "Trap2Message " + shownTrap },
+						traps.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text + " " + i.SubItems[3].Text));
+					main.Close();
+				}
+				// The users are saved with the manager's security.
+				SessionSecurity saved = (SessionSecurity)SerializationHelper.DeserializeFromBase64(Settings.Default.ManagerSessionSecurityBase64);
+				Assert.Equal("trapuser", saved.TrapUsers.Single().Name);
+				Assert.Equal("informuser", saved.AuthoritativeEngine.Users.Single().Key);
+			});
+		}
 	}
 }

@@ -518,6 +518,9 @@ namespace Briderix.Snmp.Samples
 			foreach (MessageBase message in e.Messages)
 			{
 				if (!(message is Trap1Message || message is Trap2Message || message is InformMessage)) continue;
+				// An SNMPv3 notification that failed the security checks (an inform out of the time window) was answered
+				// with a report; the sender sends it again.
+				if (message is StandardMessage && (message as StandardMessage).Security.ReportFlag != ReportType.None) continue;
 				bool matched = false, display = false, email = false;
 				foreach (TrapWatchItem item in trapWatchItems)
 				{
