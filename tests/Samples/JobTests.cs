@@ -10,6 +10,7 @@ using Briderix.Mail;
 using Briderix.Snmp;
 using Briderix.Snmp.Samples;
 using Briderix.Snmp.Samples.Properties;
+using static Briderix.Tests.Snmp.DiscoveryTests;
 using Xunit;
 
 namespace Briderix.Tests.Samples
@@ -400,6 +401,79 @@ sys.stdin.read()
 				SessionSecurity saved = (SessionSecurity)SerializationHelper.DeserializeFromBase64(Settings.Default.ManagerSessionSecurityBase64);
 				Assert.Equal("trapuser", saved.TrapUsers.Single().Name);
 				Assert.Equal("informuser", saved.AuthoritativeEngine.Users.Single().Key);
+			});
+		}
+
+		static readonly string Manager = "brx-prog-m" + Process.GetCurrentProcess().Id, Agents = "brx-prog-a" + Process.GetCurrentProcess().Id;
+
+		/// <summary>
+		/// Discovery broadcasts, so it runs only inside network namespaces the test makes: snmpd answers in one; the
+		/// test process runs this test again in the other (the window's requests and pings go out from pool threads,
+		/// which a single thread's namespace would not cover), where the window discovers and pings the agent.
+		/// </summary>
+		[NamespaceFact]
+		public void DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThem()
+		{
+			if (Environment.GetEnvironmentVariable("BRIDERIX_NETNS") != null)
+			{
+				DiscoverInsideTheNamespace();
+				return;
+			}
+			string dir = TempDir("netns");
+			Process snmpd = null;
+			try
+			{
+				Assert.True(Ip("netns add " + Manager) && Ip("netns add " + Agents));
+				Assert.True(Ip("link add brxp0 netns " + Manager + " type veth peer name brxp1 netns " + Agents));
+				Assert.True(Ip("-n " + Manager + " addr add 10.213.8.1/24 broadcast + dev brxp0") && Ip("-n " + Agents + " addr add 10.213.8.2/24 broadcast + dev brxp1"));
+				Assert.True(Ip("-n " + Manager + " link set brxp0 up") && Ip("-n " + Agents + " link set brxp1 up") && Ip("-n " + Manager + " link set lo up"));
+				Assert.True(Ip("-n " + Manager + " route add default dev brxp0"));
+				File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "[snmp] persistentDir " + dir + "\nrocommunity public 10.213.8.0/24\n");
+				ProcessStartInfo agent = new ProcessStartInfo("/usr/sbin/ip", "netns exec " + Agents + " /usr/sbin/snmpd -f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:0.0.0.0:161") { UseShellExecute = false, RedirectStandardOutput = true };
+				agent.EnvironmentVariables["MIBS"] = "";
+				snmpd = Process.Start(agent);
+
+				ProcessStartInfo inside = new ProcessStartInfo("/usr/sbin/ip", "netns exec " + Manager + " dotnet test " + new Uri(typeof(MainFormTests).Assembly.CodeBase).LocalPath +
+					" --filter FullyQualifiedName=" + typeof(MainFormTests).FullName + "." + nameof(DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThem))
+					{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
+				inside.EnvironmentVariables["BRIDERIX_NETNS"] = "1";
+				using (Process test = Process.Start(inside))
+				{
+					string output = test.StandardOutput.ReadToEnd();
+					Assert.True(test.WaitForExit(120000) && test.ExitCode == 0 && output.Contains("Passed:     1"), output);
+				}
+			}
+			finally
+			{
+				if (snmpd != null) Stop(snmpd);
+				Ip("netns del " + Manager);
+				Ip("netns del " + Agents);
+				Directory.Delete(dir, true);
+			}
+		}
+
+		void DiscoverInsideTheNamespace()
+		{
+			display.Run(() =>
+			{
+				FreshSettings(27166);
+				using (AnswerDialogs(new List<string>()))
+				using (MainForm main = new MainForm())
+				{
+					main.Show();
+					ListView devices = F<ListView>(main, "listDevices");
+					F<ComboBox>(main, "cboTarget").Text = "255.255.255.255";
+					F<Button>(main, "buttonDiscover").PerformClick();
+					PumpUntil(() => F<Button>(main, "buttonDiscover").Enabled && devices.Items.Count > 0);
+					// An address typed in (not one of the broadcast addresses listed) is pinged alone.
+					F<ComboBox>(main, "cboTarget").Text = "10.213.8.2";
+					F<Button>(main, "buttonPing").PerformClick();
+					PumpUntil(() => F<Button>(main, "buttonPing").Enabled && devices.Items.Count > 1);
+					Assert.Equal(new[] { "Agents 10.213.8.2:161", "Devices 10.213.8.2" }, devices.Items.Cast<ListViewItem>().Select(i => i.Group.Header + " " + i.Text));
+					main.Close();
+				}
+				Assert.Equal(new[] { "10.213.8.2:161" }, ((Dictionary<string, SnmpEntity>)SerializationHelper.DeserializeFromBase64(Settings.Default.AgentDictionaryBase64)).Keys);
+				Assert.Equal(new[] { System.Net.IPAddress.Parse("10.213.8.2") }, (List<System.Net.IPAddress>)SerializationHelper.DeserializeFromBase64(Settings.Default.NetworkDeviceListBase64));
 			});
 		}
 	}

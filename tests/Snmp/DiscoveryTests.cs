@@ -24,7 +24,7 @@ namespace Briderix.Tests.Snmp
 			this.host = host;
 		}
 
-		static bool Ip(string arguments)
+		internal static bool Ip(string arguments)
 		{
 			using (Process p = Process.Start(new ProcessStartInfo("/usr/sbin/ip", arguments) { UseShellExecute = false, RedirectStandardError = true }))
 			{
