@@ -423,11 +423,7 @@ sys.stdin.read()
 			Process snmpd = null;
 			try
 			{
-				Assert.True(Ip("netns add " + Manager) && Ip("netns add " + Agents));
-				Assert.True(Ip("link add brxp0 netns " + Manager + " type veth peer name brxp1 netns " + Agents));
-				Assert.True(Ip("-n " + Manager + " addr add 10.213.8.1/24 broadcast + dev brxp0") && Ip("-n " + Agents + " addr add 10.213.8.2/24 broadcast + dev brxp1"));
-				Assert.True(Ip("-n " + Manager + " link set brxp0 up") && Ip("-n " + Agents + " link set brxp1 up") && Ip("-n " + Manager + " link set lo up"));
-				Assert.True(Ip("-n " + Manager + " route add default dev brxp0"));
+				MakeNamespaces(Manager, Agents, 8);
 				File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "[snmp] persistentDir " + dir + "\nrocommunity public 10.213.8.0/24\n");
 				ProcessStartInfo agent = new ProcessStartInfo("/usr/sbin/ip", "netns exec " + Agents + " /usr/sbin/snmpd -f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:0.0.0.0:161") { UseShellExecute = false, RedirectStandardOutput = true };
 				agent.EnvironmentVariables["MIBS"] = "";

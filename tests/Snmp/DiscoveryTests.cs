@@ -49,6 +49,22 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		/// <summary>
+		/// Makes the manager's and the agents' network namespaces, joined by a veth pair on 10.213.net.0/24 (the manager
+		/// .1, the agents .2). 255.255.255.255 leaves the manager's through the pair (snmpd answers that broadcast; it
+		/// can't answer 10.213.net.255 from that address).
+		/// </summary>
+		internal static void MakeNamespaces(string manager, string agents, int net)
+		{
+			string prefix = "10.213." + net + ".", link = "brx" + net;
+			Assert.True(Ip("netns add " + manager) && Ip("netns add " + agents));
+			Assert.True(Ip("link add " + link + "m netns " + manager + " type veth peer name " + link + "a netns " + agents));
+			Assert.True(Ip("-n " + manager + " addr add " + prefix + "1/24 broadcast + dev " + link + "m") && Ip("-n " + agents + " addr add " + prefix + "2/24 broadcast + dev " + link + "a"));
+			Assert.True(Ip("-n " + manager + " link set " + link + "m up") && Ip("-n " + agents + " link set " + link + "a up"));
+			Assert.True(Ip("-n " + manager + " link set lo up") && Ip("-n " + agents + " link set lo up"));
+			Assert.True(Ip("-n " + manager + " route add default dev " + link + "m"));
+		}
+
 		[DllImport("libc", SetLastError = true)]
 		static extern int setns(int fd, int nstype);
 
@@ -58,12 +74,7 @@ namespace Briderix.Tests.Snmp
 			Process snmpd = null;
 			try
 			{
-				Assert.True(Ip("netns add " + Manager) && Ip("netns add " + Agents));
-				Assert.True(Ip("link add brx0 netns " + Manager + " type veth peer name brx1 netns " + Agents));
-				Assert.True(Ip("-n " + Manager + " addr add 10.213.7.1/24 broadcast + dev brx0") && Ip("-n " + Agents + " addr add 10.213.7.2/24 broadcast + dev brx1"));
-				Assert.True(Ip("-n " + Manager + " link set brx0 up") && Ip("-n " + Agents + " link set brx1 up") && Ip("-n " + Agents + " link set lo up"));
-				// 255.255.255.255 leaves through brx0 (snmpd answers that broadcast; it can't answer 10.213.7.255 from that address).
-				Assert.True(Ip("-n " + Manager + " route add default dev brx0"));
+				MakeNamespaces(Manager, Agents, 7);
 				string conf = Path.Combine(host.Dir, "broadcast.conf");
 				File.WriteAllText(conf, "[snmp] persistentDir " + Path.Combine(host.Dir, "broadcast") + "\nrocommunity public 10.213.7.0/24\n");
 				snmpd = host.Start("/usr/sbin/ip", "netns exec " + Agents + " /usr/sbin/snmpd -f -Lo -C -c " + conf + " udp:0.0.0.0:161");
