@@ -183,29 +183,34 @@ print('ready', flush=True)
 sys.stdin.read()
 ";
 
-		static void Run(string file, string arguments)
+		/// <summary>
+		/// Starts the SMTP server with a certificate of its own; what it receives goes to dir/in.
+		/// </summary>
+		static Process SmtpHost(string dir)
 		{
-			using (Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
+			string cert = Path.Combine(dir, "cert.pem"), key = Path.Combine(dir, "key.pem");
+			Directory.CreateDirectory(Path.Combine(dir, "in"));
+			using (Process p = Process.Start(new ProcessStartInfo("/usr/bin/openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=briderix-alerts -keyout " + key + " -out " + cert)
+				{ UseShellExecute = false, RedirectStandardError = true }))
 			{
 				p.StandardError.ReadToEnd();
 				p.WaitForExit();
 			}
+			File.WriteAllText(Path.Combine(dir, "smtp.py"), SmtpScript);
+			Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Join(" ", Path.Combine(dir, "smtp.py"), Path.Combine(dir, "in"), cert, key, "27025"))
+				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+			Assert.Equal("ready", smtp.StandardOutput.ReadLine());
+			return smtp;
 		}
 
 		[Fact]
 		public void WatchesAlertByOneMailPerRateLimitAndOptionsLogAndListsSurviveARestart()
 		{
 			string dir = TempDir("alerts"), inbox = Path.Combine(dir, "in"), csv = Path.Combine(dir, "log.csv");
-			Directory.CreateDirectory(inbox);
-			string cert = Path.Combine(dir, "cert.pem"), key = Path.Combine(dir, "key.pem");
-			Run("/usr/bin/openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=briderix-alerts -keyout " + key + " -out " + cert);
-			File.WriteAllText(Path.Combine(dir, "smtp.py"), SmtpScript);
-			Process smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3", string.Join(" ", Path.Combine(dir, "smtp.py"), inbox, cert, key, "27025"))
-				{ UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+			Process smtp = SmtpHost(dir);
 			Process snmpd = Snmpd(dir);
 			try
 			{
-				Assert.Equal("ready", smtp.StandardOutput.ReadLine());
 				const string watchedTrap = "1.3.6.1.4.1.99.0.7";
 				display.Run(() =>
 				{
@@ -409,10 +414,11 @@ sys.stdin.read()
 		/// <summary>
 		/// Discovery broadcasts, so it runs only inside network namespaces the test makes: snmpd answers in one; the
 		/// test process runs this test again in the other (the window's requests and pings go out from pool threads,
-		/// which a single thread's namespace would not cover), where the window discovers and pings the agent.
+		/// which a single thread's namespace would not cover), where the window discovers and pings the agent, and mails
+		/// the failure of its ping watch once the agent's address is gone.
 		/// </summary>
 		[NamespaceFact]
-		public void DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThem()
+		public void DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThemAndAFailedPingIsMailed()
 		{
 			if (Environment.GetEnvironmentVariable("BRIDERIX_NETNS") != null)
 			{
@@ -430,9 +436,9 @@ sys.stdin.read()
 				snmpd = Process.Start(agent);
 
 				ProcessStartInfo inside = new ProcessStartInfo("/usr/sbin/ip", "netns exec " + Manager + " dotnet test " + new Uri(typeof(MainFormTests).Assembly.CodeBase).LocalPath +
-					" --filter FullyQualifiedName=" + typeof(MainFormTests).FullName + "." + nameof(DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThem))
+					" --filter FullyQualifiedName=" + typeof(MainFormTests).FullName + "." + nameof(DiscoveryFindsAgentsByBroadcastAndDevicesByPingAndSavesThemAndAFailedPingIsMailed))
 					{ UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir };
-				inside.EnvironmentVariables["BRIDERIX_NETNS"] = "1";
+				inside.EnvironmentVariables["BRIDERIX_NETNS"] = Agents;
 				using (Process test = Process.Start(inside))
 				{
 					string output = test.StandardOutput.ReadToEnd();
@@ -450,27 +456,55 @@ sys.stdin.read()
 
 		void DiscoverInsideTheNamespace()
 		{
-			display.Run(() =>
+			string dir = TempDir("inside");
+			Process smtp = SmtpHost(dir);
+			try
 			{
-				FreshSettings(27166);
-				using (AnswerDialogs(new List<string>()))
-				using (MainForm main = new MainForm())
-				{
-					main.Show();
-					ListView devices = F<ListView>(main, "listDevices");
-					F<ComboBox>(main, "cboTarget").Text = "255.255.255.255";
-					F<Button>(main, "buttonDiscover").PerformClick();
-					PumpUntil(() => F<Button>(main, "buttonDiscover").Enabled && devices.Items.Count > 0);
-					// An address typed in (not one of the broadcast addresses listed) is pinged alone.
-					F<ComboBox>(main, "cboTarget").Text = "10.213.8.2";
-					F<Button>(main, "buttonPing").PerformClick();
-					PumpUntil(() => F<Button>(main, "buttonPing").Enabled && devices.Items.Count > 1);
-					Assert.Equal(new[] { "Agents 10.213.8.2:161", "Devices 10.213.8.2" }, devices.Items.Cast<ListViewItem>().Select(i => i.Group.Header + " " + i.Text));
-					main.Close();
-				}
-				Assert.Equal(new[] { "10.213.8.2:161" }, ((Dictionary<string, SnmpEntity>)SerializationHelper.DeserializeFromBase64(Settings.Default.AgentDictionaryBase64)).Keys);
-				Assert.Equal(new[] { System.Net.IPAddress.Parse("10.213.8.2") }, (List<System.Net.IPAddress>)SerializationHelper.DeserializeFromBase64(Settings.Default.NetworkDeviceListBase64));
-			});
+				display.Run(() => PingAndDiscover(dir));
+			}
+			finally
+			{
+				Stop(smtp);
+				Directory.Delete(dir, true);
+			}
+		}
+
+		void PingAndDiscover(string dir)
+		{
+			FreshSettings(27166);
+			using (AnswerDialogs(new List<string>()))
+			using (MainForm main = new MainForm())
+			{
+				main.Show();
+				ListView devices = F<ListView>(main, "listDevices");
+				F<ComboBox>(main, "cboTarget").Text = "255.255.255.255";
+				F<Button>(main, "buttonDiscover").PerformClick();
+				PumpUntil(() => F<Button>(main, "buttonDiscover").Enabled && devices.Items.Count > 0);
+				// An address typed in (not one of the broadcast addresses listed) is pinged alone.
+				F<ComboBox>(main, "cboTarget").Text = "10.213.8.2";
+				F<Button>(main, "buttonPing").PerformClick();
+				PumpUntil(() => F<Button>(main, "buttonPing").Enabled && devices.Items.Count > 1);
+				Assert.Equal(new[] { "Agents 10.213.8.2:161", "Devices 10.213.8.2" }, devices.Items.Cast<ListViewItem>().Select(i => i.Group.Header + " " + i.Text));
+
+				// The device, watched by ping, stops answering: the failure is mailed.
+				Settings.Default.ToAddress = "ops@example.com";
+				Settings.Default.FromAddress = "manager@example.com";
+				main.mainSmtp.Session.RemoteEndPoint = new Briderix.Sockets.IPEndPoint("127.0.0.1", 27025);
+				main.mainSmtp.Session.Security.Encrypt = Encrypt.ExplicitOnly;
+				main.mainSmtp.Session.Security.ValidationCallback = (s, c, chain, errors) => true;
+				main.mainSmtp.Session.Authentication = Authentication.Login;
+				main.mainSmtp.Session.Username = "alice";
+				main.mainSmtp.Session.Password = "secret";
+				devices.Items[1].Selected = true;
+				Call(main, "menuWatchByPing_Click");
+				((PingWatchItem)F<ListView>(main, "listWatches").Items[0].Tag).Interval = 1;
+				Assert.True(Ip("-n " + Environment.GetEnvironmentVariable("BRIDERIX_NETNS") + " addr del 10.213.8.2/24 dev brx8a"));
+				PumpUntil(() => Directory.GetFiles(Path.Combine(dir, "in"), "*.eml").Length > 0);
+				Assert.Contains("Ping attempt failed: Target 10.213.8.2 did not reply within the configured timeout period of 1000ms.", File.ReadAllText(Path.Combine(dir, "in", "0.eml")));
+				main.Close();
+			}
+			Assert.Equal(new[] { "10.213.8.2:161" }, ((Dictionary<string, SnmpEntity>)SerializationHelper.DeserializeFromBase64(Settings.Default.AgentDictionaryBase64)).Keys);
+			Assert.Equal(new[] { System.Net.IPAddress.Parse("10.213.8.2") }, (List<System.Net.IPAddress>)SerializationHelper.DeserializeFromBase64(Settings.Default.NetworkDeviceListBase64));
 		}
 	}
 }
