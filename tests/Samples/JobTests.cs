@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Windows.Forms;
 using Briderix.Mail;
@@ -209,6 +210,13 @@ sys.stdin.read()
 			string dir = TempDir("alerts"), inbox = Path.Combine(dir, "in"), csv = Path.Combine(dir, "log.csv");
 			Process smtp = SmtpHost(dir);
 			Process snmpd = Snmpd(dir);
+			// The client certificate the user picks, in the user's certificate store.
+			X509Certificate2 client = new X509Certificate2(File.ReadAllBytes(Path.Combine(dir, "cert.pem")));
+			using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+			{
+				store.Open(OpenFlags.ReadWrite);
+				store.Add(client);
+			}
 			try
 			{
 				const string watchedTrap = "1.3.6.1.4.1.99.0.7";
@@ -238,7 +246,13 @@ sys.stdin.read()
 							F<ComboBox>(f, "cboAuthentication").SelectedItem = Authentication.Login;
 							F<TextBox>(f, "UsernameBox").Text = "alice";
 							F<TextBox>(f, "PasswordBox").Text = "secret";
+							Call(f, "cmdSelectCert_Click");
 							F<Button>(f, "OkBtn").PerformClick();
+						} },
+						{ "CertificateListForm", f =>
+						{
+							F<ListView>(f, "listView").Items.Cast<ListViewItem>().First(i => ((X509Certificate2)i.Tag).Thumbprint == client.Thumbprint).Selected = true;
+							F<Button>(f, "cmdOK").PerformClick();
 						} },
 						{ "VariableWatchItemForm", f =>
 						{
@@ -319,9 +333,9 @@ sys.stdin.read()
 						using (MainForm main = Restart())
 						{
 							SmtpSession session = main.mainSmtp.Session;
-							Assert.Equal(new object[] { "127.0.0.1", 27025, Encrypt.ExplicitOnly, Authentication.Login, "alice", "secret" },
+							Assert.Equal(new object[] { "127.0.0.1", 27025, Encrypt.ExplicitOnly, Authentication.Login, "alice", "secret", client.Thumbprint },
 								new object[] { session.RemoteEndPoint.HostNameOrAddress, session.RemoteEndPoint.Port, session.Security.Encrypt, session.Authentication,
-									session.Username, session.Password });
+									session.Username, session.Password, new X509Certificate2(session.Security.Certificates[0]).Thumbprint });
 							Assert.Equal(new object[] { "ops@example.com", "manager@example.com", 4, csv },
 								new object[] { Settings.Default.ToAddress, Settings.Default.FromAddress, Settings.Default.EmailRateLimiter, Settings.Default.CsvLogFilePath });
 							Assert.Equal(new[] { "VariableWatchItem", "VariableWatchItem", "PingWatchItem", "TrapWatchItem" },
@@ -333,6 +347,11 @@ sys.stdin.read()
 			}
 			finally
 			{
+				using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+				{
+					store.Open(OpenFlags.ReadWrite);
+					store.Remove(client);
+				}
 				Stop(snmpd);
 				Stop(smtp);
 				Directory.Delete(dir, true);

@@ -12,8 +12,8 @@ using Xunit;
 namespace Briderix.Tests.Samples
 {
 	/// <summary>
-	/// The program's windows on the tests' display; its settings go to a temp dir (XDG_DATA_HOME), set
-	/// before the settings are first read.
+	/// The program's windows on the tests' display; its settings (and the user's certificate store) go to a
+	/// temp dir (XDG_DATA_HOME, XDG_CONFIG_HOME), set before they are first read.
 	/// </summary>
 	public sealed class ProgramFixture : Briderix.Tests.Display, IDisposable
 	{
@@ -22,6 +22,8 @@ namespace Briderix.Tests.Samples
 		public ProgramFixture()
 		{
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", settingsDir);
+			// Mono's certificate store of the user, where a test puts a client certificate.
+			Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", settingsDir);
 		}
 
 		public void Dispose()

@@ -2,7 +2,10 @@ namespace Briderix.Sockets
 {
 	using System;
 	using System.ComponentModel;
+	using System.Linq;
 	using System.Net.Security;
+	using System.Runtime.Serialization;
+	using System.Security.Cryptography.X509Certificates;
 
 	/// <summary>Class to hold security properties.</summary>
 	[Serializable()]
@@ -37,7 +40,20 @@ namespace Briderix.Sockets
 		}
 		/// <summary>Gets or sets the local <see cref="T:System.Security.Cryptography.X509Certificates.X509Certificate2Collection"/> containing <see cref="System.Security.Cryptography.X509Certificates.X509Certificate2"/> certificates.</summary>
 		[Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
+		[field: NonSerialized()]
 		public System.Security.Cryptography.X509Certificates.X509CertificateCollection Certificates { get; set; }
+		/// <summary>The certificates as they are serialized: their raw data (Mono can't serialize an X509Certificate).</summary>
+		private byte[][] certificateData;
+		[OnSerializing()]
+		private void OnSerializing(StreamingContext context)
+		{
+			this.certificateData = this.Certificates.Cast<X509Certificate>().Select(c => c.GetRawCertData()).ToArray();
+		}
+		[OnDeserialized()]
+		private void OnDeserialized(StreamingContext context)
+		{
+			this.Certificates = new X509CertificateCollection(this.certificateData.Select(d => new X509Certificate2(d)).ToArray());
+		}
 		/// <summary>Gets or sets a <see cref="LocalCertificateSelectionCallback"/>.</summary>
 		[NonSerialized()]
 		public LocalCertificateSelectionCallback SelectionCallback;
