@@ -19,8 +19,9 @@ namespace Briderix.Mail {
         /// <summary>
         /// Parses one response line as read from the server (with its CRLF): "TAG OK [CODE value]
         /// text", "* 23 EXISTS", "* CAPABILITY ...", "+ base64". A line that ends with a literal
-        /// announcement "{n}" is marked incomplete: sequenceNumber holds the literal's length. The
-        /// line after a literal that the session holds for a FETCH is a continuation as well.
+        /// announcement "{n}" sets isComplete, with the literal's length in sequenceNumber; the n
+        /// bytes follow on the connection. The line after a literal that the session holds for a
+        /// FETCH is a continuation as well.
         /// </summary>
         internal ImapResponse(string line, Imap imap)
             : base() {
