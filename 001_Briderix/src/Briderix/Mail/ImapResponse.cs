@@ -27,14 +27,14 @@ namespace Briderix.Mail {
             : base() {
             srv = imap;
             text = UnFixIndecesInMailboxList(line);
-            string rest = text.TrimEnd('\r', '\n');
+            string rest = text.TrimEnd(Imap.CrLfChars);
             tag = NextWord(ref rest);
-            if (tag == "+" || imap._buffered.Length > 0) {
+            if (tag == Imap.ContinuationMarker || imap._buffered.Length > 0) {
                 type = ImapResponseKind.Continuation;
                 response = rest.Trim();
                 return;
             }
-            if (tag == "*")
+            if (tag == Imap.UntaggedMarker)
                 type = ImapResponseKind.Untagged;
             string word = NextWord(ref rest);
             body = word;
