@@ -79,7 +79,7 @@ class DnsServerLocator : ComponentBase
     public void Start(Worker worker, IPEndPoint localEndPoint, object state)
     {
         // Returns at once and the worker runs later on a pool thread. The end point and state are
-        // packed in this order because InvokeWorker reads them by index.
+        // packed in this order because ProcessWorkItem reads them by index.
         ThreadPool.QueueUserWorkItem(
             new WaitCallback(RunWorker),
                 new ComponentBase.WorkItem(worker, new object[]{localEndPoint, state}));
