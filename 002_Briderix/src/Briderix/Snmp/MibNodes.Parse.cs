@@ -38,16 +38,8 @@ namespace Briderix.Snmp
 			while (reader.Peek() != null)
 			{
 				Module module = reader.ReadModule();
-				try
-				{
-					modules[module.Name] = module;
-					Compile(module);
-				}
-				catch
-				{
-					modules.Remove(module.Name);
-					throw;
-				}
+				Compile(module);
+				modules[module.Name] = module;
 			}
 		}
 
