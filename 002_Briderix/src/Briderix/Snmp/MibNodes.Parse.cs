@@ -162,10 +162,7 @@ namespace Briderix.Snmp
 			string from;
 			if (module.ImportedModuleNames.TryGetValue(name, out from) && depth < 8)
 			{
-				Module imported;
-				if (!modules.TryGetValue(from, out imported))
-					throw new FormatException(module.Name + " imports " + name + " from " + from + ", which has not been parsed; parse " + from + " first.");
-				oid = ResolveName(imported, name, depth + 1);
+				oid = ResolveName(Imported(module, name, from), name, depth + 1);
 				if (oid == null)
 					throw new FormatException(module.Name + " imports " + name + " from " + from + ", which does not define it.");
 				return oid;
@@ -230,7 +227,7 @@ namespace Briderix.Snmp
 					return null;
 			}
 			if (depth < 16)
-				for (Module m = module; m != null; )
+				for (Module m = module; ; )
 				{
 					TextualConvention convention;
 					if (m.TextualConventions.TryGetValue(head, out convention))
@@ -242,10 +239,20 @@ namespace Briderix.Snmp
 					string from;
 					if (!m.ImportedModuleNames.TryGetValue(head, out from))
 						break;
-					if (!modules.TryGetValue(from, out m))
-						throw new FormatException(module.Name + " imports " + head + " from " + from + ", which has not been parsed; parse " + from + " first.");
+					m = Imported(m, head, from);
 				}
 			throw new FormatException("Line " + line + ": " + module.Name + " uses the type " + head + ", which is not defined.");
+		}
+
+		/// <summary>
+		/// The parsed module from which a module imports a name.
+		/// </summary>
+		Module Imported(Module module, string name, string from)
+		{
+			Module imported;
+			if (!modules.TryGetValue(from, out imported))
+				throw new FormatException(module.Name + " imports " + name + " from " + from + ", which has not been parsed; parse " + from + " first.");
+			return imported;
 		}
 
 		static Access ParseAccess(string access)
