@@ -104,9 +104,14 @@ namespace Briderix.Snmp
 
 		string Next()
 		{
+			return NextToken().Text;
+		}
+
+		Token NextToken()
+		{
 			if (position >= tokens.Count)
 				throw new FormatException("The text ends inside a module.");
-			return tokens[position++].Text;
+			return tokens[position++];
 		}
 
 		int Line
@@ -403,8 +408,7 @@ namespace Briderix.Snmp
 			string previous = null;
 			while (true)
 			{
-				Token token = tokens[position < tokens.Count ? position : throw new FormatException("The text ends inside a module.")];
-				position++;
+				Token token = NextToken();
 				string word = token.Text;
 				if (!token.Quoted && (word == "{" || word == "(" || word == "["))
 					depth++;
