@@ -184,21 +184,15 @@ internal static class CryptoProvider
 }
 
 /// <summary>
-/// Algorithm names.
+/// The algorithm keys CreateFactory takes (only Sha1 is called).
 /// </summary>
 internal static class Registry
 {
 	internal sealed class RegistryKey
 	{
-		internal readonly string Name;
-
-		internal RegistryKey(string name)
-		{
-			Name = name;
-		}
 	}
 
-	internal static readonly RegistryKey Sha1 = new RegistryKey("SHA-1");
+	internal static readonly RegistryKey Sha1 = new RegistryKey();
 }
 
 /// <summary>
