@@ -51,7 +51,7 @@ namespace Briderix.Snmp
 		/// <param name="state">A context-specific variable that is passed to all subscriber callback routines.</param>
 		public void Start(RequestReceived callback, object state)
 		{
-			// Listens on the standard agent port 161 on any address, with broadcast accepted.
+			// Listens on the standard agent port 161 with broadcast accepted.
 			Start(callback, new IPEndPoint(IPAddress.Any, DefaultPort), true, state);
 		}
 		//
