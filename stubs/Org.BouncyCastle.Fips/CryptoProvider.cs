@@ -173,7 +173,7 @@ internal static class CryptoProvider
 
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && CanRead)
+			if (disposing)
 			{
 				byte[] sealedData = cipher.Transform(ToArray());
 				target.Write(sealedData, 0, sealedData.Length);
