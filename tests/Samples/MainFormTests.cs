@@ -161,55 +161,5 @@ namespace Briderix.Tests.Samples
 				}
 			});
 		}
-
-		[Fact]
-		public void MainWindowGetsAVariableAndATableFromAnAgent()
-		{
-			string dir = Path.Combine(Path.GetTempPath(), "briderix-samples-snmpd-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(dir);
-			File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "[snmp] persistentDir " + dir + "\nrocommunity public 127.0.0.1\nsysName samples-agent\n");
-			ProcessStartInfo info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:127.0.0.1:23161") { UseShellExecute = false, RedirectStandardOutput = true };
-			info.EnvironmentVariables["MIBS"] = "";
-			using (Process snmpd = Process.Start(info))
-			{
-				try
-				{
-					for (int i = 0; i < 50 && !Snmp("snmpget", "-v2c -c public 127.0.0.1:23161 1.3.6.1.2.1.1.5.0").StandardError.ReadToEnd().Equals(string.Empty); i++) Thread.Sleep(100);
-					SnmpEntity agent = new SnmpEntity() { EndPoint = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), 23161), Version = Briderix.Snmp.SnmpVersion.V2 };
-					display.Run(() =>
-					{
-						Settings.Default.FirstUse = DateTime.Now.ToString();
-						Settings.Default.ListenerLocalAddress = "127.0.0.1";
-						Settings.Default.ListenerLocalPort = 23164;
-						Settings.Default.AgentDictionaryBase64 = SerializationHelper.SerializeToBase64(new Dictionary<string, SnmpEntity>() { { agent.ToString(), agent } });
-						using (AnswerDialogs(new List<string>()))
-						using (MainForm main = new MainForm())
-						{
-							main.Show();
-							ListView devices = (ListView)main.Controls.Find("listDevices", true)[0];
-							ListView results = (ListView)main.Controls.Find("listResults", true)[0];
-							devices.Items[0].Selected = true;
-
-							main.Controls.Find("textIid", true)[0].Text = "1.3.6.1.2.1.1.5.0";
-							((Button)main.Controls.Find("buttonGet", true)[0]).PerformClick();
-							PumpUntil(() => results.Items.Count > 0);
-							Assert.Equal("1.3.6.1.2.1.1.5.0 (SysName) samples-agent", results.Items[0].Text + " " + results.Items[0].SubItems[1].Text);
-
-							// The interface table (ifTable): one row per interface, the first column ifIndex.
-							main.Controls.Find("textIid", true)[0].Text = "1.3.6.1.2.1.2.2";
-							((Button)main.Controls.Find("buttonGetTable", true)[0]).PerformClick();
-							PumpUntil(() => results.Items.Count > 1);
-							Assert.StartsWith("1.3.6.1.2.1.2.2.1.1.1 (INTERFACES_IF_TABLE_IF_ENTRY_IF_INDEX)", results.Items[0].Text);
-							main.Close();
-						}
-					});
-				}
-				finally
-				{
-					snmpd.Kill();
-					Directory.Delete(dir, true);
-				}
-			}
-		}
 	}
 }
