@@ -11,6 +11,7 @@ using Briderix.Mail;
 using Briderix.Snmp;
 using Briderix.Snmp.Samples;
 using Briderix.Snmp.Samples.Properties;
+using Briderix.Tests.Sockets;
 using static Briderix.Tests.Snmp.DiscoveryTests;
 using Xunit;
 
@@ -84,12 +85,6 @@ namespace Briderix.Tests.Samples
 			return snmpd;
 		}
 
-		static void Stop(Process host)
-		{
-			try { host.Kill(); host.WaitForExit(5000); } catch (InvalidOperationException) { }
-			host.Dispose();
-		}
-
 		static void Get(MainForm main, string iid, string button, string expected)
 		{
 			ListView results = F<ListView>(main, "listResults");
@@ -154,7 +149,7 @@ namespace Briderix.Tests.Samples
 			}
 			finally
 			{
-				Stop(snmpd);
+				Host.Stop(snmpd);
 				Directory.Delete(dir, true);
 			}
 		}
@@ -352,8 +347,8 @@ sys.stdin.read()
 					store.Open(OpenFlags.ReadWrite);
 					store.Remove(client);
 				}
-				Stop(snmpd);
-				Stop(smtp);
+				Host.Stop(snmpd);
+				Host.Stop(smtp);
 				Directory.Delete(dir, true);
 			}
 		}
@@ -466,7 +461,7 @@ sys.stdin.read()
 			}
 			finally
 			{
-				if (snmpd != null) Stop(snmpd);
+				if (snmpd != null) Host.Stop(snmpd);
 				Ip("netns del " + Manager);
 				Ip("netns del " + Agents);
 				Directory.Delete(dir, true);
@@ -483,7 +478,7 @@ sys.stdin.read()
 			}
 			finally
 			{
-				Stop(smtp);
+				Host.Stop(smtp);
 				Directory.Delete(dir, true);
 			}
 		}

@@ -5,6 +5,7 @@ using System.Net;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Briderix.Snmp;
+using Briderix.Tests.Sockets;
 using Xunit;
 
 namespace Briderix.Tests.Snmp
@@ -110,7 +111,7 @@ namespace Briderix.Tests.Snmp
 			}
 			finally
 			{
-				if (snmpd != null) { try { snmpd.Kill(); snmpd.WaitForExit(5000); } catch (InvalidOperationException) { } }
+				Host.Stop(snmpd);
 				Ip("netns del " + Manager);
 				Ip("netns del " + Agents);
 			}

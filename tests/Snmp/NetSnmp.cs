@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using Briderix.Tests.Sockets;
 using Xunit;
 
 namespace Briderix.Tests.Snmp
@@ -81,7 +82,7 @@ namespace Briderix.Tests.Snmp
 
 		public void Dispose()
 		{
-			try { snmpd.Kill(); snmpd.WaitForExit(5000); } catch (InvalidOperationException) { }
+			Host.Stop(snmpd);
 			snmpd.Dispose();
 			try { Directory.Delete(Dir, true); } catch (IOException) { }
 		}
