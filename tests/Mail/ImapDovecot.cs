@@ -1,11 +1,10 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
-using System.Threading;
 using Briderix.Mail;
+using Briderix.Tests.Sockets;
 using Xunit;
 
 namespace Briderix.Tests.Mail
@@ -22,13 +21,12 @@ namespace Briderix.Tests.Mail
 
 		public readonly string Dir;
 		public readonly int Port, TlsPort;
-		readonly Process process;
+		readonly Host host = new Host();
 
 		public ImapDovecot()
 		{
-			Dir = Path.Combine(Path.GetTempPath(), "imap-" + Guid.NewGuid().ToString("N"));
-			Directory.CreateDirectory(Dir);
-			Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 2 -keyout " + Dir + "/key.pem -out " + Dir + "/cert.pem");
+			Dir = host.Dir;
+			host.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -subj /CN=localhost -days 2 -keyout " + Dir + "/key.pem -out " + Dir + "/cert.pem");
 			string passwd = "";
 			foreach (string user in Users)
 			{
@@ -36,7 +34,7 @@ namespace Briderix.Tests.Mail
 				Seed(user);
 			}
 			File.WriteAllText(Dir + "/passwd", passwd);
-			Run("chown", "-R 65534:65534 " + Dir + "/home");
+			host.Run("chown", "-R 65534:65534 " + Dir + "/home");
 			Port = FreePort(26500);
 			TlsPort = FreePort(Port + 1);
 			// Dovecot runs as root here; its helpers drop to the system users dovecot/dovenull that
@@ -52,9 +50,7 @@ namespace Briderix.Tests.Mail
 				"namespace inbox {", "inbox = yes", "separator = /", "}",
 				"service imap-login {", "inet_listener imap {", "port = " + Port, "}",
 				"inet_listener imaps {", "port = " + TlsPort, "ssl = yes", "}", "}", ""));
-			process = Process.Start(new ProcessStartInfo("dovecot", "-F -c " + Dir + "/dovecot.conf") { UseShellExecute = false });
-			for (int i = 0; i < 100 && !Listening(Port); i++)
-				Thread.Sleep(100);
+			host.Start("dovecot", "-F -c " + Dir + "/dovecot.conf", Port);
 			// The first login waits for the auth process; one probe gets it running.
 			using (var probe = new TcpClient("127.0.0.1", Port))
 				new StreamReader(probe.GetStream()).ReadLine();
@@ -106,29 +102,7 @@ namespace Briderix.Tests.Mail
 
 		public void Dispose()
 		{
-			try
-			{
-				Run("kill", "-TERM " + process.Id);
-				if (!process.WaitForExit(5000))
-					process.Kill();
-			}
-			catch (InvalidOperationException)
-			{
-			}
-			try { Directory.Delete(Dir, true); } catch (IOException) { }
-		}
-
-		static bool Listening(int port)
-		{
-			try
-			{
-				using (new TcpClient("127.0.0.1", port))
-					return true;
-			}
-			catch (SocketException)
-			{
-				return false;
-			}
+			host.Dispose();
 		}
 
 		static int FreePort(int from)
@@ -147,15 +121,6 @@ namespace Briderix.Tests.Mail
 				}
 			}
 			throw new InvalidOperationException("no free port in 26500-26999");
-		}
-
-		static void Run(string file, string arguments)
-		{
-			using (var p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardError = true }))
-			{
-				p.StandardError.ReadToEnd();
-				p.WaitForExit();
-			}
 		}
 	}
 

@@ -1,8 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
-using System.Threading;
+using Briderix.Tests.Sockets;
 
 namespace Briderix.Tests.Mail
 {
@@ -15,8 +13,8 @@ namespace Briderix.Tests.Mail
 	{
 		public const int Port = 26010, SecurePort = 26011;
 		public static readonly string[] Uids = { "1.msg", "2.msg", "3.msg" };
-		public readonly string Dir = Path.Combine(Path.GetTempPath(), "pop-" + Guid.NewGuid().ToString("N"));
-		readonly Process dovecot;
+		readonly Host host = new Host();
+		string Dir { get { return host.Dir; } }
 
 		/// <summary>The second message's lines start with dots, which POP3 sends dot-stuffed; the
 		/// third is a multipart with an attachment.</summary>
@@ -32,8 +30,7 @@ namespace Briderix.Tests.Mail
 
 		public PopServer()
 		{
-			Directory.CreateDirectory(Dir);
-			Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout key.pem -out cert.pem");
+			host.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost -keyout key.pem -out cert.pem");
 			File.WriteAllText(Path.Combine(Dir, "passwd"), "alice:{PLAIN}secret\nbob:{PLAIN}secret\n");
 			foreach (string user in new[] { "alice", "bob" })
 			{
@@ -45,7 +42,7 @@ namespace Briderix.Tests.Mail
 					File.WriteAllText(Path.Combine(maildir, "cur", n + ".msg:2,"), Seed(n));
 			}
 			// Mail processes may not run as root: the mailboxes belong to Debian's "mail" user.
-			Run("chown", "-R mail:mail home");
+			host.Run("chown", "-R mail:mail home");
 			File.WriteAllText(Path.Combine(Dir, "dovecot.conf"), $@"
 base_dir = {Dir}/run
 state_dir = {Dir}/state
@@ -85,34 +82,12 @@ service anvil {{
   chroot =
 }}
 ");
-			dovecot = Process.Start(new ProcessStartInfo("dovecot", "-F -c " + Dir + "/dovecot.conf") { UseShellExecute = false });
-			for (int i = 0; ; i++)
-			{
-				try
-				{
-					using (var probe = new TcpClient("127.0.0.1", SecurePort))
-						break;
-				}
-				catch (SocketException) when (i < 100 && !dovecot.HasExited)
-				{
-					Thread.Sleep(100);
-				}
-			}
-		}
-
-		void Run(string file, string arguments)
-		{
-			var process = Process.Start(new ProcessStartInfo(file, arguments) { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardError = true });
-			process.StandardError.ReadToEnd();
-			process.WaitForExit();
+			host.Start("dovecot", "-F -c " + Dir + "/dovecot.conf", SecurePort);
 		}
 
 		public void Dispose()
 		{
-			if (!dovecot.HasExited)
-				dovecot.Kill();
-			dovecot.WaitForExit(5000);
-			try { Directory.Delete(Dir, true); } catch (IOException) { }
+			host.Dispose();
 		}
 	}
 }
