@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Briderix.Tests.Sockets;
 using Xunit;
 
 namespace Briderix.Tests.Mail
@@ -205,18 +206,9 @@ sys.stdin.read()
 
 		public void Dispose()
 		{
+			// Each host is ended by its own process id: SIGTERM lets postfix's master end its children.
 			foreach (Process p in hosts)
-			{
-				try
-				{
-					// Each host is ended by its own process id: SIGTERM lets postfix's master end its children.
-					if (!p.HasExited)
-						Run("kill", p.Id.ToString(), false);
-					if (!p.WaitForExit(5000))
-						p.Kill();
-				}
-				catch (InvalidOperationException) { }
-			}
+				Host.Stop(p);
 			try { Directory.Delete(Dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
 		}
 	}
