@@ -85,7 +85,7 @@ namespace Briderix.Tests.Samples
 		}
 
 		[Fact]
-		public void MainWindowStartsTheTrialAndTheListenerAndClosesIt()
+		public void MainWindowStartsTheTrialAndListenerAndOpensEveryDialog()
 		{
 			display.Run(() =>
 			{
@@ -101,6 +101,27 @@ namespace Briderix.Tests.Samples
 					Assert.Contains(said, s => s.Contains("trial period begins now"));
 					Assert.NotEqual(string.Empty, Settings.Default.FirstUse);
 					Assert.True(main.mainManager.IsActive);
+
+					Form[] dialogs =
+					{
+						new OptionsForm(main.mainSmtp, main.mainManager, false),
+						new ServerLoginForm(main.mainSmtp),
+						new CertificateListForm(),
+						new TrapUsersForm(main.mainManager.Security.TrapUsers),
+						new frmAddUser(true),
+						new frmAuthoritativeEngine(main.mainManager.Security.AuthoritativeEngine),
+						new frmRemoteConfiguration(new SnmpEntity()),
+						new VariableWatchItemForm(null, null, "1.3.6.1.2.1.1.5.0", main.mainManager, main.mainSmtp),
+						new TrapWatchItemForm(null, null, main.mainManager, main.mainSmtp),
+						new LicenseEntryForm()
+					};
+					foreach (Form dialog in dialogs)
+					{
+						dialog.Show(main);
+						Application.DoEvents();
+						Assert.True(dialog.Visible, dialog.Name);
+						dialog.Close();
+					}
 					main.Close();
 					Assert.False(main.mainManager.IsActive);
 				}
