@@ -67,7 +67,7 @@ namespace Briderix.Tests.Snmp
 		}
 
 		[DllImport("libc", SetLastError = true)]
-		static extern int setns(int fd, int nstype);
+		internal static extern int setns(int fd, int nstype);
 
 		[NamespaceFact]
 		public void DiscoversAgentsByBroadcast()

@@ -1,6 +1,12 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Briderix.Sockets;
+using Briderix.Tests.Snmp;
 using Xunit;
 
 namespace Briderix.Tests.Sockets
@@ -24,6 +30,44 @@ namespace Briderix.Tests.Sockets
 			Assert.Equal(Ping.Status.Success, echo.Status);
 			Assert.Equal(address, echo.Address);
 			Assert.Equal(payload, echo.Data);
+		}
+
+		[DiscoveryTests.NamespaceFact]
+		public void RawPingTakesNoReplyToAnotherRequest()
+		{
+			// 10.213.9.3 is on the manager namespace's link, where nothing answers it.
+			string manager = "brx-ping-m" + Process.GetCurrentProcess().Id, agents = "brx-ping-a" + Process.GetCurrentProcess().Id;
+			Echo[] echoes = null;
+			Exception error = null;
+			try
+			{
+				DiscoveryTests.MakeNamespaces(manager, agents, 9);
+				Thread inside = new Thread(() =>
+				{
+					try
+					{
+						using (FileStream ns = File.OpenRead("/var/run/netns/" + manager))
+							Assert.Equal(0, DiscoveryTests.setns(ns.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000));
+						PingSlave slave = new PingSlave(IPAddress.Any, Ping.Type.Raw);
+						using (Socket other = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp))
+						{
+							// Another pinger's echo request (identifier 0x4242, sequence 1) to loopback, answered at once.
+							other.SendTo(new byte[] { 8, 0, 0xB5, 0xBC, 0x42, 0x42, 0, 1 }, new System.Net.IPEndPoint(IPAddress.Loopback, 0));
+							echoes = slave.GetEchoes(IPAddress.Parse("10.213.9.3"), null, 64, 1500, false);
+						}
+					}
+					catch (Exception e) { error = e; }
+				});
+				inside.Start();
+				Assert.True(inside.Join(30000));
+			}
+			finally
+			{
+				DiscoveryTests.Ip("netns del " + manager);
+				DiscoveryTests.Ip("netns del " + agents);
+			}
+			Assert.Null(error);
+			Assert.Equal(Ping.Status.RequestTimedOut, Assert.Single(echoes).Status);
 		}
 	}
 }

@@ -191,12 +191,17 @@ namespace Briderix.Sockets
 						int num = socket.ReceiveFrom(buffer, ref remote);
 
 						TimeSpan timespan = new TimeSpan(DateTime.Now.Ticks - tick.Ticks);
+						// Packets skipped below don't extend the wait past the timeout.
+						if (timespan.TotalMilliseconds > timeout) throw new SocketException(10060);
 
 						var origin = remote as System.Net.IPEndPoint;
 
 						int head = address.AddressFamily == AddressFamily.InterNetwork ? 20 : 0;
 						// The raw socket also reads back its own echo request (type 8, or 128 for IPv6).
 						if (buffer[head] == 8 || buffer[head] == 128) continue;
+						// An echo reply carries the request's identifier and sequence; an error message carries the request after its own header and the original IP header.
+						int at = buffer[head] == 0 || buffer[head] == 129 ? head + 4 : head + 12 + (head == 0 ? 40 : (buffer[head + 8] & 0x0F) * 4);
+						if (buffer[at] != send[4] || buffer[at + 1] != send[5] || buffer[at + 2] != request.sequenceBytes[0] || buffer[at + 3] != request.sequenceBytes[1]) continue;
 						echoes.Add(Echo.CreateEcho(address.AddressFamily, ttl, new Datagram(buffer, head, num, null, origin), timespan, broadcast));
 					}
 				}
