@@ -65,6 +65,21 @@ namespace Briderix.Tests.Snmp
 			}
 		}
 
+		[Fact]
+		public void WalksStayInsideTheirSubtree()
+		{
+			using (Agent agent = StartAgent(22175))
+			{
+				agent.Variables.Add(new Variable("1.3.6.1.4.1.99999.10.1", new Integer(100)));
+				using (SnmpSocket socket = new SnmpSocket(agent))
+				{
+					IPEndPoint at = new IPEndPoint(IPAddress.Loopback, 22175);
+					Assert.Equal(5, socket.Walk("1.3.6.1.4.1.99999.1", SnmpVersion.Two, "public", null, at, 1).Count);
+					Assert.Equal(5, socket.Walk("1.3.6.1.4.1.99999.1", SnmpVersion.Two, "public", null, at, 1, 10).Count);
+				}
+			}
+		}
+
 		enum Node { sysDescr, sysName }
 
 		[Fact]
@@ -95,7 +110,7 @@ namespace Briderix.Tests.Snmp
 			{
 				agent.Security.AuthoritativeEngine.Users.Add(name, new User(name, "authpass4", auth, priv == PrivacyProtocol.None ? "" : "privpass4", priv));
 				Assert.Contains("\"Briderix test agent\"", host.Tool("snmpget", "-v3 -u " + name + " " + options + " 127.0.0.1:22172 1.3.6.1.2.1.1.1.0"));
-				Assert.Contains("Authentication failure", host.Tool("snmpget", "-v3 -u " + name + " -a " + (auth == AuthenticationProtocol.Md5 ? "MD5" : "SHA") + " -A wrongpass1 -l authNoPriv 127.0.0.1:22172 1.3.6.1.2.1.1.1.0"));
+				Assert.Contains("Authentication failure", host.Tool("snmpget", "-v3 -u " + name + " " + options.Replace("authpass4", "wrongpass1") + " 127.0.0.1:22172 1.3.6.1.2.1.1.1.0"));
 			}
 		}
 	}

@@ -323,7 +323,7 @@ namespace Briderix.Snmp
 						return;
 					}
 					bool authenticated = VerifyAuthentication(buffer, count, digest);
-					if (!authenticated && this.ReportFlag == ReportType.None)
+					if (!authenticated)
 					{
 						this.ReportFlag = ReportType.AuthenticationFailed;
 					}

@@ -541,7 +541,7 @@ namespace Briderix.Snmp
 			if (response is ReportMessage)
 				throw new Exception("Initial GetNext operation failed with an ReportType of " + ((ReportMessage)response).Type.ToString());
 
-			while (response.Variables[0].Id.StartsWith(rootOid))
+			while ((response.Variables[0].Id + ".").StartsWith(rootOid + "."))
 			{
 				if (response.Variables[0].Value is SimpleType.EndOfMibView)
 					break;
@@ -608,7 +608,7 @@ namespace Briderix.Snmp
 				{
 					v = response.Variables[i];
 
-					if (response.ErrorStatus != ErrorStatus.NoError || !v.Id.StartsWith(rootOid) || v.Value is SimpleType.EndOfMibView)
+					if (response.ErrorStatus != ErrorStatus.NoError || !(v.Id + ".").StartsWith(rootOid + ".") || v.Value is SimpleType.EndOfMibView)
 					{
 						endWalk = true;
 						continue;
