@@ -29,7 +29,7 @@ internal class ProtocolConstants
 }
 
 /// <summary>
-/// The same constants under the name the MIME and IMAP code uses.
+/// Same as ProtocolConstants.
 /// </summary>
 internal sealed class ImapSyntax : ProtocolConstants
 {

@@ -246,7 +246,7 @@ namespace Briderix
 			}
 		}
 		/// <summary>
-		/// The names under which components call RaiseEvent.
+		/// Same as RaiseEvent.
 		/// </summary>
 		internal void Raise(Delegate userDelegate, EventArgs e, Boolean sync)
 		{
@@ -311,7 +311,8 @@ namespace Briderix
 			}
 		}
 		/// <summary>
-		/// A WorkItem whose delegate and arguments are read under the names its callers use.
+		/// A WorkItem whose delegate can also be read as argument, Function or Delegate, and its
+		/// arguments as parameter, Parameters or State.
 		/// </summary>
 		internal class CallbackState : WorkItem
 		{

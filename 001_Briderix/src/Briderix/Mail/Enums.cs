@@ -133,7 +133,7 @@ namespace Briderix.Mail
 		None,
 		Explicit,
 		Implicit,
-		// The names under which the program's mail settings dialog reads the two above.
+		// Same as Explicit and Implicit.
 		ExplicitOnly = Explicit,
 		ImplicitOnly = Implicit
 	}
@@ -153,10 +153,10 @@ namespace Briderix.Mail
 		Ntlm,
 		OAuth2,
 		Plain,
-		// Listed by the program's mail settings dialog; no authenticator here performs them.
+		// The DIGEST-MD5 and KERBEROS_V4 logins, which no authenticator here performs.
 		DigestMd5,
 		Kerberos4,
-		// The names under which that dialog lists the techniques above (single sign-on: NTLM or GSSAPI).
+		// Same as CramMD5, Ntlm and GssApi (single sign-on: NTLM or GSSAPI).
 		CramMd5 = CramMD5,
 		Sso = Ntlm,
 		SsoEncrypted = GssApi

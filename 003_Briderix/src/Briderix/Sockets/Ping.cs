@@ -136,7 +136,7 @@ namespace Briderix.Sockets
             GeneralFailure = 11050,
 
             /// <summary>
-            /// The name under which the program reads RequestTimedOut.
+            /// Same as RequestTimedOut.
             /// </summary>
             TimedOut = RequestTimedOut,
         }
@@ -161,9 +161,13 @@ namespace Briderix.Sockets
             Raw,
 
             /// <summary>
-            /// The names under which the program asks for a broadcast or a unicast ping: both are Raw pings.
+            /// A broadcast ping: a raw ping to a broadcast address.
             /// </summary>
             Broadcast = Raw,
+
+            /// <summary>
+            /// A unicast ping: a raw ping to the address of one host.
+            /// </summary>
             Unicast = Raw
         }
 
