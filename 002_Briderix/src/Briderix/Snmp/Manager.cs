@@ -9,6 +9,7 @@ namespace Briderix.Snmp
 	/// Receives traps and informs from agents and sends requests to them.
 	/// </summary>
 	[ToolboxItem(true),
+	LicenseProvider(typeof(LicenseProvider)),
 	Description("Receives traps and informs from agents and sends requests to them.")]
 	public class Manager : SnmpBase
 	{
