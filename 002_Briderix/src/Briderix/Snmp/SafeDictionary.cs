@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 namespace Briderix.Snmp
 {
 	/// <summary>
-	/// A dictionary that many threads may read and change at once (receive loop, workers, the program).
+	/// A dictionary that many threads may read and change at once (the receive loop and worker threads).
 	/// </summary>
 	[Serializable]
 	public class SafeDictionary<TKey, TValue> : ConcurrentDictionary<TKey, TValue>
