@@ -12,7 +12,7 @@ namespace Briderix.Tests.Mail
 	/// </summary>
 	public class SmimeCertificate : IDisposable
 	{
-		readonly Briderix.Tests.Sockets.Host folder = new Briderix.Tests.Sockets.Host();
+		internal readonly Briderix.Tests.Sockets.Host folder = new Briderix.Tests.Sockets.Host();
 		public readonly X509Certificate2 Certificate;
 
 		public SmimeCertificate()
@@ -32,9 +32,11 @@ namespace Briderix.Tests.Mail
 	public class SmimeTests : IClassFixture<SmimeCertificate>
 	{
 		readonly X509Certificate2 certificate;
+		readonly SmimeCertificate fixture;
 
 		public SmimeTests(SmimeCertificate fixture)
 		{
+			this.fixture = fixture;
 			certificate = fixture.Certificate;
 		}
 
@@ -65,6 +67,13 @@ namespace Briderix.Tests.Mail
 			Assert.Equal(certificate.Thumbprint, signers[0].Certificate.Thumbprint);
 			Assert.False(received.IsSecure);
 			Assert.Equal("Signed and sealed", received.Text.TrimEnd());
+			if (detached)
+			{
+				message.Save(Path.Combine(fixture.folder.Dir, "signed.eml"));
+				// The micalg parameter names the digest the signature was made with.
+				Assert.Contains("micalg=sha-256", File.ReadAllText(Path.Combine(fixture.folder.Dir, "signed.eml")));
+				fixture.folder.Run("openssl", "smime -verify -noverify -in signed.eml -out verified.txt");
+			}
 		}
 
 		[Theory]

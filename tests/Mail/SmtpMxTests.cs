@@ -33,8 +33,11 @@ namespace Briderix.Tests.Mail
 					Assert.Equal(new[] { "bob@example.test", "carol@example.org" }, result.Recipients.Select(r => r.Address.Address));
 					Assert.All(result.Recipients, r => Assert.Equal(250, r.Response.Code));
 					// One transaction for each domain, each at its own MX.
-					Assert.Equal("bob@example.test", hosts.Take(SmtpHosts.Plain).Envelope["to"]);
-					Assert.Equal("carol@example.org", hosts.Take("mx2").Envelope["to"]);
+					Received first = hosts.Take(SmtpHosts.Plain), second = hosts.Take("mx2");
+					Assert.Equal("bob@example.test", first.Envelope["to"]);
+					Assert.Equal("carol@example.org", second.Envelope["to"]);
+					Assert.Contains("To the MX", first.Content);
+					Assert.Contains("To the MX", second.Content);
 					smtp.Close();
 				}
 			}

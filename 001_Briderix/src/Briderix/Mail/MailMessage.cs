@@ -1374,7 +1374,7 @@ namespace Briderix.Mail
 				if (digestAlgorithm == DigestAlgorithm.Md5)
 					ContentType.Parameters.Add("micalg", "md5");
 				else
-					ContentType.Parameters.Add("micalg", "sha1");
+					ContentType.Parameters.Add("micalg", digestAlgorithm == DigestAlgorithm.Sha256 ? "sha-256" : "sha1");
 
 				Parts.Add(attachment);
 			}
