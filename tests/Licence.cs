@@ -23,3 +23,19 @@ namespace Briderix.Tests
 		}
 	}
 }
+
+namespace Briderix.Tests
+{
+	public class LicenceTests
+	{
+		[Xunit.Fact]
+		public void CheckNamesTheProductOfTheComponentItChecks()
+		{
+			// The licx line a refusal asks for, and the product its messages name, are the component's own assembly.
+			Xunit.Assert.Equal("Briderix.Snmp.Manager, Briderix.Snmp", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Snmp.Manager)));
+			Xunit.Assert.Equal("Briderix.Mail.Smtp, Briderix.Mail", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Mail.Smtp)));
+			Briderix.Common.LicenseManager.CheckLicense(typeof(Briderix.Mail.Smtp));
+			Xunit.Assert.Equal("Briderix.Mail", Briderix.Common.LicenseManager.GetProductName());
+		}
+	}
+}

@@ -34,7 +34,7 @@ internal class DeveloperLicense : ProductLicense, ICipherProvider
 
     internal static string FindDeveloperLicensePath()
     {
-        string executingName = Assembly.GetExecutingAssembly().GetName().Name;
+        string executingName = LicenseManager.ProductAssembly.GetName().Name;
         string[] namesegs = executingName.Split('.');
         string executingFileName = namesegs[0] + "." + namesegs[1] + ".developer.dartlic";
 
@@ -76,8 +76,8 @@ internal class DeveloperLicense : ProductLicense, ICipherProvider
         {
         }
 
-        //  Fall back to the folder of the executing assembly.
-        string location = LicenseManager.GetAssemblyPath(Assembly.GetExecutingAssembly());
+        //  Fall back to the folder of the product's assembly.
+        string location = LicenseManager.GetAssemblyPath(LicenseManager.ProductAssembly);
         if (!string.IsNullOrEmpty(location))
         {
             location = Path.Combine(Path.GetDirectoryName(location), executingFileName);

@@ -70,7 +70,7 @@ internal class ProductLicense : LicenseKeyBase
         string editionName = LicenseManager.GetBuildConfiguration();
         if (ProductName.StartsWith(editionName, StringComparison.OrdinalIgnoreCase))
         {
-            Version currentVersion = Assembly.GetExecutingAssembly().GetName().Version;
+            Version currentVersion = LicenseManager.ProductAssembly.GetName().Version;
             if (currentVersion.Major != 1 && currentVersion.Minor != 0)
             {
                 if (currentVersion.Major != MajorVersion || currentVersion.Minor != MinorVersion)

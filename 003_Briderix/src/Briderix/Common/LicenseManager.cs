@@ -21,6 +21,11 @@ namespace Briderix.Common
 		/// </summary>
 		internal static System.Int64 LastCheckTicks;
 		/// <summary>
+		/// The assembly of the component type last checked: it names the product, its version,
+		/// build configuration and developer license.
+		/// </summary>
+		internal static System.Reflection.Assembly ProductAssembly = typeof(LicenseManager).Assembly;
+		/// <summary>
 		/// Counts design-time saves; any value above zero skips further design-time work.
 		/// </summary>
 		private static System.Int32 DesignTimeCheckCount;
@@ -41,6 +46,7 @@ namespace Briderix.Common
 		/// </summary>
 		internal static void CheckLicense(System.Type type)
 		{
+			LicenseManager.ProductAssembly = type.Assembly;
 			//
 			// Allow User Control preview and In-Place activation in VS.NET 2005
 			//
@@ -480,7 +486,7 @@ namespace Briderix.Common
 			try
 			{
 				// Check if the signature can be found - an exception is thrown if it's not.
-				DeveloperLicense developerLicense = new DeveloperLicense(System.Reflection.Assembly.GetExecutingAssembly());
+				DeveloperLicense developerLicense = new DeveloperLicense(LicenseManager.ProductAssembly);
 
 				// Return the VerifiedLicense
 				message.Append("Accessing DeveloperLicense. Runtime License key (" + developerLicense.GetLicenseKey() + ") generated.");
@@ -644,7 +650,7 @@ namespace Briderix.Common
 		{
 			try
 			{
-				new DeveloperLicense(System.Reflection.Assembly.GetExecutingAssembly());
+				new DeveloperLicense(LicenseManager.ProductAssembly);
 				return true;
 			}
 			catch
@@ -787,7 +793,7 @@ namespace Briderix.Common
 
 		internal static System.String GetLicxEntry(System.Type type)
 		{
-			System.IO.FileInfo file = new System.IO.FileInfo(LicenseManager.GetAssemblyPath(System.Reflection.Assembly.GetExecutingAssembly()));
+			System.IO.FileInfo file = new System.IO.FileInfo(LicenseManager.GetAssemblyPath(type.Assembly));
 			// Drops the last four characters, assuming a ".dll" style extension, to leave the
 			// assembly name.
 			return type.FullName + ", " + file.Name.Substring(0, file.Name.Length - 4);
@@ -795,14 +801,14 @@ namespace Briderix.Common
 
 		internal static System.String GetProductName()
 		{
-			System.Reflection.AssemblyProductAttribute productAttribute = (System.Reflection.AssemblyProductAttribute)System.Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyProductAttribute));
+			System.Reflection.AssemblyProductAttribute productAttribute = (System.Reflection.AssemblyProductAttribute)System.Attribute.GetCustomAttribute(LicenseManager.ProductAssembly, typeof(System.Reflection.AssemblyProductAttribute));
 			// Throws if the assembly has no product attribute.
 			return productAttribute.Product;
 		}
 
 		internal static System.String GetProductVersionString()
 		{
-			System.Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+			System.Version version = LicenseManager.ProductAssembly.GetName().Version;
 			return LicenseManager.GetProductName() + " " + version.Major + "." + version.Minor;
 		}
 		#endregion
@@ -818,7 +824,7 @@ namespace Briderix.Common
 
 		internal static System.String GetBuildConfiguration()
 		{
-			System.Reflection.AssemblyConfigurationAttribute configurationAttribute = (System.Reflection.AssemblyConfigurationAttribute)System.Attribute.GetCustomAttribute(System.Reflection.Assembly.GetExecutingAssembly(), typeof(System.Reflection.AssemblyConfigurationAttribute));
+			System.Reflection.AssemblyConfigurationAttribute configurationAttribute = (System.Reflection.AssemblyConfigurationAttribute)System.Attribute.GetCustomAttribute(LicenseManager.ProductAssembly, typeof(System.Reflection.AssemblyConfigurationAttribute));
 			// Throws if the assembly has no configuration attribute.
 			return configurationAttribute.Configuration;
 		}
