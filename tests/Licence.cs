@@ -1,4 +1,5 @@
 using System;
+using Xunit;
 
 namespace System.Runtime.CompilerServices
 {
@@ -22,20 +23,17 @@ namespace Briderix.Tests
 			TrialLicense.LastValidatedTicks = DateTime.Now.Ticks;
 		}
 	}
-}
 
-namespace Briderix.Tests
-{
 	public class LicenceTests
 	{
-		[Xunit.Fact]
+		[Fact]
 		public void CheckNamesTheProductOfTheComponentItChecks()
 		{
 			// The licx line a refusal asks for, and the product its messages name, are the component's own assembly.
-			Xunit.Assert.Equal("Briderix.Snmp.Manager, Briderix.Snmp", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Snmp.Manager)));
-			Xunit.Assert.Equal("Briderix.Mail.Smtp, Briderix.Mail", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Mail.Smtp)));
+			Assert.Equal("Briderix.Snmp.Manager, Briderix.Snmp", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Snmp.Manager)));
+			Assert.Equal("Briderix.Mail.Smtp, Briderix.Mail", Briderix.Common.LicenseManager.GetLicxEntry(typeof(Briderix.Mail.Smtp)));
 			Briderix.Common.LicenseManager.CheckLicense(typeof(Briderix.Mail.Smtp));
-			Xunit.Assert.Equal("Briderix.Mail", Briderix.Common.LicenseManager.GetProductName());
+			Assert.Equal("Briderix.Mail", Briderix.Common.LicenseManager.GetProductName());
 		}
 	}
 }

@@ -69,9 +69,10 @@ namespace Briderix.Tests.Mail
 			Assert.Equal("Signed and sealed", received.Text.TrimEnd());
 			if (detached)
 			{
-				message.Save(Path.Combine(fixture.folder.Dir, "signed.eml"));
+				string signed = Path.Combine(fixture.folder.Dir, "signed.eml");
+				message.Save(signed);
 				// The micalg parameter names the digest the signature was made with.
-				Assert.Contains("micalg=sha-256", File.ReadAllText(Path.Combine(fixture.folder.Dir, "signed.eml")));
+				Assert.Contains("micalg=sha-256", File.ReadAllText(signed));
 				fixture.folder.Run("openssl", "smime -verify -noverify -in signed.eml -out verified.txt");
 			}
 		}

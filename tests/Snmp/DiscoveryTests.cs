@@ -67,7 +67,16 @@ namespace Briderix.Tests.Snmp
 		}
 
 		[DllImport("libc", SetLastError = true)]
-		internal static extern int setns(int fd, int nstype);
+		static extern int setns(int fd, int nstype);
+
+		/// <summary>
+		/// Moves the calling thread, and the sockets it opens from then on, into a network namespace.
+		/// </summary>
+		internal static void Enter(string name)
+		{
+			using (FileStream ns = File.OpenRead("/var/run/netns/" + name))
+				Assert.Equal(0, setns(ns.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000));
+		}
 
 		[NamespaceFact]
 		public void DiscoversAgentsByBroadcast()
@@ -87,8 +96,7 @@ namespace Briderix.Tests.Snmp
 				{
 					try
 					{
-						using (FileStream ns = File.OpenRead("/var/run/netns/" + Manager))
-							Assert.Equal(0, setns(ns.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000));
+						Enter(Manager);
 						using (SnmpSocket socket = new SnmpSocket(new Briderix.Snmp.Manager()))
 						{
 							// A new request (and request id) each try, so a late answer to an earlier try isn't counted.

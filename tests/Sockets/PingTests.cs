@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -46,8 +45,7 @@ namespace Briderix.Tests.Sockets
 				{
 					try
 					{
-						using (FileStream ns = File.OpenRead("/var/run/netns/" + manager))
-							Assert.Equal(0, DiscoveryTests.setns(ns.SafeFileHandle.DangerousGetHandle().ToInt32(), 0x40000000));
+						DiscoveryTests.Enter(manager);
 						PingSlave slave = new PingSlave(IPAddress.Any, Ping.Type.Raw);
 						using (Socket other = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp))
 						{

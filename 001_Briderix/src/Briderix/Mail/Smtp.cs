@@ -918,8 +918,11 @@ namespace Briderix.Mail
                         }
                         result.SentLength += pass.SentLength;
                         // The next domain's pass sends the message from its start.
-                        if (unordered.Count > 0 && message != null) encodedMessage = message.GetEncodingStream();
-                        else if (unordered.Count > 0) encodedMessage.Position = 0;
+                        if (unordered.Count > 0)
+                        {
+                            if (message != null) encodedMessage = message.GetEncodingStream();
+                            else encodedMessage.Position = 0;
+                        }
                     } while (unordered.Count > 0);
                 }
                 else
