@@ -115,7 +115,7 @@ namespace Briderix.Tests.Snmp
 				Assert.Null(error);
 				ResponseMessage response = Assert.Single(responses);
 				Assert.Equal(IPAddress.Parse("10.213.7.2"), response.Origin.Address);
-				Assert.Equal(Environment.MachineName, response.Variables[0].Value.ToString());
+				Assert.Equal(Dns.GetHostName(), response.Variables[0].Value.ToString());
 			}
 			finally
 			{

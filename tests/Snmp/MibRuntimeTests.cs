@@ -44,8 +44,9 @@ namespace Briderix.Tests.Snmp
 				VariableList table = socket.Walk(IfTable, SnmpVersion.Two, "public", null, Agent, 1);
 				Variable mac = table.Values.First(v => v.Definition.Name == "INTERFACES_IF_TABLE_IF_ENTRY_IF_PHYS_ADDRESS" && v.FormatValue().Length > 0);
 				Variable admin = table[IfTable + ".1.7.1"];
-				// net-snmp, reading the same MIB files, shows the same display hint and label.
+				// net-snmp, reading the same MIB files, shows the same octets (an octet below 0x10 with one hex digit) and label.
 				string[] shown = host.Tool("snmpget", "-M " + MibTests.Mibs + " -m ALL -Oqv -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + mac.Id + " " + admin.Id).Trim().Split('\n');
+				shown[0] = string.Join(":", shown[0].Split(':').Select(octet => octet.PadLeft(2, '0')));
 				Assert.Equal(shown, new[] { mac.FormatValue(), admin.ValueName });
 
 				display.Run(() =>
