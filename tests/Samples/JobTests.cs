@@ -155,7 +155,8 @@ namespace Briderix.Tests.Samples
 		}
 
 		/// <summary>
-		/// aiosmtpd on 127.0.0.1:27025 with STARTTLS and AUTH for alice/secret; each message is
+		/// aiosmtpd on 127.0.0.1:27025 with STARTTLS and AUTH for alice/secret, greeting with a name of its own (it would
+		/// look up the machine's, which a network namespace may not resolve in time); each message is
 		/// written to a file after the login it came with.
 		/// </summary>
 		const string SmtpScript = @"
@@ -174,7 +175,7 @@ class Handler:
         return '250 OK'
 def check(server, session, envelope, mechanism, auth):
     return AuthResult(success=(auth.login, auth.password) == (b'alice', b'secret'), handled=False, auth_data=auth.login.decode())
-Controller(Handler(), hostname='127.0.0.1', port=int(port), tls_context=ctx, require_starttls=True, auth_required=True, authenticator=check).start()
+Controller(Handler(), hostname='127.0.0.1', port=int(port), tls_context=ctx, require_starttls=True, auth_required=True, authenticator=check, server_hostname='briderix-alerts').start()
 print('ready', flush=True)
 sys.stdin.read()
 ";
