@@ -96,7 +96,8 @@ namespace Briderix.Tests.Snmp
 			{
 				VariableList next = socket.Walk(IfTable, SnmpVersion.Two, "public", null, Agent, 1);
 				VariableList bulk = socket.Walk(IfTable, SnmpVersion.Two, "public", null, Agent, 1, 7);
-				Assert.Equal(host.Tool("snmpwalk", "-v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + IfTable).Trim().Split('\n').Length, next.Count);
+				// -Ox: net-snmp shows each octet string in hex on one line, whatever bytes a MAC address holds (0x0a among printable ones would break a text one).
+				Assert.Equal(host.Tool("snmpwalk", "-Ox -v2c -c public 127.0.0.1:" + NetSnmp.AgentPort + " " + IfTable).Trim().Split('\n').Length, next.Count);
 				Assert.Equal(next.Keys, bulk.Keys);
 				Assert.Equal("lo", bulk[IfTable + ".1.2.1"].Value.ToString());
 
