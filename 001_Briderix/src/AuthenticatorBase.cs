@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Security;
+using System.Security.Authentication;
 using System.Security.Principal;
 using System.Globalization;
 using System.Security.Cryptography;
@@ -94,6 +95,16 @@ internal class AuthenticatorBase
 		return output.ToLowerInvariant();
 	}
 	/// <summary>
+	/// Throws when the status is a failure code (high bit set).
+	/// </summary>
+	private static void CheckStatus(SecurityStatus status)
+	{
+		if (((UInt32)status & 0x80000000) != 0)
+		{
+			throw new AuthenticationException(String.Format(CultureInfo.InvariantCulture, "SSPI call failed with status {0}.", status));
+		}
+	}
+	/// <summary>
 	/// Acquires an outbound credential handle for the named package, using the explicit identity
 	/// passed in.
 	/// </summary>
@@ -148,7 +159,7 @@ internal class AuthenticatorBase
 
 		if (String.IsNullOrEmpty(username))
 		{
-			AcquireOutgoingCredential(description, out credentials);
+			CheckStatus(AcquireOutgoingCredential(description, out credentials));
 		}
 		else
 		{
@@ -162,7 +173,7 @@ internal class AuthenticatorBase
 			securityInfo.PasswordLength = password == null ? 0 : password.Length;
 			securityInfo.Flags = 2;
 
-			AcquireOutgoingCredential(description, ref securityInfo, out credentials);
+			CheckStatus(AcquireOutgoingCredential(description, ref securityInfo, out credentials));
 		}
 
 		// One token buffer is sent out. Decode copies the token the package wrote back into the
@@ -173,7 +184,7 @@ internal class AuthenticatorBase
 
 			SecurityBufferDescriptor outputBuffer = outputCollection.Encode();
 
-			InitializeOutgoingSecurityContext(ref credentials, serverName, out context, out outputBuffer);
+			CheckStatus(InitializeOutgoingSecurityContext(ref credentials, serverName, out context, out outputBuffer));
 
 			outputCollection.Decode(ref outputBuffer);
 
@@ -195,7 +206,7 @@ internal class AuthenticatorBase
 			SecurityBufferDescriptor inputBuffer = input.Encode();
 			SecurityBufferDescriptor outputBuffer = output.Encode();
 
-			InitializeOutgoingSecurityContext(ref credentials, ref context, ref inputBuffer, out outputBuffer);
+			CheckStatus(InitializeOutgoingSecurityContext(ref credentials, ref context, ref inputBuffer, out outputBuffer));
 
 			output.Decode(ref outputBuffer);
 			
@@ -216,7 +227,7 @@ internal class AuthenticatorBase
 
 			SecurityBufferDescriptor inputBuffer = input.Encode();
 
-			SspiHandleHelper.DecryptMessage(ref context, ref inputBuffer, 0, IntPtr.Zero);
+			CheckStatus(SspiHandleHelper.DecryptMessage(ref context, ref inputBuffer, 0, IntPtr.Zero));
 
 			input.Decode(ref inputBuffer);
 
@@ -231,6 +242,8 @@ internal class AuthenticatorBase
 				SecurityBufferDescriptor outputBuffer = output.Encode();
 				
 				SecurityStatus status = SspiHandleHelper.MakeSignature(ref context, 0x80000001, ref outputBuffer, 0);
+
+				CheckStatus(status);
 
 				output.Decode(ref outputBuffer);
 				
