@@ -311,6 +311,7 @@ class IdleCommand : ImapCommand
 
             if (!foundCapability)
             {
+                Session.Connection.SocketOption.ReceiveTimeout = savedReceiveTimeout;
                 throw new NotSupportedException(Briderix.Mail.strings.IdleNotSupported);
             }
         }
@@ -464,7 +465,7 @@ class ListCommand : ImapCommand
                 if (Session.Delimiter.Equals('\\'))
                 {
                     // There is no robust way to put a backslash at the end of the reference
-                    str = str + QuoteString(str1 + @"\\") + " " + QuoteString(this.SearchTerm);
+                    str = str + QuoteString(str1 + @"\") + " " + QuoteString(this.SearchTerm);
                 }
                 else
                 {
@@ -563,7 +564,7 @@ class ListCommand : ImapCommand
                 }
 
                 // extract the delimiter, if present
-                if (string.IsNullOrEmpty(match.Groups[2].Value) == false)
+                if (string.IsNullOrEmpty(match.Groups[2].Value) == false && match.Groups[2].Value != "NIL")
                 {
                     char ch = match.Groups[2].Value[0];
                     if (Session.Delimiter != ch)
