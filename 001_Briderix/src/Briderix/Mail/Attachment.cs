@@ -75,10 +75,25 @@ namespace Briderix.Mail
             if (part.Content != null)
             {
                 
-                // A new FileInfo for the same path, so the clone points at the same file on disk.
-                this.Content = new FileInfo(part.Content.FullName);
+                // A temporary file is copied so each part owns its own file; any other file is shared
+                // through a new FileInfo for the same path.
+                if (part.tempFilePath != string.Empty && part.Content.FullName == part.tempFilePath && File.Exists(part.tempFilePath))
+                {
+                    string copyPath = Path.Combine(Path.GetDirectoryName(part.tempFilePath), Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(part.tempFilePath));
+                    while (File.Exists(copyPath))
+                    {
+                        copyPath = Path.Combine(Path.GetDirectoryName(part.tempFilePath), Path.GetRandomFileName());
+                    }
+                    File.Copy(part.tempFilePath, copyPath);
+                    this.Content = new FileInfo(copyPath);
+                    this.tempFilePath = copyPath;
+                }
+                else
+                {
+                    this.Content = new FileInfo(part.Content.FullName);
+                }
             }
-            if (part.tempFilePath != string.Empty)
+            if (part.tempFilePath != string.Empty && this.tempFilePath == string.Empty)
             {
                 this.tempFilePath = part.tempFilePath;
             }
