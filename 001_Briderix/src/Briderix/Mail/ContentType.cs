@@ -78,14 +78,14 @@ namespace Briderix.Mail
 				MediaType = body.Substring(0, posFirstSemi).Trim();
 				body = body.Substring(posFirstSemi + 1);
 
-				// Each match must start with whitespace, so "a=b" right after the first ';' gets a
-				// leading space.
+				// Whitespace before each parameter is optional; "a=b" right after the first ';' still
+				// gets a leading space.
 				if(!String.IsNullOrEmpty(body) && !Char.IsWhiteSpace(body[0]))
 					body = " " + body;
 
 				StringCollection parameters = new StringCollection();
 
-				Regex regexp = new Regex("\\s(.*?)=(.*?);");
+				Regex regexp = new Regex("\\s*(.*?)=(.*?);");
 
 				MatchCollection matches = regexp.Matches(body);
 				if(matches.Count > 0) {
