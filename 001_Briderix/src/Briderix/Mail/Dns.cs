@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security;
 using System.Security.Permissions;
+using System.Security.Cryptography;
 
 using System.Collections.Generic;
 
@@ -122,7 +123,9 @@ namespace Briderix.Mail {
          }
 
          DnsMessage Question = new DnsMessage();
-         Question.Id = 1;
+         byte[] idBytes = new byte[2];
+         RandomNumberGenerator.Create().GetBytes(idBytes);
+         Question.Id = (idBytes[0] << 8) | idBytes[1];
          Question.Request = Request;
          Question.RecursionDesired = true;
          Question.Type = Type;
@@ -132,8 +135,17 @@ namespace Briderix.Mail {
          EndPoint endPoint = new IPEndPoint(new IPAddress(0), 0);
 
          Socket.SendTo(Question.ToBytes(), RemoteEndPoint);
+         int deadline = Environment.TickCount + Socket.ReceiveTimeout;
          try {
-            Socket.ReceiveFrom(MessageRecieved, ref endPoint);
+            while (true) {
+               Socket.ReceiveFrom(MessageRecieved, ref endPoint);
+               if (RemoteEndPoint.Equals(endPoint) && MessageRecieved[0] == (byte) (Question.Id >> 8) && MessageRecieved[1] == (byte) Question.Id) {
+                  break;
+               }
+               if (Environment.TickCount - deadline >= 0) {
+                  throw new SocketException((int) SocketError.TimedOut);
+               }
+            }
          }
          catch (Exception e) {
             throw new IOException(strings.DnsException, e);
@@ -294,6 +306,7 @@ namespace Briderix.Mail {
          string GetReverseDNSNames() {
 
             string[] Splits = Request.Split(":".ToCharArray(), StringSplitOptions.None);
+            bool ZerosAdded = false;
 
             StringBuilder MetaDNS = new StringBuilder();
             for (int i = Splits.Length - 1; i > -1; i--) {
@@ -301,7 +314,16 @@ namespace Briderix.Mail {
                if (String.IsNullOrEmpty(Splits[i])) {
 
                   //Count how many groups are zero
-                  int Count = 8 - (Splits.Length - 1);
+                  int Count = 0;
+                  if (!ZerosAdded) {
+                     Count = 8;
+                     foreach (string s in Splits) {
+                        if (!String.IsNullOrEmpty(s)) {
+                           Count--;
+                        }
+                     }
+                     ZerosAdded = true;
+                  }
 
                   for (int c = 0; c < Count; c++) {
                      MetaDNS.Append("0.0.0.0.");
