@@ -300,12 +300,20 @@ namespace Briderix.Mail
 			} 
 			else 
 			{
-				// "zz" gives only the hour offset, such as "+01", and the literal "00" supplies
-				// the minutes, giving "+0100" as mail dates require.
 				this["Date"] =
-					new HeaderField("Date", modifiedTime.ToString(DateFormatPadded, CultureInfo.InvariantCulture) + "00");
+					new HeaderField("Date", FormatDate(modifiedTime));
 
 			}
+		}
+
+		/// <summary>
+		/// Formats a date as mail dates require. "zzz" gives the offset of the date itself, such as
+		/// "+05:30", and the colon is removed, giving "+0530".
+		/// </summary>
+		internal static string FormatDate(DateTime time)
+		{
+			string date = new DateTimeOffset(time).ToString("ddd, dd MMM yyyy HH:mm:ss zzz", CultureInfo.InvariantCulture);
+			return date.Remove(date.Length - 3, 1);
 		}
 		#endregion
 
