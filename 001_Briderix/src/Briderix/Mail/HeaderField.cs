@@ -54,9 +54,9 @@ namespace Briderix.Mail
             {
                 Dictionary<string, string> dic = new Dictionary<string, string>();
                 string s = Body;
-                // Each pair ends at "; " or at the end of the text. The first match also takes in
-                // the value in front of the first ';' as part of its key.
-                foreach (Match m in Regex.Matches(s, "(.*?)=(.*?)(;\\s|\\Z)"))
+                // Each pair ends at "; " or at the end of the text. A key holds no ';' or white
+                // space, so the value in front of the first ';' is not part of any key.
+                foreach (Match m in Regex.Matches(s, "([^;\\s]*?)=(.*?)(;\\s|\\Z)"))
                 {
                     // A key that appears twice makes Add throw.
                     dic.Add(m.Groups[1].Value, m.Groups[2].Value.Replace("\"", ""));
