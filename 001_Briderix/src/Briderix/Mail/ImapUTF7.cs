@@ -243,9 +243,9 @@ namespace Briderix.Mail
 		/// <param name="charCount">The number of characters to encode.</param>
 		public override int GetMaxByteCount(int charCount)
 		{
-			// A bound for the worst case in which every character is in a shifted block, plus one
-			// byte.
-			return (int) (1d + charCount * 3.5);
+			// A bound for the worst case in which every character is in a shifted block, plus two
+			// bytes.
+			return (int) (2d + charCount * 3.5);
 		}
 
 		/// <summary>
