@@ -424,7 +424,8 @@ namespace Briderix.Mail
 
 			Bcc = message.Bcc.ToString();
 			Cc = message.CC.ToString();
-			From = message.From.ToString();
+			if (message.From != null)
+				From = message.From.ToString();
 
 			foreach (string name in message.Headers.Keys)
 				Headers.Add(name + ": " + message.Headers[name]);
@@ -895,6 +896,7 @@ namespace Briderix.Mail
 									// verify supplied signature
 									SignedCms cms = new SignedCms(signing, true);
 									cms.Decode(detachedSignature);
+									cms.CheckSignature(true);
 
 									// pass the SignerInfo from this message on to the caller
 									signers = cms.SignerInfos;
@@ -1307,7 +1309,7 @@ namespace Briderix.Mail
 					throw new InvalidOperationException(strings.NoFrom);
 
 				// match the From: header value against certificate e-mail names
-				string simpleName = From;
+				string simpleName = new System.Net.Mail.MailAddress(From).Address;
 
 				X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
 				store.Open(OpenFlags.ReadOnly);
