@@ -441,7 +441,7 @@ namespace Briderix.Mail
 		internal bool IsInSameHierarchy(string path)
 		{
 			// Only paths that contain the delimiter have a root. The own path must contain the
-			// delimiter too, otherwise Substring gets -1 and throws.
+			// delimiter too, otherwise the result is false.
 			int index = path.IndexOf(this.Imap.Delimiter);
 
 			if(index == -1)
@@ -450,7 +450,7 @@ namespace Briderix.Mail
 			string root		= path.Substring(0, index);
 			int ownIndex	= mailboxPath.IndexOf(this.Imap.Delimiter);
 
-			return root == mailboxPath.Substring(0, ownIndex);
+			return ownIndex != -1 && root == mailboxPath.Substring(0, ownIndex);
 		}
 	}
 }
