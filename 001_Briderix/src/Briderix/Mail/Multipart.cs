@@ -364,7 +364,14 @@ namespace Briderix.Mail
 				{
 					if (mime is Multipart)
 					{
-						var part = (mime as Multipart).FindParent(child);
+						Multipart part = null;
+						try
+						{
+							part = (mime as Multipart).FindParent(child);
+						}
+						catch (ArgumentException)
+						{
+						}
 
 						if (part != null)
 							return part;
