@@ -97,7 +97,7 @@ namespace Briderix.Mail
 		public new void RemoveAt(int index)
 		{
 			Resource item = base[index];
-			this.ParentContent.Remove((Part)item);
+			this.FindRemove((T)item, ParentContent);
 			base.RemoveAt(index);
 		}
 	}
