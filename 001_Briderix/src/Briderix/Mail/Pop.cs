@@ -219,8 +219,12 @@ namespace Briderix.Mail
                     }
                     string str = (bodyLines == -1) ? string.Format("RETR {0}\r\n", msg.Id) : string.Format("TOP {0} {1}\r\n", msg.Id, bodyLines);
                     Connection.Write (str);
-                    // Consumes the status line before the data; its text is not checked.
-                    Connection.ReadToDelimiter (ProtocolConstants.CommandDelimiter).ToString();
+                    // Consumes the status line before the data; a reply other than "+OK" is raised as an error.
+                    string status = Connection.ReadToDelimiter (ProtocolConstants.CommandDelimiter).ToString().Trim();
+                    if (!status.StartsWith ("+OK"))
+                    {
+                        throw new ProtocolException (string.Format (strings.RequestResponseException, str.Trim(), status));
+                    }
                     this.OnProgress (new PopProgressEventArgs (msg, 0L, msg.Size, false));
                     // Undoes dot-stuffing: a line starting with ".." is written as ".", so the
                     // stored message matches the original.
@@ -230,6 +234,7 @@ namespace Briderix.Mail
                     BoundaryWriter stream2 = new BoundaryWriter (output, new byte[] { 13, 10, 0x2e, 13, 10 });
                     byte[] buffer2 = new byte[this.Session.BlockSize];
                     Data data = Connection.Read (buffer2);
+                    Exception writeError = null;
                     while ((data != null) && stream2.CanWrite)
                     {
                         try
@@ -239,8 +244,9 @@ namespace Briderix.Mail
                             // when LIST size was absent (0) or too small.
                             this.OnProgress (new PopProgressEventArgs (msg, buffer.Length, Math.Max (buffer.Length, msg.Size), false));
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            writeError = ex;
                             // On a write failure the rest of the data is drained into a throwaway
                             // stream so the connection stays in sync with the server.
                             stream2.Output = new MemoryStream();
@@ -249,6 +255,14 @@ namespace Briderix.Mail
                         {
                             data = Connection.Read (buffer2);
                         }
+                    }
+                    if (writeError != null)
+                    {
+                        throw writeError;
+                    }
+                    if (data == null)
+                    {
+                        throw new ProtocolException (strings.ServerClosed);
                     }
                     // Restores the final line break, which is consumed as part of the terminator.
                     stream2.Output.Write (new byte[] { 13, 10 }, 0, 2);
