@@ -73,7 +73,10 @@ internal class Base64EncodingStream : ResourceContentStream {
 		while(count > 0){
 			if(InnerStream is FileStream && InnerStream.CanRead == false)
 				return total;
-			int numRead = InnerStream.Read(SourceBuffer, 0, SourceBuffer.Length);
+			int numRead = 0;
+			int got;
+			while(numRead < SourceBuffer.Length && (got = InnerStream.Read(SourceBuffer, numRead, SourceBuffer.Length - numRead)) > 0)
+				numRead += got;
 			if(numRead == 0)
 				return total;
 				
