@@ -132,7 +132,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 		// literal: "{n}\r\n" followed by the text.
 		if (data.Session.Session.Username.All(c => c <= 127))
 		{
-			authenticationString += "\"" + data.Session.Session.Username + "\" ";
+			authenticationString += data.QuoteString(data.Session.Session.Username) + " ";
 		}
 		else
 		{
@@ -142,7 +142,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 
 		if (data.Session.Session.Password.All(c => c <= 127))
 		{
-			authenticationString += "\"" + data.Session.Session.Password + "\"";
+			authenticationString += data.QuoteString(data.Session.Session.Password);
 		}
 		else
 		{
