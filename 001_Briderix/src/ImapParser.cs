@@ -382,7 +382,7 @@ internal class ImapParser {
             int pos = GetParenGroup(data, ref token);
             // If GetParenGroup fails it returns -1, and this Substring(0) then returns the whole
             // input.
-            return data.Substring(pos + rightQuote.Length);
+            return data.Substring(System.Math.Min(pos + rightQuote.Length, data.Length));
         }
         if (data.StartsWith(leftCurly)) {
             // literal
