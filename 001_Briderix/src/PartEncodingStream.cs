@@ -160,9 +160,9 @@ internal class PartEncodingStream : ContentStreamBase
 						break;
 
 					case BoundaryState.Crlf:
-						// Nothing between the boundary and CRLF ends the current part and starts a
-						// new one.
-						if ((this.current.input as MemoryStream).Length == 0)
+						// Nothing but whitespace between the boundary and CRLF ends the current part
+						// and starts a new one.
+						if (Encoding.ASCII.GetString((this.current.input as MemoryStream).ToArray()).TrimEnd(' ', '\t').Length == 0)
 						{
 							// An empty rest of line after the boundary ends the current part
 							this.next.Flush();
@@ -187,7 +187,7 @@ internal class PartEncodingStream : ContentStreamBase
 						else
 						{
 							var input = (this.current.input as MemoryStream).ToArray();
-							var t = Encoding.ASCII.GetString(input);
+							var t = Encoding.ASCII.GetString(input).TrimEnd(' ', '\t');
 
 							// A trailing "--" marks the closing delimiter, which completes the
 							// last part and stops parsing.
@@ -239,6 +239,7 @@ internal class PartEncodingStream : ContentStreamBase
 			Part p = (this.next.input as PartContentStream).GetPart();
 			if (p != null)
 				this.multipart.Parts.Add(p);
+			this.current = null;
 		}
 
 		base.Flush();
