@@ -139,7 +139,13 @@ internal class QuotedPrintableStream : ResourceContentStream
                     (buffer[i] >= lowera && buffer[i] <= lowerf) ||
                     buffer[i] == cr || buffer[i] == lf)
                 {
-                    if (iEqualPos == oEncodeBuffer.Length)
+                    if (iEqualPos == 2 && buffer[i] == lf)
+                    {
+                        // A soft line break ending in a bare line feed is complete after two bytes.
+                        iEqualPos = 0;
+                        offset = i + 1;
+                    }
+                    else if (iEqualPos == oEncodeBuffer.Length)
                     {
                         if (oEncodeBuffer[1] != cr && oEncodeBuffer[2] != lf)
                             DecodeHex();
