@@ -28,7 +28,7 @@ internal partial class UuEncodingStream : ResourceContentStream {
 	public override int Read(byte[] buffer, int offset, int count){
 		Attachment attachment = resource as Attachment;
 		// A uuencoded attachment needs a file name for its "begin" line.
-		if(attachment != null && string.IsNullOrEmpty(attachment.FileName))
+		if(attachment == null || string.IsNullOrEmpty(attachment.FileName))
 			throw new FormatException(strings.UuencodeMissingFilename);
 
 		int result = 0;
@@ -79,11 +79,17 @@ internal partial class UuEncodingStream : ResourceContentStream {
 			// on later reads.
 			if(innerReadCount == 0){
 				if(ltSent == false){
+					localBuffer.SetLength(0);
 					foreach(byte readBy in endBytes){
-						buffer[offset] = readBy;
-						offset++;
-						result++;
+						if(count > 0){
+							buffer[offset] = readBy;
+							offset++;
+							count--;
+							result++;
+						}
+						else localBuffer.WriteByte(readBy);
 					}
+					localBuffer.Position = 0;
 					ltSent = true;
 				}
 				return result;
