@@ -374,7 +374,7 @@ namespace Briderix.Snmp
                 if (node == null && variables.ContainsKey(variable.Id))
                 {
                     // not in the mib, but it exists externally.
-                    if (variables[variable.Id].Value.Tag == variable.Value.Tag)
+                    if (variables[variable.Id].Value == null || variables[variable.Id].Value.Tag == variable.Value.Tag)
                     {
                         index++;
                         continue;
@@ -447,8 +447,8 @@ namespace Briderix.Snmp
                 {
                     Variable found = agent.Variables.GetNext(variable.Id);
 
-                    // skip readable variables that have no value.
-                    while (found != null && found.Value == null && HasReadableValue(found))
+                    // skip variables that are unreadable or have no value.
+                    while (found != null && (found.Value == null || HasReadableValue(found) == false))
                     {
                         found = agent.Variables.GetNext(found.Id);
                     }
