@@ -58,15 +58,8 @@ namespace Briderix.Snmp
 			// Longer encodings carry additional length bytes
 			if ( in_array.Length > 130 )
 			{
-				// The total encoded length stands in for the value length; these need the same
-				// number of length bytes except near a byte-size boundary.
-				long encodedLength = in_array.Length;
-
-				while ( encodedLength > 0 )
-				{
-					encodedLength >>= 8;
-					offset++;
-				}
+				// The low bits of the first length byte give the number of additional length bytes.
+				offset += in_array[1] & 0x7F;
 			}
 
 			byte [] out_array = new byte [ in_array.Length - offset ];
