@@ -112,13 +112,13 @@ namespace Briderix.Snmp.SimpleType
 					if ( displayHint.StartsWith( "d-" ) && ( displayHint.Length > 2 ) )
 					{
 						// "d-2" on 12345 gives "123.45". When the value has fewer digits than the
-						// places, no point is inserted; a minus sign counts as a digit.
+						// places, it is padded with leading zeros; a minus sign is kept in front.
 						int decimalPlace = System.Convert.ToInt32( displayHint.Substring( 2 ) );
-						var theString = Value.ToString();
-						if ( decimalPlace > theString.Length )
-							return Value.ToString();
-						else
-							return theString.Insert( theString.Length-decimalPlace, "." );
+						var theString = Math.Abs( ( long )Value ).ToString();
+						var sign = Value < 0 ? "-" : "";
+						if ( decimalPlace >= theString.Length )
+							theString = theString.PadLeft( decimalPlace + 1, '0' );
+						return sign + theString.Insert( theString.Length-decimalPlace, "." );
 					}
 
 					return Value.ToString();
