@@ -83,8 +83,8 @@ namespace Briderix.Snmp.SimpleType
 		public string ToHexString( string delimiter )
 		{
 			// For an empty value the capacity formula goes negative by one delimiter length;
-			// StringBuilder rejects a negative capacity.
-			StringBuilder output = new StringBuilder( Value.Length*2 + delimiter.Length*( Value.Length-1 ) );
+			// StringBuilder rejects a negative capacity, so it is held at zero.
+			StringBuilder output = new StringBuilder( Math.Max( 0, Value.Length*2 + delimiter.Length*( Value.Length-1 ) ) );
 			for ( int i = 0; i < Value.Length ; ++i )
 			{
 				output.Append( hexDigits[ Value[ i ] >> 4 ] );
