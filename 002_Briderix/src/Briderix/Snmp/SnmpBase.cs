@@ -215,16 +215,17 @@ namespace Briderix.Snmp
 				byte[] buffer = e.Buffer;
 				int length = e.BytesTransferred;
 				System.Net.IPEndPoint origin = e.RemoteEndPoint as System.Net.IPEndPoint;
+				SocketError socketError = e.SocketError;
 				//
 				// message dispatch
 				// ----------------
-				if ((e.SocketError == SocketError.Success) || (e.SocketError == SocketError.ConnectionReset))
+				if ((socketError == SocketError.Success) || (socketError == SocketError.ConnectionReset))
 					ReceiveAsync(e);
 				else
 					e.Dispose();
 				// OperationAborted is raised when the socket is closed, which is a normal stop and
 				// is not reported.
-				if (e.SocketError == SocketError.Success)
+				if (socketError == SocketError.Success)
 				{
 					MessageBase message = MessageBase.Create(new Segment(buffer, 0, length), origin, null, this);
 					message.Destination = Socket.LocalEndPoint as System.Net.IPEndPoint;
@@ -242,8 +243,8 @@ namespace Briderix.Snmp
 							((RequestReceived)((object[])e.UserToken)[0])(this as Agent, (RequestMessage)message, ((object[])e.UserToken)[1]);
 					}
 				}
-				else if (e.SocketError != SocketError.OperationAborted)
-					Marshal(new SocketException((int)e.SocketError));
+				else if (socketError != SocketError.OperationAborted)
+					Marshal(new SocketException((int)socketError));
 			}
 			catch (Exception error) {Marshal(error);}
 		}
