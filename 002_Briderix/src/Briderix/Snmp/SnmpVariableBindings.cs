@@ -262,8 +262,8 @@ namespace Briderix.Snmp
                             treeNode2.Nodes.Add(treeNode);
                             treeNode = treeNode2;
 
-                            // A single-arc ID without a node breaks out here, and the lookup below
-                            // then throws KeyNotFoundException.
+                            // A single-arc ID without a node breaks out here, and the chain then
+                            // hangs under the root node.
                             if (!idStrLast.Contains("."))
                             {
                                 break;
@@ -274,6 +274,10 @@ namespace Briderix.Snmp
 
                         // The top of the new chain attaches to the nearest existing ancestor.
                         TreeNode parentTreeNode = (TreeNode)idTreeNodes[idStrLast];
+                        if (parentTreeNode == treeNode)
+                        {
+                            parentTreeNode = idTreeNodes[rootOid];
+                        }
                         parentTreeNode.Nodes.Add(treeNode);
                     }
                     }
