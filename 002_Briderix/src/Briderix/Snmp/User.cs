@@ -23,6 +23,12 @@ namespace Briderix.Snmp
 		private byte[] m_PrivacyKey;
 
 		/// <summary>
+		/// Engine ID that the cached keys were localized for.
+		/// </summary>
+		[NonSerialized]
+		private byte[] m_KeyEngineId;
+
+		/// <summary>
 		/// Gets or sets the user's authentication password.
 		/// </summary>
 		/// <value>An authentication password.</value>
@@ -325,6 +331,13 @@ namespace Briderix.Snmp
 					this.EngineId = engineId.Clone() as byte [];
 				}
 
+				if ( m_KeyEngineId == null || !ByteArrayEqualityComparer.ContentEquals( engineId, m_KeyEngineId ) )
+				{
+					m_AuthenticationKey = null;
+					m_PrivacyKey = null;
+					m_KeyEngineId = engineId.Clone() as byte [];
+				}
+
 				if ( m_AuthenticationKey == null )
 				{
 					switch ( AuthenticationProtocol )
@@ -361,6 +374,13 @@ namespace Briderix.Snmp
 					m_AuthenticationKey = null;
 					m_PrivacyKey = null;
 					this.EngineId = engineId.Clone() as byte [];
+				}
+
+				if ( m_KeyEngineId == null || !ByteArrayEqualityComparer.ContentEquals( engineId, m_KeyEngineId ) )
+				{
+					m_AuthenticationKey = null;
+					m_PrivacyKey = null;
+					m_KeyEngineId = engineId.Clone() as byte [];
 				}
 
 				if ( m_PrivacyKey == null )
