@@ -278,9 +278,9 @@ internal class IcmpPinger
 
             //Build the socket address structures (which hold IP addresses)
             Ipv6SocketAddress targetAddress = new Ipv6SocketAddress(destinationIPAddress.GetAddressBytes());
-            // The source must be IPv6 too; an IPv4 local address yields a 4-byte array that does
-            // not fill the 16-byte field.
-            Ipv6SocketAddress sourceAddress = new Ipv6SocketAddress(this.ip.GetAddressBytes());
+            // The source must be IPv6 too; an IPv4 local address would yield a 4-byte array, so the
+            // unspecified IPv6 address is used instead and the system picks the source.
+            Ipv6SocketAddress sourceAddress = new Ipv6SocketAddress((this.ip.AddressFamily == AddressFamily.InterNetworkV6 ? this.ip : IPAddress.IPv6Any).GetAddressBytes());
 
             icmpReplyCount = Icmp6SendEcho2(handle, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, ref sourceAddress, ref targetAddress, sendData, (short)data.Length, ref options, replyBuffer, replySize, timeout);
             IcmpCloseHandle(handle);
