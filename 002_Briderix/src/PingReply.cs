@@ -110,9 +110,8 @@ internal class PingReply
             echo = new byte[Math.Max(0, recieveBuffer.Count - recieveBuffer.Offset - 8)];
         }
 
-        // Copying starts at the ICMP header, not after it, so the header bytes lead the echoed
-        // data.
-        Array.Copy(recieveBuffer.Buffer, recieveBuffer.Offset, echo, 0, echo.Length);
+        // Copying starts after the 8-byte ICMP header, so only the echoed data is kept.
+        Array.Copy(recieveBuffer.Buffer, recieveBuffer.Offset + 8, echo, 0, echo.Length);
         return new PingReply(ttl, status, time, recieveBuffer.arr.Address, echo, broadcast);
     }
 
