@@ -8,6 +8,7 @@ namespace Briderix.Sockets
     using System.Net;
     using System.Net.Sockets;
     using System.Security;
+    using System.Security.Cryptography;
     using System.Security.Permissions;
     using System.Text;
 
@@ -247,7 +248,7 @@ namespace Briderix.Sockets
 
             DnsMessage request = new DnsMessage()
             {
-                Id = 0x1,
+                Id = NextId(),
                 Name = data,
                 RecursionDesired = true,
                 RecordType = dnsType,
@@ -262,7 +263,12 @@ namespace Briderix.Sockets
 
             try
             {
-                Socket.ReceiveFrom(buffer, ref remote);
+                while (true)
+                {
+                    int received = Socket.ReceiveFrom(buffer, ref remote);
+                    if (received >= 2 && remote.Equals(remoteEndPoint) && ((buffer[0] << 8) | buffer[1]) == request.Id)
+                        break;
+                }
             }
             catch (Exception exception)
             {
@@ -271,6 +277,13 @@ namespace Briderix.Sockets
 
             return new DnsMessage()
                 .ParseResponse(data, buffer);
+        }
+
+        private static int NextId()
+        {
+            byte[] bytes = new byte[2];
+            new RNGCryptoServiceProvider().GetBytes(bytes);
+            return (bytes[0] << 8) | bytes[1];
         }
 
         #endregion
@@ -541,6 +554,7 @@ namespace Briderix.Sockets
                     StringSplitOptions.None);
 
                 StringBuilder builder = new StringBuilder();
+                bool padded = false;
                 for (int index = split.Length - 1; index > -1; index--)
                 {
                     /*
@@ -550,7 +564,13 @@ namespace Briderix.Sockets
 					*/
                     if (string.IsNullOrEmpty(split[index]))
                     {
-                        int width = 8 - (split.Length - 1);
+                        if (padded)
+                            continue;
+                        padded = true;
+                        int width = 8;
+                        foreach (string part in split)
+                            if (part.Length != 0)
+                                width--;
                         for (int i = 0; i < width; i++)
                             builder.Append("0.0.0.0.");
                     }
