@@ -258,7 +258,7 @@ namespace Briderix.Sockets
 				ReplyBuffer = Marshal.AllocHGlobal(ReplySize);
 				IntPtr fd = Icmp6CreateFile();
 				var apcContext = new SockAddrIn6(address.GetAddressBytes());
-				var outSourceAddress = new SockAddrIn6(this.localAddress.GetAddressBytes());
+				var outSourceAddress = new SockAddrIn6((this.localAddress.AddressFamily == AddressFamily.InterNetworkV6 ? this.localAddress : IPAddress.IPv6Any).GetAddressBytes());
 				rAddress = Icmp6SendEcho2(fd, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, ref outSourceAddress, ref apcContext, SendData, (Int16)data.Length, ref options, ReplyBuffer, ReplySize, timeout);
 				IcmpCloseHandle(fd);
 
