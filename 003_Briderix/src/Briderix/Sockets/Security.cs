@@ -14,7 +14,7 @@ namespace Briderix.Sockets
 		/// <summary>Instantiates a new <see cref="Security"/>.</summary>
 		public Security()
 		{
-			this.Protocols = System.Security.Authentication.SslProtocols.Tls;
+			this.Protocols = System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12;
 			this.CheckCertificateRevocation = false;
 		}
 		/// <summary>Gets or sets a value indicating whether the certificate revocation list is checked during authentication.</summary>
@@ -24,7 +24,7 @@ namespace Briderix.Sockets
 		[NonSerialized()]
 		public RemoteCertificateValidationCallback ValidationCallback;
 		/// <summary>Gets or sets the <see cref="System.Security.Authentication.SslProtocols"/> available for authentication.</summary>
-		[Description("Gets or sets the SSL/TLS Protocols available for authentication."), DefaultValue(System.Security.Authentication.SslProtocols.Tls)]
+		[Description("Gets or sets the SSL/TLS Protocols available for authentication."), DefaultValue(System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12)]
 		public System.Security.Authentication.SslProtocols Protocols { get; set; }
 	}
 
