@@ -243,8 +243,7 @@ namespace Briderix.Sockets
             var state = ((object[])e.UserToken)[1];
 
             // OperationAborted, raised when the socket is closed mid-operation, produces no
-            // callback at all, so a pending task from ReceiveTaskAsync stays incomplete in that
-            // case.
+            // callback at all; a pending task from ReceiveTaskAsync is cancelled in that case.
             if (e.SocketError == SocketError.Success)
             {
                 Datagram datagram = new Datagram(e.Buffer, e.Offset, e.BytesTransferred,
@@ -255,6 +254,12 @@ namespace Briderix.Sockets
             else if (e.SocketError != SocketError.OperationAborted)
             {
                 callback(this, null, new SocketException((int)e.SocketError), state);
+            }
+            else
+            {
+                var tcs = state as TaskCompletionSource<Datagram>;
+                if (tcs != null)
+                    tcs.TrySetCanceled();
             }
 
             // The event args are used for a single operation and disposed here whatever the
@@ -491,7 +496,12 @@ namespace Briderix.Sockets
                 // than being stored quietly.
                 byte[] bytes = value.GetAddressBytes();
                 if (owner.Socket != null)
-                    SetBytesOption(owner.Socket.AddressFamily == AddressFamily.InterNetworkV6 ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.MulticastInterface, bytes);
+                {
+                    if (owner.Socket.AddressFamily == AddressFamily.InterNetworkV6 && value.AddressFamily == AddressFamily.InterNetworkV6)
+                        SetIntOption(SocketOptionLevel.IPv6, SocketOptionName.MulticastInterface, (int)value.ScopeId);
+                    else
+                        SetBytesOption(owner.Socket.AddressFamily == AddressFamily.InterNetworkV6 ? SocketOptionLevel.IPv6 : SocketOptionLevel.IP, SocketOptionName.MulticastInterface, bytes);
+                }
             }
         }
 
