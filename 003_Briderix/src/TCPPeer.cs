@@ -60,11 +60,12 @@ class Socks4Handshake : ProxyHandshake
 
 		// Get reply
 		var resp = new Byte[SOCKS4_MsgRespLen];
-		this.ReadFully(stream, resp);
+		if (this.ReadFully(stream, resp) < SOCKS4_MsgRespLen) throw new ProtocolException(strings.Socks4RequestFailed);
 
 		switch (resp[1])
 		{
 			case SOCKS4_ReplyGranted: break;
+			default: throw new ProtocolException(strings.Socks4RequestFailed);
 			case SOCKS4_ReplyRejectedOrFailed:
 				// Drain the connection before reporting the failure.
 				while (stream.ReadByte() != -1) { }
@@ -232,7 +233,7 @@ class Socks5Handshake : ProxyHandshake
 				break;
 		}
 
-		if (Buffrecv <= 0) return;
+		if (Buffrecv <= 0) throw new ProtocolException(strings.Socks5GeneralFailure);
 
 		switch (Buffer[1])
 		{
