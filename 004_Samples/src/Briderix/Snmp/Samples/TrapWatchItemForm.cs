@@ -148,7 +148,7 @@ namespace Briderix.Snmp.Samples
 		{
 			// The specific-trap box is enabled only for entry 6. Any other entry disables it, but
 			// its value is still saved for v1 items.
-			this.nudSpecificTrap.Enabled = this.cboGenericTrap.SelectedIndex == 6; // only value six indicates a specific trap
+			this.nudSpecificTrap.Enabled = this.cboGenericTrap.Enabled && this.cboGenericTrap.SelectedIndex == 6; // only value six indicates a specific trap
 			ValidateData();
 		}
 
