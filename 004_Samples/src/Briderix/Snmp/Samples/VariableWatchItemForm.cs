@@ -256,15 +256,15 @@ public class VariableWatchItemForm : Form
             this.WatchItem = new VariableWatchItem();
             this.WatchItem.AgentEntity = (SnmpEntity)this.comboBoxAgent.SelectedItem;
             this.WatchItem.Iid = this.textIid.Text;
+            // The value type is computed once, for a new item. An edited item keeps its stored
+            // type, which is also the type the TextChanged handler used for the controls.
+            this.WatchItem.ObjectValueType = GetObjectValueType(this.objectNode);
         }
         // All fields are written under the item's SyncRoot, so code holding the same lock never
         // sees a half-applied save.
         lock (this.WatchItem.SyncRoot)
         {
             this.WatchItem.Interval = Convert.ToInt32(this.nudInterval.Value);
-            // The value type is recomputed on every save. If the IID had no MIB match, this stores
-            // Unknown, even for an edited item.
-            this.WatchItem.ObjectValueType = GetObjectValueType(this.objectNode);
             this.WatchItem.LimitEnabled = this.checkUseLimit.Checked;
             this.WatchItem.LimitCompareType = EnumHelper.ConvertStringToCompareType(this.comboBoxCompare.Text);
             // Only one of the two limit fields is written. The other keeps its earlier value.
