@@ -69,15 +69,14 @@ namespace Briderix.Mail
 					den.Append("; filename=\""+base.FileName+"\"");
 				//otherparams:
 				if(CreationDate.Ticks!=0)//Default
-					den.Append("; creation-date=\""+CreationDate.ToString("ddd, dd MMM yyyy HH:mm:ss zz", CultureInfo.InvariantCulture)+"00\"");
+					den.Append("; creation-date=\""+HeaderDictionary.FormatDate(CreationDate)+"\"");
 				// The base class reports -1 when no size was given, so size is written only when
 				// one was set.
 				if(Size!=-1)//Default
 					den.Append("; size="+Size.ToString());
-				// A zero tick count means the date was never set. The format "zz" gives an hour
-				// offset such as "+02", and the literal "00" makes it "+0200".
+				// A zero tick count means the date was never set.
 				if(ModificationDate.Ticks!=0)//Default
-					den.Append("; modification-date=\""+ModificationDate.ToString("ddd, dd MMM yyyy HH:mm:ss zz", CultureInfo.InvariantCulture)+"00\"");
+					den.Append("; modification-date=\""+HeaderDictionary.FormatDate(ModificationDate)+"\"");
 				return den.ToString();
 			}
 		}
