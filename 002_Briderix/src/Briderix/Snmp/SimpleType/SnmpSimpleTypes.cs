@@ -474,8 +474,7 @@ namespace Briderix.Snmp.SimpleType
 			string absoluteValue;
 			int decimalDigits;
 
-			// For "d-2", 12345 becomes "123.45"; when the digit count exceeds the number's length,
-			// plain decimal is returned instead.
+			// For "d-2", 12345 becomes "123.45" and 5 becomes "0.05".
 			if (displayHint.StartsWith("d-"))
 			{
 				if (displayHint.Length > 2)
@@ -483,13 +482,9 @@ namespace Briderix.Snmp.SimpleType
 					// A non-numeric suffix such as "d-x" throws a FormatException from this
 					// conversion.
 					decimalDigits = System.Convert.ToInt32(displayHint.Substring(2));
-					absoluteValue = Value.ToString();
-
-					// An exact match puts the point first, so "d-5" on 12345 gives ".12345".
-					if (decimalDigits <= absoluteValue.Length)
-					{
-						return absoluteValue.Insert((absoluteValue.Length - decimalDigits), ".");
-					}
+					// Leading zeros give the point a digit before it, so "d-5" on 12345 gives "0.12345".
+					absoluteValue = Value.ToString().PadLeft(decimalDigits + 1, '0');
+					return absoluteValue.Insert((absoluteValue.Length - decimalDigits), ".");
 				}
 			}
 
