@@ -121,5 +121,52 @@ namespace Briderix.Tests.Mail
 				Encoding.ASCII.GetString(message.Attachments[1].ContentToArray()));
 			Assert.Empty(message.GetDecodingExceptions(true));
 		}
+
+		/// <summary>Parameters with no space after their ';', delimiter lines with trailing white
+		/// space and a soft line break ending in a bare line feed, all of which RFC 2045/2046 allow.</summary>
+		const string Unspaced =
+			"From: alice@example.com\r\n" +
+			"MIME-Version: 1.0\r\n" +
+			"Content-Type: multipart/mixed;charset=us-ascii;boundary=\"b\"\r\n" +
+			"\r\n" +
+			"--b\r\n" +
+			"Content-Type: text/plain;format=flowed;charset=iso-8859-1\r\n" +
+			"Content-Transfer-Encoding: quoted-printable\r\n" +
+			"\r\n" +
+			"Gr=FC=DFe, a soft=\nbreak\r\n" +
+			"--b \t\r\n" +
+			"Content-Type: application/octet-stream\r\n" +
+			"Content-Disposition: attachment;filename=\"a.bin\"\r\n" +
+			"Content-Transfer-Encoding: base64\r\n" +
+			"\r\n" +
+			"AAECAw==\r\n" +
+			"--b-- \r\n";
+
+		static MailMessage Open(string text)
+		{
+			var message = new MailMessage();
+			using (Stream stream = message.GetEncodingStream())
+				stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+			return message;
+		}
+
+		[Fact]
+		public void OpensUnspacedParametersPaddedDelimitersAndBareLineFeedSoftBreaks()
+		{
+			MailMessage message = Open(Unspaced);
+			Assert.Equal("Grüße, a softbreak", message.Text);
+			Assert.Equal("a.bin", message.Attachments.Single().FileName);
+			Assert.Equal(new byte[] { 0, 1, 2, 3 }, message.Attachments[0].ContentToArray());
+		}
+
+		[Fact]
+		public void CloneOfADecodedAttachmentOutlivesTheOriginal()
+		{
+			MailMessage message = Open(Unspaced);
+			var copy = (Attachment)message.Attachments[0].Clone();
+			message.Attachments[0].Dispose();
+			Assert.Equal(new byte[] { 0, 1, 2, 3 }, copy.ContentToArray());
+			copy.Dispose();
+		}
 	}
 }

@@ -96,6 +96,8 @@ END
 			Assert.Equal(new object[] { "TestTemperature", Usage.Object, Access.ReadOnly, typeof(Integer), "d-1", "0.1 C", "Celsius", "The temperature, in tenths.", "TEST-MIB" },
 				new object[] { temperature.Name, temperature.Usage, temperature.Access, temperature.ValueType, temperature.DisplayHint, temperature.Units, temperature.TypeName, temperature.Description, temperature.Module });
 			Assert.Equal("21.5", new Variable(temperature, "215").FormatValue());
+			Assert.Equal("-0.5", new Variable(temperature, "-5").FormatValue());
+			Assert.Equal("0.05", new Gauge(5).ToString("d-2"));
 
 			MibNode state = mib.GetByIid("1.3.6.1.4.1.99999.2");
 			Assert.Equal(new object[] { "INTEGER { idle(1), busy(2) }", Access.ReadWrite, "idle" }, new object[] { state.Syntax, state.Access, state.DefVal });

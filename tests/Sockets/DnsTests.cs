@@ -24,7 +24,7 @@ namespace Briderix.Tests.Sockets
 		{
 			host.Start("dnsmasq", "--keep-in-foreground --conf-file=/dev/null --pid-file= --user=root --log-facility=- --port=" + Port +
 				" --no-resolv --no-hosts --listen-address=127.0.0.1 --bind-interfaces --local=/test/" +
-				" --host-record=host.test,127.0.0.5,fd00::5 --mx-host=test,mx2.test,20 --mx-host=test,mx1.test,10", Port);
+				" --host-record=host.test,127.0.0.5,fd00::5 --host-record=six.test,::5 --mx-host=test,mx2.test,20 --mx-host=test,mx1.test,10", Port);
 		}
 
 		public void Dispose()
@@ -63,6 +63,8 @@ namespace Briderix.Tests.Sockets
 			IPHostEntry back6 = await Lookup(slave => slave.GetHostEntry("fd00::5", Server));
 			Assert.Equal("host.test", back6.HostName);
 			Assert.Equal(IPAddress.Parse("fd00::5"), back6.AddressList.Single());
+			// "::5" is written with its zero groups left out at the start.
+			Assert.Equal("six.test", (await Lookup(slave => slave.GetHostEntry("::5", Server))).HostName);
 
 			MxHostEntry[] mx = await Lookup(slave => slave.GetMxHostEntries("someone@test", Server));
 			Assert.Equal(new[] { "mx1.test 10", "mx2.test 20" }, mx.Select(m => m.HostName + " " + m.Preference));

@@ -45,7 +45,7 @@ namespace Briderix.Tests.Sockets
 		TcpSession Session(int port)
 		{
 			var session = new TcpSession(new IPEndPoint("127.0.0.1", port));
-			session.Security.Protocols = SslProtocols.Tls12;
+			// The default protocols are kept: Debian's openssl s_server refuses TLS 1.0.
 			// The test certificate is trusted by its hash.
 			session.Security.ValidationCallback = (s, cert, chain, errors) => cert.GetCertHashString() == fixture.Certificate.Thumbprint;
 			return session;
@@ -91,6 +91,7 @@ namespace Briderix.Tests.Sockets
 				var tcp = new Tcp();
 				var session = Session(((System.Net.IPEndPoint)server.Socket.LocalEndPoint).Port);
 				session.Security.TargetHost = "localhost";
+				session.Security.Protocols = SslProtocols.Tls12;
 				tcp.Connect(session);
 				tcp.AuthenticateAsClient(session);
 				tcp.Write("secure\n");

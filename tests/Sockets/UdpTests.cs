@@ -27,7 +27,10 @@ namespace Briderix.Tests.Sockets
 			await sender.SendTaskAsync(second, 0, second.Length, SocketFlags.None, to);
 			Assert.Equal("second", (await pending).ToString());
 			sender.Close();
+			Task<Datagram> unanswered = receiver.ReceiveTaskAsync(new byte[100], 0, 100, SocketFlags.None);
 			receiver.Close();
+			Assert.Same(unanswered, await Task.WhenAny(unanswered, Task.Delay(10000)));
+			Assert.True(unanswered.IsCanceled);
 		}
 	}
 }
