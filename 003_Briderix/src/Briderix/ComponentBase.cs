@@ -252,10 +252,6 @@ namespace Briderix
 		{
 			this.RaiseEvent(userDelegate, e, sync);
 		}
-		internal void am(Delegate userDelegate, EventArgs e, Boolean sync)
-		{
-			this.RaiseEvent(userDelegate, e, sync);
-		}
 		internal void Marshal<T>(EventHandler<T> handler, T e, Boolean sync) where T : EventArgs
 		{
 			this.RaiseEvent(handler, e, sync);
@@ -311,8 +307,8 @@ namespace Briderix
 			}
 		}
 		/// <summary>
-		/// A WorkItem whose delegate can also be read as argument, Function or Delegate, and its
-		/// arguments as parameter, Parameters or State.
+		/// A WorkItem whose delegate can also be read as Function or Delegate, and its arguments as
+		/// Parameters or State.
 		/// </summary>
 		internal class CallbackState : WorkItem
 		{
@@ -320,8 +316,6 @@ namespace Briderix
 				: base(target, arguments)
 			{
 			}
-			internal Delegate argument { get { return this.target; } }
-			internal Object[] parameter { get { return this.arguments; } }
 			internal Delegate Function { get { return this.target; } }
 			internal Object[] Parameters { get { return this.arguments; } }
 			internal Delegate Delegate { get { return this.target; } }

@@ -168,8 +168,8 @@ namespace Briderix.Sockets
 
 						// 1. Prepare:
 						var ca = e.UserToken as ComponentBase.CallbackState;
-						var tcp_connect = ca.argument as ConnectThreadStart;
-						var cs = ca.parameter[0];
+						var tcp_connect = ca.Function as ConnectThreadStart;
+						var cs = ca.Parameters[0];
 						Tcp client = null;
 
 						// 2. Create Tcp:

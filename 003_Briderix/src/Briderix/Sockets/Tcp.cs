@@ -147,7 +147,7 @@ namespace Briderix.Sockets
 		/// <param name="state">user data.</param>
 		internal override void ExecuteWorkItem(ComponentBase.CallbackState state)
 		{
-			(state.argument as WaitCallback).Invoke(state.parameter[0]);
+			(state.Function as WaitCallback).Invoke(state.Parameters[0]);
 		}
 	}
 }

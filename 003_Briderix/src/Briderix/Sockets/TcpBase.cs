@@ -62,7 +62,7 @@ namespace Briderix.Sockets
 		/// <param name="e">A <see cref="DataEventArgs">DataEventArgs</see> that contains the event data.</param>
 		protected virtual void OnData(DataEventArgs e)
 		{
-			am(Data, e, true);
+			RaiseEvent(Data, e, true);
 		}
 
 		/// <summary>
@@ -78,7 +78,7 @@ namespace Briderix.Sockets
 		/// <param name="e">An EventArgs that contains the event data.</param>
 		protected virtual void OnStateChanged(EventArgs e)
 		{
-			am(StateChanged, e, false);
+			RaiseEvent(StateChanged, e, false);
 		}
 
 		/// <summary>
@@ -101,7 +101,7 @@ namespace Briderix.Sockets
 			{
 				byte[] copy = new byte[e.Data.Count];
 				Array.Copy(e.Data.Buffer, e.Data.Offset, copy, 0, e.Data.Count);
-				am(Log, new DataEventArgs(new Data(copy, 0, e.Data.Count, e.Data.Encoding, e.Data.Delimiter, e.Data.Direction)), false);
+				RaiseEvent(Log, new DataEventArgs(new Data(copy, 0, e.Data.Count, e.Data.Encoding, e.Data.Delimiter, e.Data.Direction)), false);
 			}
 		}
 
