@@ -160,9 +160,11 @@ internal class PartEncodingStream : ContentStreamBase
 						break;
 
 					case BoundaryState.Crlf:
+						var input = (this.current.input as MemoryStream).ToArray();
+						var t = Encoding.ASCII.GetString(input).TrimEnd(' ', '\t');
 						// Nothing but whitespace between the boundary and CRLF ends the current part
 						// and starts a new one.
-						if (Encoding.ASCII.GetString((this.current.input as MemoryStream).ToArray()).TrimEnd(' ', '\t').Length == 0)
+						if (t.Length == 0)
 						{
 							// An empty rest of line after the boundary ends the current part
 							this.next.Flush();
@@ -186,9 +188,6 @@ internal class PartEncodingStream : ContentStreamBase
 						}
 						else
 						{
-							var input = (this.current.input as MemoryStream).ToArray();
-							var t = Encoding.ASCII.GetString(input).TrimEnd(' ', '\t');
-
 							// A trailing "--" marks the closing delimiter, which completes the
 							// last part and stops parsing.
 							if (t == "--")
