@@ -135,7 +135,7 @@ namespace Briderix.Sockets
 		public void Start(WaitCallback worker, object state)
 		{
 			// The worker is stored as the callback and the user state as a one-element array.
-			// ExecuteWorkItem reads them back as argument and parameter[0], so the packing here
+			// ExecuteWorkItem reads them back as Function and Parameters[0], so the packing here
 			// and the unpacking there must match. If the worker is not a WaitCallback, the cast
 			// yields null and the invoke fails on the pool thread.
 			ThreadPool.QueueUserWorkItem(this.BeginStart, new ComponentBase.CallbackState(worker, new object[] { state }));

@@ -67,8 +67,8 @@ namespace Briderix.Sockets
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public void Start(WaitCallback worker, object state)
 		{
-			// This queues the same packing as Tcp.Start: the worker as argument and the state in a
-			// one-element array. ExecuteWorkItem unwraps it as parameter[0] on the pool thread.
+			// This queues the same packing as Tcp.Start: the worker as Function and the state in a
+			// one-element array. ExecuteWorkItem unwraps it as Parameters[0] on the pool thread.
 			ThreadPool.QueueUserWorkItem(this.BeginStart, new ComponentBase.CallbackState(worker, new object[] { state }));
 		}
 
