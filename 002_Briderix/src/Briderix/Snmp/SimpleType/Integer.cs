@@ -116,8 +116,7 @@ namespace Briderix.Snmp.SimpleType
 						int decimalPlace = System.Convert.ToInt32( displayHint.Substring( 2 ) );
 						var theString = Math.Abs( ( long )Value ).ToString();
 						var sign = Value < 0 ? "-" : "";
-						if ( decimalPlace >= theString.Length )
-							theString = theString.PadLeft( decimalPlace + 1, '0' );
+						theString = theString.PadLeft( decimalPlace + 1, '0' );
 						return sign + theString.Insert( theString.Length-decimalPlace, "." );
 					}
 
