@@ -307,7 +307,7 @@ namespace Briderix.Snmp
                     if (e.SocketError != SocketError.Success || e.BytesTransferred == 0)
                     {
                         this.DisposeTimeoutTimer();
-                        callback(request, null, (e.SocketError == SocketError.Success ? new SocketException((int)SocketError.TimedOut) : new SocketException((int)e.SocketError)), callbackState);
+                        if (callback != null) callback(request, null, (e.SocketError == SocketError.Success ? new SocketException((int)SocketError.TimedOut) : new SocketException((int)e.SocketError)), callbackState);
                         e.Dispose();
                     }
                     else
@@ -318,19 +318,26 @@ namespace Briderix.Snmp
 
                         this.Entity.NotifyLog(response);
 
-                         if (target.GetHashCode() != ((System.Net.IPEndPoint)e.RemoteEndPoint).GetHashCode() || (request.Version == SnmpVersion.Three && request.Security.Id != response.Security.Id) || (request.Version != SnmpVersion.Three && request.Id != response.Id))
+                        var origin = (System.Net.IPEndPoint)e.RemoteEndPoint;
+                        if (this._DualMode == true && target.AddressFamily == AddressFamily.InterNetwork && origin.Address.IsIPv4MappedToIPv6)
+                            origin = new System.Net.IPEndPoint(origin.Address.MapToIPv4(), origin.Port);
+                         if (target.GetHashCode() != origin.GetHashCode() || (request.Version == SnmpVersion.Three && request.Security.Id != response.Security.Id) || (request.Version != SnmpVersion.Three && request.Id != response.Id))
                         {
-                            ReceiveFromAsync(e);
+                            if (!ReceiveFromAsync(e))
+                                ReceiveFromCompleted(this, e);
                         }
                         else
                         {
                             if (response is ReportMessage && this.HandleReport(response as ReportMessage, request, e.RemoteEndPoint as System.Net.IPEndPoint))
-                                ReceiveFromAsync(e);
+                            {
+                                if (!ReceiveFromAsync(e))
+                                    ReceiveFromCompleted(this, e);
+                            }
                             else
                             {
                                 this.DisposeTimeoutTimer();
                                 e.Dispose();
-                                callback(request, response, null, callbackState);
+                                if (callback != null) callback(request, response, null, callbackState);
                             }
                         }
                     }
@@ -339,7 +346,7 @@ namespace Briderix.Snmp
                 {
                     this.DisposeTimeoutTimer();
                     e.Dispose();
-                    callback(request, null, ex, callbackState);
+                    if (callback != null) callback(request, null, ex, callbackState);
                 }
             }
             finally
