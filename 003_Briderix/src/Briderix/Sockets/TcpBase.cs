@@ -382,8 +382,10 @@ namespace Briderix.Sockets
 				SocketOption.LocalEndPoint = session.LocalEndPoint;
 				SocketOption.ApplyPendingSettings();
 				if (session.ConnectTimeout > 0 && !sync)
-					_connectTimer = new Timer(Abort, new object[] { callback, state }, session.ConnectTimeout, session.ConnectTimeout);
-				IAsyncResult ar = Socket.BeginConnect(et, callback == null ? (AsyncCallback)null : new AsyncCallback(ConnectCallback), new object[] { session, callback, state });
+					_connectTimer = new Timer(Abort, new object[] { callback, state }, session.ConnectTimeout, Timeout.Infinite);
+				// A connect that completes at once is finished below, on this thread, so the callback
+				// leaves it alone.
+				IAsyncResult ar = Socket.BeginConnect(et, callback == null ? (AsyncCallback)null : new AsyncCallback(r => { if (!r.CompletedSynchronously) ConnectCallback(r); }), new object[] { session, callback, state });
 				if (sync)
 				{
 					// The sync path blocks for up to ConnectTimeout milliseconds. A value of 0
