@@ -73,6 +73,20 @@ namespace Briderix.Tests.Mail
 				smtp.Send("bob@example.com", "alice@example.com", "After", "Text");
 				Assert.Contains("Subject: After\r\n", hosts.Take(SmtpHosts.Sink, "bob@example.com").Content);
 			}
+			// A server that accepts the pipelined DATA though it refused every recipient: the empty message is ended
+			// and its reply read, so the same connection serves the next message.
+			using (Smtp smtp = SmtpSendTests.Client(SmtpHosts.Plain))
+			{
+				smtp.HelloName = "pipelining.test";
+				smtp.Connect();
+				Assert.Contains("PIPELINING", smtp.Capabilities);
+				System.DateTime connected = smtp.Connection.ConnectTime;
+				var e = Assert.Throws<PipelineSendException>(() => smtp.Send("late@example.com", "alice@example.com", "Refused", "Text"));
+				Assert.Equal(550, e.RecipientReport.Single().Response.Code);
+				smtp.Send("bob@example.com", "alice@example.com", "After", "Text");
+				Assert.Equal(connected, smtp.Connection.ConnectTime);
+				Assert.Contains("Subject: After\r\n", hosts.Take(SmtpHosts.Plain, "bob@example.com").Content);
+			}
 		}
 
 		[Fact]

@@ -50,11 +50,19 @@ def check(server, session, envelope, mechanism, data):
 
 class Handler:
     def __init__(self, label): self.label = label
+    async def handle_EHLO(self, server, session, envelope, hostname, responses):
+        session.host_name = hostname
+        return responses[:-1] + ['250-PIPELINING'] + responses[-1:] if hostname == 'pipelining.test' else responses
     async def handle_RCPT(self, server, session, envelope, address, options):
         if address.startswith('nobody@'): return '550 5.1.1 No such user here'
+        # refused, yet kept, so that DATA is accepted
+        if address.startswith('late@'):
+            envelope.rcpt_tos.append(address)
+            return '550 5.1.1 Refused'
         envelope.rcpt_tos.append(address)
         return '250 OK'
     async def handle_DATA(self, server, session, envelope):
+        if any(r.startswith('late@') for r in envelope.rcpt_tos): return '554 5.5.1 No valid recipients'
         count[0] += 1
         head = ['from: ' + envelope.mail_from, 'options: ' + ' '.join(envelope.mail_options),
                 'to: ' + ' '.join(envelope.rcpt_tos), 'auth: %s' % session.auth_data,

@@ -843,7 +843,10 @@ namespace Briderix.Mail
                 {
                     if (!UseChunking)
                     {
-                        Connection.Write(new byte[] { 49, 13, 10 });
+                        // The accepted DATA ends at once with an empty message, whose reply is read
+                        // here so that the reset below reads its own.
+                        Connection.Write(new byte[] { 46, 13, 10 });
+                        readSingleResponse();
                     }
 
                     if (response.Code != 250)
