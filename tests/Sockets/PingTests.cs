@@ -32,15 +32,18 @@ namespace Briderix.Tests.Sockets
 		}
 
 		[DiscoveryTests.NamespaceFact]
-		public void RawPingTakesNoReplyToAnotherRequest()
+		public void RawPingTakesNoReplyToAnotherRequestAndReportsUnreachableDestinations()
 		{
-			// 10.213.9.3 is on the manager namespace's link, where nothing answers it.
+			// 10.213.9.3 is on the manager namespace's link, where nothing answers it. The agents' namespace routes
+			// on, and refuses 10.213.99.0/24 as administratively prohibited.
 			string manager = "brx-ping-m" + Process.GetCurrentProcess().Id, agents = "brx-ping-a" + Process.GetCurrentProcess().Id;
-			Echo[] echoes = null;
+			Echo[] echoes = null, prohibited = null;
 			Exception error = null;
 			try
 			{
 				DiscoveryTests.MakeNamespaces(manager, agents, 9);
+				Assert.True(DiscoveryTests.Ip("netns exec " + agents + " sysctl -qw net.ipv4.ip_forward=1"));
+				Assert.True(DiscoveryTests.Ip("-n " + agents + " route add prohibit 10.213.99.0/24") && DiscoveryTests.Ip("-n " + manager + " route add 10.213.99.0/24 via 10.213.9.2"));
 				Thread inside = new Thread(() =>
 				{
 					try
@@ -53,6 +56,7 @@ namespace Briderix.Tests.Sockets
 							other.SendTo(new byte[] { 8, 0, 0xB5, 0xBC, 0x42, 0x42, 0, 1 }, new System.Net.IPEndPoint(IPAddress.Loopback, 0));
 							echoes = slave.GetEchoes(IPAddress.Parse("10.213.9.3"), null, 64, 1500, false);
 						}
+						prohibited = slave.GetEchoes(IPAddress.Parse("10.213.99.1"), null, 64, 1500, false);
 					}
 					catch (Exception e) { error = e; }
 				});
@@ -66,6 +70,7 @@ namespace Briderix.Tests.Sockets
 			}
 			Assert.Null(error);
 			Assert.Equal(Ping.Status.RequestTimedOut, Assert.Single(echoes).Status);
+			Assert.Equal(Ping.Status.HostUnreachable, Assert.Single(prohibited).Status);
 		}
 	}
 }

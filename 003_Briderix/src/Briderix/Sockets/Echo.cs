@@ -38,7 +38,7 @@ namespace Briderix.Sockets
 								case 3: status = Ping.Status.PortUnreachable; break;
 								case 4: status = Ping.Status.BadIpOption; break;
 								case 5: status = Ping.Status.BadRoute; break;
-								default: break;
+								default: status = Ping.Status.HostUnreachable; break;
 							}
 						}
 						break;
@@ -65,10 +65,11 @@ namespace Briderix.Sockets
 						{
 							switch (icmpCode)
 							{
+								case 0: status = Ping.Status.NetworkUnreachable; break;
 								case 1: status = Ping.Status.Prohibited; break;
 								case 3: status = Ping.Status.HostUnreachable; break;
 								case 4: status = Ping.Status.PortUnreachable; break;
-								default: break;
+								default: status = Ping.Status.HostUnreachable; break;
 							}
 						}
 						break;
