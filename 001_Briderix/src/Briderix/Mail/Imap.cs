@@ -835,6 +835,8 @@ namespace Briderix.Mail
 								MessageStream = null;
 							}
 
+							// A message that is not in the mailbox yet is added below.
+							CurrentMessage = null;
 							foreach (ImapMessage message2 in CurrentMailbox)
 							{
 								if (message2.Id == Int32.Parse(response.Value, InvariantFormat()))
