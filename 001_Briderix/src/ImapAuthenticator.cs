@@ -67,9 +67,9 @@ internal class ImapAuthenticator : AuthenticatorBase
 			#endregion
 
 			#region Process
-			// An untagged or continuation line can arrive before the tagged completion, so it is
-			// applied to the session and one more line is read as the real result.
-			if (data.Response.Tag != data.Tag)
+			// Untagged or continuation lines (one for each literal) can arrive before the tagged
+			// completion, so each is applied to the session and lines are read up to the real result.
+			while (data.Response.Tag != data.Tag)
 			{
 				data.Session.ApplyResponse(data.Response, false);
 
@@ -136,8 +136,8 @@ internal class ImapAuthenticator : AuthenticatorBase
 		}
 		else
 		{
-			// The literal count here is Length in UTF-16 characters, not bytes.
-			authenticationString += "{" + data.Session.Session.Username.Length.ToString(CultureInfo.InvariantCulture) + "}\r\n" + data.Session.Session.Username + " ";
+			// The literal count is in bytes of the encoding the command is written in.
+			authenticationString += "{" + data.Session.Encoding.GetByteCount(data.Session.Session.Username).ToString(CultureInfo.InvariantCulture) + "}\r\n" + data.Session.Session.Username + " ";
 		}
 
 		if (data.Session.Session.Password.All(c => c <= 127))
@@ -146,7 +146,7 @@ internal class ImapAuthenticator : AuthenticatorBase
 		}
 		else
 		{
-			authenticationString += "{" + data.Session.Session.Password.Length.ToString(CultureInfo.InvariantCulture) + "}\r\n" + data.Session.Session.Password;
+			authenticationString += "{" + data.Session.Encoding.GetByteCount(data.Session.Session.Password).ToString(CultureInfo.InvariantCulture) + "}\r\n" + data.Session.Session.Password;
 		}
 
 		data.CommandText = authenticationString;

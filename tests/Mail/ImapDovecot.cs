@@ -16,7 +16,7 @@ namespace Briderix.Tests.Mail
 	/// </summary>
 	public sealed class ImapDovecot : IDisposable
 	{
-		public const string Password = "secret";
+		public const string Password = "secret", AccentPassword = "s\u00e9cret";
 		public static readonly string[] Users = { "session", "boxes", "messages", "store" };
 
 		public readonly string Dir;
@@ -33,6 +33,8 @@ namespace Briderix.Tests.Mail
 				passwd += user + ":{PLAIN}" + Password + ":65534:65534::" + Dir + "/home/" + user + "::\n";
 				Seed(user);
 			}
+			// A password outside ASCII, in UTF-8, for the session user's mail.
+			passwd += "accent:{PLAIN}" + AccentPassword + ":65534:65534::" + Dir + "/home/session::\n";
 			File.WriteAllText(Dir + "/passwd", passwd);
 			host.Run("chown", "-R 65534:65534 " + Dir + "/home");
 			Port = FreePort(26500);

@@ -41,6 +41,16 @@ namespace Briderix.Tests.Mail
 				Assert.Equal(ImapStatus.Ok, imap.Close().Status);
 				Assert.Equal(ConnectionState.Closed, imap.Connection.State);
 			}
+
+			// A password outside ASCII goes as a literal, counted in bytes of the client's encoding.
+			var utf8 = dovecot.Client("accent", Encrypt.None, Authentication.ClearText);
+			utf8.Session.Password = ImapDovecot.AccentPassword;
+			utf8.Session.PopulateMailboxTree = false;
+			utf8.Encoding = System.Text.Encoding.UTF8;
+			utf8.Connect();
+			utf8.Authenticate();
+			Assert.Equal(ImapStatus.Ok, utf8.Noop().Status);
+			utf8.Close();
 		}
 
 		[Fact]
@@ -96,6 +106,13 @@ namespace Briderix.Tests.Mail
 		{
 			var imap = dovecot.Client("session");
 			imap.Session.Password = "wrong";
+			imap.Connect();
+			Assert.Contains("Authentication failed", Assert.Throws<ProtocolException>(() => imap.Authenticate()).Message);
+			imap.Close();
+			// Also where the server first asks for a literal.
+			imap = dovecot.Client("accent", Encrypt.None, Authentication.ClearText);
+			imap.Session.Password = "wr\u00f6ng";
+			imap.Encoding = System.Text.Encoding.UTF8;
 			imap.Connect();
 			Assert.Contains("Authentication failed", Assert.Throws<ProtocolException>(() => imap.Authenticate()).Message);
 			imap.Close();
