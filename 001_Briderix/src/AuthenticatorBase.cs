@@ -214,8 +214,8 @@ internal class AuthenticatorBase
 		}
 	}
 	/// <summary>
-	/// Unwraps the server's final message with DecryptMessage (stream in, data out). It then signs
-	/// that data with MakeSignature and returns the token followed by the data, in base64.
+	/// Unwraps the server's final message with DecryptMessage (stream in, data out). It then wraps
+	/// that data with EncryptMessage, unencrypted, and returns the token followed by the data, in base64.
 	/// </summary>
 	[SecuritySafeCritical]
 	internal static String GenerateResponseToken(String challengeData, ref SspiContextHandle context)
@@ -234,14 +234,15 @@ internal class AuthenticatorBase
 			using (SecurityBufferCollection output = new SecurityBufferCollection())
 			{
 				// The token and padding buffers are preallocated at 100 bytes each for
-				// MakeSignature to write into.
+				// EncryptMessage to write into.
 				output.Add(new SecurityBuffer(BufferType.Token, new Byte[100]));
 				output.Add(new SecurityBuffer(BufferType.Data, input[1].Buffer));
 				output.Add(new SecurityBuffer(BufferType.Padding, new Byte[100]));
 
 				SecurityBufferDescriptor outputBuffer = output.Encode();
 				
-				SecurityStatus status = SspiHandleHelper.MakeSignature(ref context, 0x80000001, ref outputBuffer, 0);
+				// 0x80000001 (SECQOP_WRAP_NO_ENCRYPT) wraps the data without encrypting it.
+				SecurityStatus status = SspiHandleHelper.EncryptMessage(ref context, 0x80000001, ref outputBuffer, 0);
 
 				CheckStatus(status);
 

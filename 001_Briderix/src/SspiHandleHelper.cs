@@ -33,7 +33,7 @@ internal static class SspiHandleHelper
 	internal static extern AuthenticatorBase.SecurityStatus DecryptMessage(ref SspiContextHandle context, ref SecurityBufferDescriptor message, uint sequenceNumber, IntPtr qualityOfProtection);
 
 	[DllImport(Library)]
-	internal static extern AuthenticatorBase.SecurityStatus MakeSignature(ref SspiContextHandle context, uint qualityOfProtection, ref SecurityBufferDescriptor message, uint sequenceNumber);
+	internal static extern AuthenticatorBase.SecurityStatus EncryptMessage(ref SspiContextHandle context, uint qualityOfProtection, ref SecurityBufferDescriptor message, uint sequenceNumber);
 
 	[DllImport(Library)]
 	internal static extern AuthenticatorBase.SecurityStatus DeleteSecurityContext(ref SspiContextHandle context);
