@@ -74,14 +74,14 @@ namespace Briderix.Tests.Samples
 		/// <summary>
 		/// snmpd on 127.0.0.1:27161 with the community public and the SNMPv3 user briderix (SHA, AES).
 		/// </summary>
-		static Process Snmpd(string dir)
+		static Process Snmpd(string dir, string agent = Agent)
 		{
 			File.WriteAllText(Path.Combine(dir, "snmpd.conf"), "[snmp] persistentDir " + dir + "\nrocommunity public 127.0.0.1\nsysName samples-agent\n" +
 				"createUser briderix SHA authpass1 AES privpass1\nrouser briderix priv\n");
-			ProcessStartInfo info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:" + Agent) { UseShellExecute = false, RedirectStandardOutput = true };
+			ProcessStartInfo info = new ProcessStartInfo("/usr/sbin/snmpd", "-f -Lo -C -c " + Path.Combine(dir, "snmpd.conf") + " udp:" + agent) { UseShellExecute = false, RedirectStandardOutput = true };
 			info.EnvironmentVariables["MIBS"] = "";
 			Process snmpd = Process.Start(info);
-			for (int i = 0; i < 50 && !Snmp("snmpget", "-v2c -c public " + Agent + " 1.3.6.1.2.1.1.5.0").StandardError.ReadToEnd().Equals(string.Empty); i++) Thread.Sleep(100);
+			for (int i = 0; i < 50 && !Snmp("snmpget", "-v2c -c public " + agent + " 1.3.6.1.2.1.1.5.0").StandardError.ReadToEnd().Equals(string.Empty); i++) Thread.Sleep(100);
 			return snmpd;
 		}
 
@@ -473,12 +473,15 @@ sys.stdin.read()
 		{
 			string dir = TempDir("inside");
 			Process smtp = SmtpHost(dir);
+			// An agent on this namespace's loopback, which a broadcast on the link does not reach.
+			Process snmpd = Snmpd(dir, "127.0.0.1:161");
 			try
 			{
 				display.Run(() => PingAndDiscover(dir));
 			}
 			finally
 			{
+				Host.Stop(snmpd);
 				Host.Stop(smtp);
 				Directory.Delete(dir, true);
 			}
@@ -500,6 +503,11 @@ sys.stdin.read()
 				F<Button>(main, "buttonPing").PerformClick();
 				PumpUntil(() => F<Button>(main, "buttonPing").Enabled && devices.Items.Count > 1);
 				Assert.Equal(new[] { "Agents 10.213.8.2:161", "Devices 10.213.8.2" }, devices.Items.Cast<ListViewItem>().Select(i => i.Group.Header + " " + i.Text));
+				// Discovery asks an address typed in, here the agent on loopback.
+				F<ComboBox>(main, "cboTarget").Text = "127.0.0.1";
+				F<Button>(main, "buttonDiscover").PerformClick();
+				PumpUntil(() => F<Button>(main, "buttonDiscover").Enabled && devices.Items.Count > 2);
+				Assert.Equal("Agents 127.0.0.1:161", devices.Items[2].Group.Header + " " + devices.Items[2].Text);
 
 				// The device, watched by ping, stops answering: the failure is mailed.
 				Settings.Default.ToAddress = "ops@example.com";
@@ -518,7 +526,7 @@ sys.stdin.read()
 				Assert.Contains("Ping attempt failed: Target 10.213.8.2 did not reply within the configured timeout period of 1000ms.", File.ReadAllText(Path.Combine(dir, "in", "0.eml")));
 				main.Close();
 			}
-			Assert.Equal(new[] { "10.213.8.2:161" }, ((Dictionary<string, SnmpEntity>)SerializationHelper.DeserializeFromBase64(Settings.Default.AgentDictionaryBase64)).Keys);
+			Assert.Equal(new[] { "10.213.8.2:161", "127.0.0.1:161" }, ((Dictionary<string, SnmpEntity>)SerializationHelper.DeserializeFromBase64(Settings.Default.AgentDictionaryBase64)).Keys);
 			Assert.Equal(new[] { System.Net.IPAddress.Parse("10.213.8.2") }, (List<System.Net.IPAddress>)SerializationHelper.DeserializeFromBase64(Settings.Default.NetworkDeviceListBase64));
 		}
 	}

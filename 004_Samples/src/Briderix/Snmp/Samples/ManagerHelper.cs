@@ -23,7 +23,7 @@ namespace Briderix.Snmp.Samples
 
         /// <summary>
         /// Asks for the address table under both node names, because an agent may answer to either.
-        /// GetResponses collects every reply that arrives within the timeout.
+        /// GetResponses sends it to the target address and collects every reply that arrives within the timeout.
         /// </summary>
         public static Task<ResponseMessage[]> DiscoverAgentsAsync(Manager myManager, IPAddress targetAddress, string community, int timeout)
         {
@@ -38,7 +38,7 @@ namespace Briderix.Snmp.Samples
                 {
                     memorySocket = new SnmpSocket(myManager, new IPEndPoint(targetAddress.AddressFamily));
                     memorySocket.ReceiveTimeout = timeout;
-                    return memorySocket.GetResponses(getMessage);
+                    return memorySocket.GetResponses(getMessage, new System.Net.IPEndPoint(targetAddress, 161));
                 }
                 finally
                 {
