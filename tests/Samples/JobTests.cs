@@ -111,6 +111,10 @@ namespace Briderix.Tests.Samples
 						{ "frmRemoteConfiguration", f =>
 						{
 							F<TextBox>(f, "txtAddress").Text = "127.0.0.1";
+							// An out-of-range port is shown and keeps the dialog open.
+							F<TextBox>(f, "txtPort").Text = "99999";
+							F<Button>(f, "cmdOK").PerformClick();
+							Assert.True(f.Visible);
 							F<TextBox>(f, "txtPort").Text = "27161";
 							F<RadioButton>(f, v3 ? "rbThree" : "rbOne").Checked = true;
 							F<TextBox>(f, "txtUser").Text = "briderix";
@@ -121,12 +125,14 @@ namespace Briderix.Tests.Samples
 							F<Button>(f, "cmdOK").PerformClick();
 						} }
 					};
-					using (AnswerDialogs(new List<string>(), answers))
+					List<string> said = new List<string>();
+					using (AnswerDialogs(said, answers))
 					{
 						using (MainForm main = new MainForm())
 						{
 							main.Show();
 							Call(main, "menuAddAgent_Click");
+							Assert.Contains("Invalid Address: ", said);
 							F<ListView>(main, "listDevices").Items[0].Selected = true;
 							Get(main, "1.3.6.1.2.1.1.5.0", "buttonGet", "1.3.6.1.2.1.1.5.0 (SysName) samples-agent");
 							// SNMPv1 reads the interface table with GetNext, SNMPv3 with GetBulk.

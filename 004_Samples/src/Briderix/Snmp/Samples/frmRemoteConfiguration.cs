@@ -84,8 +84,16 @@ namespace Briderix.Snmp.Samples
         void cmdOK_Click(object sender, EventArgs e)
         {
             // This parse runs before any Entity field is assigned, so a malformed address or port
-            // throws and leaves Entity unchanged.
-            Entity.EndPoint = new IPEndPoint(IPAddress.Parse(this.txtAddress.Text), Int32.Parse(this.txtPort.Text));
+            // is shown, leaves Entity unchanged and keeps the dialog open.
+            try
+            {
+                Entity.EndPoint = new IPEndPoint(IPAddress.Parse(this.txtAddress.Text), Int32.Parse(this.txtPort.Text));
+            }
+            catch (SystemException ex) // FormatException, OverflowException or ArgumentOutOfRangeException
+            {
+                MessageBox.Show(ex.Message, "Invalid Address", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             Entity.Community = this.txtCommunity.Text;
             Entity.Version = getVersion();
             
