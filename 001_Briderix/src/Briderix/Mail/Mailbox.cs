@@ -23,7 +23,7 @@ namespace Briderix.Mail
 		internal bool isNotSelectable;
 		internal bool hasNoSublevels;
 		internal bool isMarked;
-		internal bool hasNoChildren;
+		internal bool isSubscribed;
 		internal uint uidValidity;
 		internal uint uidNext;
 		internal ulong highestModSeq;

@@ -5,8 +5,8 @@ namespace Briderix.Mail {
 		protected override object BuildResult() {
 			switch(Response.Status) {
 				case ImapStatus.Ok:
-					// On success, hasNoChildren is set true here.
-					mailbox.hasNoChildren = true;
+					// On success, the mailbox is recorded as subscribed.
+					mailbox.isSubscribed = true;
 					break;
 			}
 			return Response;

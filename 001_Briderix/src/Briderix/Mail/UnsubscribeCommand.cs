@@ -5,8 +5,8 @@ namespace Briderix.Mail {
 		protected override object BuildResult() {
 			switch(Response.Status) {
 				case ImapStatus.Ok:
-					// On success, hasNoChildren is set false here.
-					mailbox.hasNoChildren = false;
+					// On success, the mailbox is recorded as not subscribed.
+					mailbox.isSubscribed = false;
 					break;
 			}
 			return Response;
