@@ -14,8 +14,7 @@ namespace Briderix.Snmp
         public InformMessage()
             : base()
         {
-            // Informs are defined from version 2 on; the id constructor below leaves the version
-            // as the base sets it.
+            // Informs are defined from version 2 on, so both constructors start at version 2.
             Version = SnmpVersion.Two;
         }
 
@@ -26,6 +25,7 @@ namespace Briderix.Snmp
         internal InformMessage(int id)
             : base(id)
         {
+            Version = SnmpVersion.Two;
         }
 
         internal override PduTag PduType
