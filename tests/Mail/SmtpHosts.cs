@@ -55,12 +55,9 @@ class Handler:
         return responses[:-1] + ['250-PIPELINING'] + responses[-1:] if hostname == 'pipelining.test' else responses
     async def handle_RCPT(self, server, session, envelope, address, options):
         if address.startswith('nobody@'): return '550 5.1.1 No such user here'
-        # refused, yet kept, so that DATA is accepted
-        if address.startswith('late@'):
-            envelope.rcpt_tos.append(address)
-            return '550 5.1.1 Refused'
         envelope.rcpt_tos.append(address)
-        return '250 OK'
+        # late@ is refused, yet kept, so that DATA is accepted
+        return '550 5.1.1 Refused' if address.startswith('late@') else '250 OK'
     async def handle_DATA(self, server, session, envelope):
         if any(r.startswith('late@') for r in envelope.rcpt_tos): return '554 5.5.1 No valid recipients'
         count[0] += 1

@@ -72,7 +72,7 @@ namespace Briderix.Tests.Samples
 		}
 
 		/// <summary>
-		/// snmpd on 127.0.0.1:27161 with the community public and the SNMPv3 user briderix (SHA, AES).
+		/// snmpd on the agent address (127.0.0.1:27161 unless given) with the community public and the SNMPv3 user briderix (SHA, AES).
 		/// </summary>
 		static Process Snmpd(string dir, string agent = Agent)
 		{
