@@ -61,6 +61,8 @@ namespace Briderix.Tests.Sockets
 		public async Task ClientWorksAsynchronously()
 		{
 			var tcp = new Tcp();
+			var logged = new StringBuilder();
+			tcp.Log += (s, e) => { if (e.Data.Direction == DataDirection.In) logged.Append(e.Data.ToString()); };
 			await tcp.ConnectTaskAsync(Session());
 			byte[] line = Encoding.ASCII.GetBytes("async\r\n");
 			await tcp.WriteTaskAsync(line, 0, line.Length);
@@ -70,7 +72,17 @@ namespace Briderix.Tests.Sockets
 			while ((data = await tcp.ReadTaskAsync(buffer, 0, buffer.Length)) != null)
 				all.Append(data.ToString());
 			Assert.Equal("ASYNC\r\n0123456789tail", all.ToString());
+			// Each chunk read is logged once.
+			Assert.Equal(all.ToString(), logged.ToString());
 			tcp.Close();
+
+			// A read still pending when the client closes ends with no data.
+			var idle = new Tcp();
+			await idle.ConnectTaskAsync(Session());
+			Task<Data> pending = idle.ReadTaskAsync(buffer, 0, buffer.Length);
+			idle.Close();
+			Assert.Same(pending, await Task.WhenAny(pending, Task.Delay(10000)));
+			Assert.Null(await pending);
 		}
 
 		[Fact]

@@ -11,7 +11,8 @@ namespace Briderix.Tests.Sockets
 {
 	/// <summary>
 	/// A test certificate made by openssl (PKCS#12 in the older form that Mono reads) and Debian's
-	/// openssl s_server in its echo mode, which sends each line back reversed.
+	/// openssl s_server in its echo mode, which sends each line back reversed; to a client that names
+	/// localhost in its handshake it shows a second certificate, CN=named.
 	/// </summary>
 	public class TlsHost : IDisposable
 	{
@@ -24,7 +25,8 @@ namespace Briderix.Tests.Sockets
 			host.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=localhost -addext subjectAltName=DNS:localhost,IP:127.0.0.1");
 			host.Run("openssl", "pkcs12 -export -in cert.pem -inkey key.pem -out cert.pfx -passout pass:test -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
 			Certificate = new X509Certificate2(System.IO.Path.Combine(host.Dir, "cert.pfx"), "test");
-			host.Start("openssl", "s_server -quiet -rev -accept 127.0.0.1:" + Port + " -cert cert.pem -key key.pem", Port);
+			host.Run("openssl", "req -x509 -key key.pem -out named.pem -days 2 -subj /CN=named");
+			host.Start("openssl", "s_server -quiet -rev -accept 127.0.0.1:" + Port + " -cert cert.pem -key key.pem -servername localhost -cert2 named.pem -key2 key.pem", Port);
 		}
 
 		public void Dispose()
@@ -70,6 +72,16 @@ namespace Briderix.Tests.Sockets
 
 			tcp.ShutdownSsl();
 			Assert.Equal(ConnectionState.Connected, tcp.State);
+			tcp.Close();
+
+			// With no target host set, the task-based handshake names the session's host, as the blocking one does.
+			string subject = null;
+			var named = new TcpSession(new IPEndPoint("localhost", TlsHost.Port));
+			named.Security.ValidationCallback = (s, cert, chain, errors) => (subject = cert.Subject) != null;
+			tcp = new Tcp();
+			await tcp.ConnectTaskAsync(named);
+			await tcp.AuthenticateAsClientTaskAsync(named);
+			Assert.Equal("CN=named", subject);
 			tcp.Close();
 		}
 

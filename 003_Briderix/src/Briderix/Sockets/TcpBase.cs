@@ -884,7 +884,6 @@ namespace Briderix.Sockets
 						Data data;
 						try { data = Read(buffer, offset, count); }
 						catch (Exception ex) { callback(this, null, ex, state); return; }
-						OnLog(new DataEventArgs(data));
 						callback(this, data, null, state);
 					});
 					return;
@@ -921,18 +920,20 @@ namespace Briderix.Sockets
 						// the caller in the same way, and the Read also raises the Log event.
 						_baseStream.Append(e.Buffer, e.Offset, e.BytesTransferred);
 						Data data = Read(buffer, offset, count);
-						OnLog(new DataEventArgs(data));
 						callback(this, data, null, state);
 					}
 					else
 					{
 						Close();
-						// A receive cancelled by Close ends with OperationAborted, and that case
-						// is not reported to the callback.
+						// A receive cancelled by Close finds Socket already null and is reported
+						// below; another OperationAborted is not reported to the callback.
 						if (e.SocketError != SocketError.OperationAborted)
 							callback(this, null, new SocketException((int)e.SocketError), state);
 					}
 				}
+				else
+					// Closed while the receive was pending: the read ends with no data, as Read does.
+					callback(this, null, null, state);
 			}
 			catch (Exception ex)
 			{
@@ -1061,7 +1062,11 @@ namespace Briderix.Sockets
 			try { new System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityPermissionFlag.UnmanagedCode | System.Security.Permissions.SecurityPermissionFlag.ControlPrincipal).Assert(); }
 			catch { /* Store proc has insufficient privileges. */ }
 			SslStream = new SslStream(_baseStream, true, session.Security.ValidationCallback, session.Security.SelectionCallback);
-			Task task = SslStream.AuthenticateAsClientAsync(session.Security.TargetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
+			// As in the blocking version, no target host falls back to the session's or the proxy's remote endpoint.
+			string targetHost = session.Security.TargetHost;
+			if (string.IsNullOrEmpty(targetHost))
+				targetHost = session.Proxy.Type == ProxyType.None ? session.RemoteEndPoint.HostNameOrAddress : session.Proxy.RemoteEndPoint.HostNameOrAddress;
+			Task task = SslStream.AuthenticateAsClientAsync(targetHost, session.Security.Certificates, session.Security.Protocols, session.Security.CheckCertificateRevocation);
 			_tcpStream.InnerStream = SslStream;
 			return task;
 		}
