@@ -76,6 +76,9 @@ namespace Briderix.Tests.Mail
 				Assert.StartsWith("Subject: Encoded\r\n\r\nAs it is\r\n", got.Content);
 				Assert.Null(progress.Last().Message);
 				Assert.Equal(encoded.Length, result.SentLength);
+				// Binary data needs the server's BINARYMIME, which aiosmtpd lacks; a value that names no bit width is refused.
+				Assert.Throws<InvalidOperationException>(() => smtp.Send(new MemoryStream(encoded), "alice@example.com", "frank@example.com", TransferEncoding.Binary));
+				Assert.Throws<ArgumentException>(() => smtp.Send(new MemoryStream(encoded), "alice@example.com", "frank@example.com", TransferEncoding.Base64));
 
 				smtp.Close();
 				Assert.Equal(ConnectionState.Closed, smtp.Connection.State);

@@ -265,9 +265,10 @@ namespace Briderix.Mail
             {
                 case TransferEncoding.SevenBit:
                 case TransferEncoding.EightBit:
+                case TransferEncoding.Binary:
                     break;
 
-                case TransferEncoding.Binary:
+                default:
                     throw new ArgumentException("Value must be TranferEncoding.SevenBit, TransferEncoding.EightBit or TransferEncoding.Binary", "bitEncoding");
             }
 
