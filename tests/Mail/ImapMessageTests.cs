@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Briderix.Mail;
 using Xunit;
 
@@ -88,8 +90,11 @@ namespace Briderix.Tests.Mail
 			sent.Add(new MailMessage { From = "bob@example.com", To = "alice@example.com", Subject = "Reply", Text = "Thanks" });
 			sent.Add(new MemoryStream(Encoding.ASCII.GetBytes(ImapDovecot.Message("Raw", "bob@example.com", "\r\nRaw body.\r\n"))), ImapFlags.Flagged, new DateTime(2024, 2, 3));
 
-			// Get on a mailbox that is not selected selects it first.
-			Assert.Equal(new[] { "Reply", "Raw" }, sent.Get().Select(m => m.Message.Subject));
+			// Get on a mailbox that is not selected selects it first. The internal date is read whatever the machine's culture.
+			CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+			Thread.CurrentThread.CurrentCulture = new CultureInfo("ar-SA");
+			try { Assert.Equal(new[] { "Reply", "Raw" }, sent.Get().Select(m => m.Message.Subject)); }
+			finally { Thread.CurrentThread.CurrentCulture = culture; }
 			Assert.Equal(new[] { false, true }, sent.Select(m => m.Flagged));
 			Assert.Equal(new DateTime(2024, 2, 3), sent[1].Date.Date);
 

@@ -1056,7 +1056,7 @@ namespace Briderix.Mail
 			if (returnedsize.Length > 0) CurrentMessage.Size = Int64.Parse(returnedsize, Imap.InvariantFormat());
 
 			string date = ImapParser.ExtractValue(buffered_complete, TagInternalDate, "\"");
-			if (date.Length > 0) CurrentMessage.Date = DateTime.Parse(date);
+			if (date.Length > 0) CurrentMessage.Date = DateTime.Parse(date, CultureInfo.InvariantCulture);
 
 			const string TagBodystructure = "BODYSTRUCTURE (";
 			var body_idx = buffered_complete.IndexOf(TagBodystructure);
