@@ -244,13 +244,27 @@ namespace Briderix.Snmp
 			    var timeout = (int)token[2];
 			    int retriesRemaining = (int)token[3];
                 token[3] = retriesRemaining - 1;
+                Exception sendError = null;
+                ResponseReceived callback = null;
 
                 if (retriesRemaining > 0)
                 {
-                    Send(request, target);
-                    this._TimeoutTimer.Change(timeout, -1);
+                    try
+                    {
+                        Send(request, target);
+                        this._TimeoutTimer.Change(timeout, -1);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failed retransmission ends the request: the pending receive is ended
+                        // below with no callback, and the callback then gets this error.
+                        sendError = ex;
+                        callback = token[4] as ResponseReceived;
+                        token[4] = null;
+                        retriesRemaining = 0;
+                    }
                 }
-                else
+                if (retriesRemaining <= 0)
                 {
                     EndPoint dummyEP;
                     if (((System.Net.IPEndPoint)this.LocalEndPoint).Address.GetHashCode() == IPAddress.Any.GetHashCode())
@@ -260,6 +274,7 @@ namespace Briderix.Snmp
                     else
                         dummyEP = this.LocalEndPoint;
                     this.SendTo(new byte[0], dummyEP); //Completes the pending receive by sending an empty datagram to ourselves
+                    if (callback != null) callback(request, null, sendError, token[5]);
                 }
             }           
         }
